@@ -9,9 +9,7 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using LogFile;
 using Microsoft.Win32;
-using NavConfig;
 using NavDbClassLibrary;
-using NavSupportingForms;
 using NavAnalysis.Counters;
 using NavAnalysis.Enclosure;
 using NavAnalysis.Event.Backend;
@@ -43,6 +41,40 @@ namespace NavAnalysis
         /// constructed Analysis.
         /// </summary>
         private static Summary summary;
+
+        /// <summary>
+        /// Event table column names.
+        /// </summary>
+        public const string columnNameEventCode = "Event Code";
+        public const string columnNameDateTime = "Date/Time";
+        public const string columnNameSequenceNum = "Seq #";
+        public const string columnNameController = "Controller";
+        public const string columnNameDescription = "Description";
+        public const string columnNamePort = "Port";
+        public const string columnNamePosition = "Position";
+        public const string columnNameReason = "Reason";
+        public const string columnNameWWID = "WWID";
+        public const string columnNameUUID1 = "UUID1";
+        public const string columnNameUUID2 = "UUID2";
+        public const string columnNameUUID3 = "UUID3";
+
+        public const string DB_COL_EVENT_CODE = columnNameEventCode;
+        public const string DB_COL_DATETME = columnNameDateTime;
+        public const string DB_COL_SEQ = columnNameSequenceNum;
+        public const string DB_COL_CONTROLLER = columnNameController;
+        public const string DB_COL_FIRMWARE = "Firmware";
+        public const string DB_COL_BASELEVEL = "Baselevel";
+        public const string DB_COL_DESCRIPTION = columnNameDescription;
+        public const string DB_COL_WWID = columnNameWWID;
+        public const string DB_COL_PORT = columnNamePort;
+        public const string DB_COL_POS = columnNamePosition;
+        public const string DB_COL_ALPA = "AL-PA";
+        public const string DB_COL_SENSE_AND_ASC_AND_ASCQ = "Sk/Asc/Ascq";
+        public const string DB_COL_REASON = columnNameReason;
+        public const string DB_COL_EXTRA = "Extra";
+        public const string DB_COL_UUID1 = columnNameUUID1;
+        public const string DB_COL_UUID2 = columnNameUUID2;
+        public const string DB_COL_UUID3 = columnNameUUID3;
 
         private AnalysisParameters args = new AnalysisParameters();
         private string _analysisTableType = String.Empty;

@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using System.Text.RegularExpressions;
 using NavDbClassLibrary;
-using NavReaderBaseFunctionLib;
 
 
 namespace NavAnalysis
@@ -13,7 +12,7 @@ namespace NavAnalysis
     /// Static helpers that pull hex identifiers out of semicolon-separated event text and classify
     /// them by their last four hex digits.
     /// </summary>
-    internal sealed class AnalysisHelpers
+    internal static class AnalysisHelpers
     {
         #region Private Members
 
@@ -80,7 +79,7 @@ namespace NavAnalysis
         /// <summary>
         /// Single-token form of the overload above with the same matching rules.
         /// </summary>
-        public static string GetUUIDFromDataColumn(string column, string searchStr)
+        public static string GetUUIDFromDataColumn(this string column, string searchStr)
         {
             string uuidStr = string.Empty;
 
@@ -131,7 +130,7 @@ namespace NavAnalysis
         /// </summary>
         /// <param name="uuid">UUID string to be checked</param>
         /// <returns>true if is a virtual disk UUID, false otherwise</returns>
-        public static bool IsLogicalDisk(string uuid)
+        public static bool IsLogicalDisk(this string uuid)
         {
             // Check length
             if (!string.IsNullOrEmpty(uuid) && uuid.Length == 32 && uuid[0] != '0')
@@ -155,7 +154,7 @@ namespace NavAnalysis
         /// </summary>
         /// <param name="uuid">UUID string to be checked</param>
         /// <returns>true if is a storage system disk UUID, false otherwise</returns>
-        public static bool IsScvd(string uuid)
+        public static bool IsScvd(this string uuid)
         {
             // Check length
             if (!string.IsNullOrEmpty(uuid) && uuid.Length == 32)
@@ -202,7 +201,7 @@ namespace NavAnalysis
         /// </summary>
         /// <param name="uuid">UUID string to be checked</param>
         /// <returns>true if is a disk group UUID, false otherwise</returns>
-        public static bool IsDiskGroup(string uuid)
+        public static bool IsDiskGroup(this string uuid)
         {
             if (!string.IsNullOrEmpty(uuid) &&
                 uuid.Length == 32)
@@ -335,7 +334,7 @@ namespace NavAnalysis
         /// </summary>
         /// <param name="e">enumeration</param>
         /// <returns>text string representing the enumeration</returns>
-        public static string GetEnumDesc(Enum e)
+        public static string GetEnumDesc(this Enum e)
         {
             // Falls back to the member name when no Description attribute exists; a value with no
             // matching named field gives a null FieldInfo and throws.

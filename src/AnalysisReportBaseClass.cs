@@ -8,6 +8,11 @@ namespace NavAnalysis
     /// </summary>
     public abstract class AnalysisReportBaseClass
     {
+        /// <summary>
+        /// Status text of a routine that completed.
+        /// </summary>
+        public const string analysisSuccess = "Analysis completed successfully.";
+
         protected AnalysisReportBaseClass()
         {
         }

@@ -361,7 +361,7 @@ namespace NavAnalysis
             // Records which table the cached text belongs to, for the check at the start of the
             // dialog-driven Analyze.
             tableNameForLastResults = args.eventTable;
-            args.status = progressDlg.Abort ? "Summary analysis aborted." : "Summary analysis completed successfully.";
+            args.status = allowProgressUpdates && progressDlg.Abort ? "Summary analysis aborted." : "Summary analysis completed successfully.";
             args.displayAsGrid = false;
             return lastResult;
         }

@@ -3,9 +3,6 @@ using System.ComponentModel;
 using System.Data;
 using System.Text;
 
-using NavAnalysis.AnalysisInterface;
-using NavBypass;
-using NavReportingClasses;
 
 namespace NavAnalysis.Enclosure
 {

@@ -5,9 +5,6 @@ using System.Data;
 using System.Data.OleDb;
 using System.Diagnostics.CodeAnalysis;
 using System.Text;
-using NavReader.ComponentConfig;
-using NavReader.Enclosure;
-using NavAnalysis.Xls;
 
 namespace NavAnalysis.Enclosure
 {

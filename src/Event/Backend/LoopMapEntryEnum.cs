@@ -9,11 +9,11 @@ namespace NavAnalysis.Event.Backend
    /// </summary>
    public enum LoopMapEntryEnum
    {
-      [Description("Date/Time")] DateTime,
-      [Description("Seq #")] SeqNo,
+      [Description("Date/Time")] Date,
+      [Description("Seq #")] SeqNum,
       Controller,
       Port,
-      [Description("Shelf Order")] ShelfOrder,
+      [Description("Shelf Order")] Discovered,
       
    }
 }

@@ -9,8 +9,6 @@ using System.Text.RegularExpressions;
 using System.Linq;
 
 using NavDbClassLibrary;
-using NavAppOptions;
-using NavSupportingForms;
 
 
 namespace NavAnalysis.Event.Backend

@@ -9,7 +9,7 @@ using System.Data;
 using System.Data.OleDb;
 using System.Text;
 using System.Text.RegularExpressions;
-using NavAnalysis.Analysis;
+using static NavAnalysis.Analysis;
 using NavDbClassLibrary;
 
 #endregion

@@ -8,8 +8,6 @@ namespace NavAnalysis.Event.DataReplication
     using System.Data.OleDb;
     using System.Text;
 
-    using NavAnalysis.AnalysisInterface;
-    using NavReportingClasses;
 
     internal class DRLog : AnalysisReportBaseClass
     {

@@ -6,7 +6,6 @@ using System.Data.OleDb;
 using System.IO;
 using System.Text;
 
-using NavAdvisory;
 using NavReader;
 
 namespace NavAnalysis.Event.DataReplication {

@@ -6,7 +6,7 @@ namespace NavAnalysis.Event.Drives
     using System.Data.OleDb;
     using System.Text;
     using System.Text.RegularExpressions;
-    using Analysis;
+    using static Analysis;
 
     /// <summary>
     /// This class is used to define tables that map event or check condition codes

@@ -10,8 +10,6 @@ using System.Windows.Forms;
 using LogFile;
 using NavAdvisories;
 using NavAnalysis;
-using NavConfig;
-using NavDB.Port;
 using NavReader;
 using NavReader.Tools;
 
@@ -20,6 +18,14 @@ namespace NavAnalysis.Event.Drives
 {
     public class SkAscAscqDetail : AnalysisReportBaseClass
     {
+        private const string columnDate = "Date/Time";
+        private const string columnSeqNum = "Seq #";
+        private const string columnEventCode = "Event Code";
+        private const string columnPosition = "Position";
+        private const string columnWwid = "WWID";
+        private const string columnSkAscAscq = "Sk/Asc/Ascq";
+        private const int wwidLength = DriveLocations.wwidLength;
+
         public override bool Analyze(ref AnalysisParameters args)
         {
             DataSet ds = new DataSet();

@@ -6,7 +6,7 @@ namespace NavAnalysis.Event.SystemLevel
     using System.Data;
     using System.Data.OleDb;
     using System.Text;
-    using Analysis;
+    using static Analysis;
 
     /// <summary>
     /// The boot sequence analysis routine.  Identifies the start and

@@ -4,8 +4,6 @@ using System.Text;
 using System.Data;
 using System.Data.OleDb;
 
-using NavReaderBaseFunctionLib;
-using NavDatabaseBaseFunctionLib.DbTableOperation;
 using NavAdvisories;
 
 namespace NavAnalysis.Event.SystemLevel

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Text;
-using NavReaderBaseFunctionLib;
 using System.Data;
 using System.Data.OleDb;
 using System.ComponentModel;

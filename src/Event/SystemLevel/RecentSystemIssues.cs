@@ -1,7 +1,6 @@
 using System;
 using System.Data.OleDb;
 using System.Text;
-using NavAnalysis.Definitions;
 using System.Data;
 using NavDbClassLibrary;
 

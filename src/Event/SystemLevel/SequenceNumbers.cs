@@ -4,7 +4,6 @@ using System.Data.OleDb;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.XPath;
-using NavReader.ArrayControllers.Event;
 
 namespace NavAnalysis.Event.SystemLevel
 {

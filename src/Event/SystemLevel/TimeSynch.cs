@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Text;
 using NavAdvisories;
-using Utilities;
 
 namespace NavAnalysis.Event.SystemLevel
 {

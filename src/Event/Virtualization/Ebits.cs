@@ -46,7 +46,7 @@ namespace NavAnalysis.Event.Virtualization
         }
         private SortedList<string, LBAInfo> _lbaInfoList;
 
-        public override bool Analyze(ref NavAnalysis.Analysis.AnalysisParameters args)
+        public override bool Analyze(ref NavAnalysis.AnalysisParameters args)
         {
             _lbaInfoList = new SortedList<string, LBAInfo>();
             Hashtable vdiskDG = new Hashtable();

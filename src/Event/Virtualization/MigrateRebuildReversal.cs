@@ -58,7 +58,7 @@ namespace NavAnalysis.Event.Virtualization
         int uniqueOperations = 0;
         int uniqueIDs = 0;
 
-        public override bool Analyze(ref NavAnalysis.Analysis.AnalysisParameters args)
+        public override bool Analyze(ref NavAnalysis.AnalysisParameters args)
         {
             DataSet dsMrrEvents = new DataSet();
             DataSet dsMissingEvents = new DataSet();

@@ -5,8 +5,7 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Data;
 using System.Text;
-using Analysis;
-using NavDbLib;
+using static NavAnalysis.Analysis;
 
 namespace NavAnalysis.Event.Virtualization
 {

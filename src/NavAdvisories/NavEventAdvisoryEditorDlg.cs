@@ -1,0 +1,9 @@
+using System;
+
+namespace NavAdvisories
+{
+    public class NavEventAdvisoryEditorDlg
+    {
+        public string FetchAdvisory(string eventCode, string firmware, string baselevel) { throw new NotImplementedException(); }
+    }
+}
