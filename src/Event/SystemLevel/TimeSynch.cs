@@ -38,9 +38,10 @@ namespace NavAnalysis.Event.SystemLevel
         #region IAnalysis Members
         public override bool Analyze(ref AnalysisParameters args)
         {
-            // Reset on each run because FindUninitializedDates may widen it to 16:30 for newer
-            // firmware.
+            // Reset on each run, with the gap's name, because FindUninitializedDates may widen it to
+            // 16:30 for newer firmware.
             maxGapAllowed = new TimeSpan(12, 15, 0); // The maximum time before we should see and event.
+            problemLargeTimeGap = "Twelve Hour Event Gap";
             int uninitializedDateSeen;
             int outOfSyncSeen;
             int largeTimeGapSeen;

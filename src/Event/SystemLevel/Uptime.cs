@@ -283,8 +283,8 @@ namespace NavAnalysis.Event.SystemLevel
             Regex rx = new Regex(@"controller:\s*(?<cntrlr>[0-9a-fA-F]{16})", RegexOptions.IgnoreCase);
             Match m = rx.Match(sExtra);
             // A 16-hex-digit controller id in Extra overrides the Controller column; characters 12
-            // to 15 of it are used as the four-character name.
-            if (m.Success) sCntrlr = m.Groups["cntrlr"].Value.Substring(12, 4);
+            // to 15 of it, lower-cased like the names, are used as the four-character name.
+            if (m.Success) sCntrlr = m.Groups["cntrlr"].Value.Substring(12, 4).ToLower();
 
             string status = (mCtrlrDownEvents.Contains(sEventCode) || sEventCode == ecDownBeginBoot) ? STATUS_DOWN : STATUS_UP;
             DataRow dr = dt.NewRow();
