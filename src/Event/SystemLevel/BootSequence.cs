@@ -728,7 +728,7 @@ namespace NavAnalysis.Event.SystemLevel
                         if (EncounteredEventDateTime < BS.startDT)
                         {
                             // Resync event?
-                            if (eventCode == eventCodeResynch)
+                            if (String.Compare(eventCode, eventCodeResynch, true) == 0)
                             {
                                 BS.reasons.Add(BuildHashFromRow(-1, r));
                                 BS.ResynchEventSeen = true;
