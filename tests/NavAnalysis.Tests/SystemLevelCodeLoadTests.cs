@@ -212,28 +212,5 @@ namespace NavAnalysis.Tests
             var rows = Rows(a).Select(r => r["Position"] + "|" + r["Status"] + "|" + r["Duration"]).OrderBy(r => r).ToArray();
             Assert.Equal(new[] { "0-03-00|Success|00:04:00", "0-03-00|Unmatched Finish|", "0-04-00|Unmatched Start|" }, rows);
         }
-
-        [Fact]
-        public void EmptyEventTableGivesNoEventsResults()
-        {
-            using (var ws = new Workspace())
-            {
-                ws.EventTable();
-                ws.Close();
-                var analysis = new Analysis();
-                analysis.GetAnalysisProcedureListForType("ED");
-                foreach (var routine in new[] { "Sequence Number Checks", "Temperature Events", "Time Synch Check", "Controller Code Load",
-                    "Disk Drives Online Code Load (NMCL)", "Storage Shelf Code Load" })
-                {
-                    Assert.True(analysis.Analyze(routine, ws.File, "Events", "", "", "", false), routine + ": " + analysis.Status);
-                    Assert.Equal(routine + " Summary:\r\n  No events found.\r\n", analysis.GetResults);
-                }
-
-                // Uptime has no such text: with no events and no controllers, the whole log counts as down time.
-                Assert.True(analysis.Analyze("Uptime", ws.File, "Events", "", "", "", false), analysis.Status);
-                Assert.Contains("  Total up time: 00:00:00\r\n  Total down time: 1.00:00:00\r\n  Uptime percentage: 0.0000%\r\n", analysis.GetResults);
-                Assert.Equal(new[] { "No controllers up!", "No controllers up!" }, Column(analysis, "Alerts"));
-            }
-        }
     }
 }

@@ -235,6 +235,17 @@ namespace NavAnalysis.Tests
                     Assert.Equal(routine + " Summary:\r\n  No events found.\r\n", analysis.GetResults);
                     Assert.Empty(analysis.GetDataSet.Tables);
                 }
+                foreach (var routine in new[] { "Sequence Number Checks", "Temperature Events", "Time Synch Check", "Controller Code Load",
+                    "Disk Drives Online Code Load (NMCL)", "Storage Shelf Code Load" })
+                {
+                    Assert.Equal(routine + " Summary:\r\n  No events found.\r\n", Run(ws, routine).GetResults);
+                }
+
+                // Recent System Issues is left out: on an empty table it subtracts three days from DateTime.MinValue and fails.
+                // Uptime has no such text: with no events and no controllers, the whole log counts as down time.
+                var uptime = Run(ws, "Uptime");
+                Assert.Contains("  Total up time: 00:00:00\r\n  Total down time: 1.00:00:00\r\n  Uptime percentage: 0.0000%\r\n", uptime.GetResults);
+                Assert.Equal(new[] { "No controllers up!", "No controllers up!" }, Grid(uptime).Select(r => r["Alerts"].ToString()));
             }
         }
     }
