@@ -304,7 +304,7 @@ namespace NavAnalysis.Event.DataReplication
                                     if (_scvdLdTable.ContainsKey(storageSnap) && _scvdLdTable[storageSnap] != null)
                                     {
                                         link1 = new StringBuilder();
-                                        link1.AppendFormat("{0} Analysis-{1}", ((VDiskReport)_vDiskObject).RoutineName, _scvdLdTable[storageSnap]);
+                                        link1.AppendFormat("{0} Analysis-{1}", ((VDiskReport)_vDiskObject).RoutineName, ((ScvdLdTable)_scvdLdTable[storageSnap]).LogicalDiskEntry);
                                         values[3] = link1.ToString();
                                     }
                                     break;

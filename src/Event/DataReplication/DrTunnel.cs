@@ -156,7 +156,7 @@ namespace NavAnalysis.Event.DataReplication {
 			string desc;
 
 			while (reader.Read()) {
-
+				isPoll = false;
 				desc = (string)reader["Description"];
 				eventCode = reader["Event Code"].ToString().Trim();
 

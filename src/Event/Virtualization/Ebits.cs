@@ -109,9 +109,8 @@ namespace NavAnalysis.Event.Virtualization
                 // LBA taken from UUID2.
                 newRow[1] = AnalysisHelpers.IsLogicalDisk(uuidValue) ? uuidValue : "Unknown";
 
-                // ContainsValue checks values, yet the lookup indexes by key; if they disagree the
-                // cast fails and the exception escapes Analyze.
-                string ldValue = vdiskDG.ContainsValue(uuidValue) ? ((ScvdLdTable)vdiskDG[uuidValue]).DiskGroupEntry : VDiskReport.UnknownSourceDg;
+                // The map is keyed by logical disk, so the lookup checks the key.
+                string ldValue = vdiskDG.ContainsKey(uuidValue) ? ((ScvdLdTable)vdiskDG[uuidValue]).DiskGroupEntry : VDiskReport.UnknownSourceDg;
                 newRow[(int)EbitsColumns.DiskGroup] = ldValue;
 
                 string lbaValue = (string)ebitsEventList["UUID2"];
