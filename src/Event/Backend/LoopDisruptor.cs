@@ -1234,12 +1234,12 @@ namespace NavAnalysis.Event.Backend {
                 if (index != -1) {
                     recoveryTag = strList[i].Substring(index + "recovery status: ".Length).Trim();
                     // Strips a "0x" prefix by cutting after the first 'x'. A value without 'x' is
-                    // parsed as hex as it stands.
+                    // parsed as hex as it stands; text after the code ("0x2 = Bypass ...") is cut off.
                     index = recoveryTag.IndexOf('x');
                     if (index != -1) {
                         recoveryTag = recoveryTag.Substring(index+1);
                     }
-                    statusCode = Int32.Parse(recoveryTag, System.Globalization.NumberStyles.HexNumber);
+                    statusCode = Int32.Parse(recoveryTag.Split(' ', '=')[0], System.Globalization.NumberStyles.HexNumber);
                 }
                 index = strList[i].ToLower().IndexOf("status text: ");
                 if (index != -1) {
