@@ -290,7 +290,8 @@ namespace NavAnalysis.Tests
                 var analysis = new Analysis();
                 analysis.GetAnalysisProcedureListForType("ED");
                 foreach (var routine in new[] { "Disk Drive Enclosure Events", "Loop Disruptor (LID/DDD/DED)", "Loop Map History",
-                    "Loop Port Communication", "Loop Port Errors", "Loop Port State", "Port Transitions", "SAS Paths", "Single Port On Fiber Errors" })
+                    "Loop Port Communication", "Loop Port Errors", "Loop Port State", "Port Transitions", "SAS Paths", "Single Port On Fiber Errors",
+                    "Bouncing Drives", "Disk Drive Errors", "Inoperable Drives", "Media Errors", "Sk/Asc/Ascq Analysis" })
                 {
                     Assert.True(analysis.Analyze(routine, ws.File, "Events", "", "", "", false), routine + ": " + analysis.Status);
                     var heading = routine == "Loop Disruptor (LID/DDD/DED)" ? routine + " Analysis Summary:" : routine + " Summary:";

@@ -147,20 +147,5 @@ namespace NavAnalysis.Tests
                 }, Grid(a, "WWID", "Position", "Sk/Asc/Ascq", "Sk/Asc/Ascq Description", "Occurrences", "Seq #", "Port"));
             }
         }
-
-        [Fact]
-        public void EmptyEventTableGivesNoEventsResults()
-        {
-            using (var ws = new Workspace())
-            {
-                ws.EventTable();
-                foreach (var routine in new[] { "Bouncing Drives", "Disk Drive Errors", "Inoperable Drives", "Media Errors", "Sk/Asc/Ascq Analysis" })
-                {
-                    var a = Run(ws, routine);
-                    Assert.Equal(routine + " Summary:\r\n  No events found.\r\n", a.GetResults);
-                    Assert.Empty(a.GetDataSet.Tables);
-                }
-            }
-        }
     }
 }
