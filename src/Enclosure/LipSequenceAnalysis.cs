@@ -652,6 +652,7 @@ namespace NavAnalysis.Enclosure
                         lipGroupCount += localGroupCount;
                         id = (string)items[0];
                         localGroupCount = 0;
+                        lipSeqName = string.Empty;
                     }
 
                     // Item 1 still holds the shared group name set in GroupLipByDateTime, so a
