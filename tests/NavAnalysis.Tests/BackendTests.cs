@@ -10,16 +10,6 @@ namespace NavAnalysis.Tests
     {
         private const string LidCause = "Peer device unresponsive; failure cause: loop init with signal;";
 
-        /// <summary>Closes the workspace, runs the routine on its Events table and expects success.</summary>
-        private static Analysis Run(Workspace ws, string routine)
-        {
-            ws.Close();
-            var analysis = new Analysis();
-            analysis.GetAnalysisProcedureListForType("ED");
-            Assert.True(analysis.Analyze(routine, ws.File, "Events", "", "", "", false), analysis.Status);
-            return analysis;
-        }
-
         /// <summary>The grid's rows, each as its cells joined by '|'.</summary>
         private static string[] Grid(Analysis analysis)
         {
@@ -38,7 +28,7 @@ namespace NavAnalysis.Tests
                 ws.Event("0d8d9006", t.AddMinutes(1), "Position", "0-04-00", "Port", "DP-1B");
                 ws.Event("0936000e", t.AddMinutes(2), "Position", "0-03-05");
 
-                var a = Run(ws, "Disk Drive Enclosure Events");
+                var a = ws.Run("Disk Drive Enclosure Events");
                 Assert.Equal("Disk Drive Enclosure Events Summary:\r\n  2 events found.\r\n  1 Alerts.\r\n", a.GetResults);
                 Assert.Equal(new[] { "Shelf: 0-03-00|0d8d9011|12:00:00|8680 M|1|DP-1A|event||Warning",
                     "Shelf: 0-04-00|0d8d9006|12:01:00|8680 M|2|DP-1B|event||" }, Grid(a));
@@ -62,7 +52,7 @@ namespace NavAnalysis.Tests
                 ws.Event("063b0008", t.AddMinutes(2), "Port", "DP-1A",
                     "Reason", "EMU 2560 Recovery Completed; recovery status: 0x2 = Bypass did not eliminate error condition ; status text: ;");
 
-                var a = Run(ws, "Loop Disruptor (LID/DDD/DED)");
+                var a = ws.Run("Loop Disruptor (LID/DDD/DED)");
                 Assert.Equal("Loop Disruptor (LID/DDD/DED) Analysis Summary:\r\n" +
                     "  1 Loop Initialization Disruptor (LID) group found.\r\n" +
                     "  1 LID recovery attempt. Result:\r\n" +
@@ -90,7 +80,7 @@ namespace NavAnalysis.Tests
                 ws.Event("0678002d", t.AddMinutes(10), "Port", "DP-1A", "Reason", Change + "Controller 8680 1234:abcdef; Enclosure 2 0002:654321; Enclosure 1 0001:123456;");
                 ws.Event("0678002d", t.AddMinutes(20), "Port", "DP-1B", "Controller", "867C", "Reason", Change + "Controller 867C 5678:fedcba;");
 
-                var a = Run(ws, "Loop Map History");
+                var a = ws.Run("Loop Map History");
                 Assert.Equal("Loop Map History Summary:\r\n  4 Loop map has changed event(s) found.\r\n" +
                     "  2 alert group(s) of interest found.\r\n  1 inconsistent shelf ordering found between domains A/B.\r\n", a.GetResults);
                 var table = a.GetDataSet.Tables[0];
@@ -121,7 +111,7 @@ namespace NavAnalysis.Tests
                 ws.Event("06410017", t.AddSeconds(1), "Firmware", Fw, "Baselevel", Bl, "Port", "DP-1B", "Controller", "867C",
                     "Reason", "Loop map page: 1 of 1; Entries in this page: 3; 02>10>0f;");
 
-                var a = Run(ws, "Loop Map History");
+                var a = ws.Run("Loop Map History");
                 Assert.Equal("Loop Map History Summary:\r\n  3 Loop map has changed event(s) found.\r\n" +
                     "  1 alert group(s) of interest found.\r\n  1 inconsistent shelf ordering found between domains A/B.\r\n", a.GetResults);
                 var table = a.GetDataSet.Tables[0];
@@ -145,7 +135,7 @@ namespace NavAnalysis.Tests
                 ws.Event("061c4709", t.AddMinutes(1), "Port", "DP-1B", "Position", "0-04-01", "AL-PA", "e4");
                 ws.Event("06034713", t.AddMinutes(2), "Port", "MP-1", "AL-PA", "01", "Reason", "Number of timeouts detected: 2;");
 
-                var a = Run(ws, "Loop Port Communication");
+                var a = ws.Run("Loop Port Communication");
                 Assert.Equal("Loop Port Communication Summary:\r\n  Analyzed 3 timeout events from the last 30 days.\r\n" +
                     "  DP-1A had 3 timeouts.\r\n  DP-1B had 1 timeout.\r\n  MP* had 2 timeouts.\r\n", a.GetResults);
                 var grid = Grid(a);
@@ -168,7 +158,7 @@ namespace NavAnalysis.Tests
                 ws.Event("0d8d9011", t.AddMinutes(2), "Port", "DP-1B", "Controller", "867C", "Position", "0-03-00");
                 ws.Event("0d8d9006", t.AddMinutes(3), "Controller", "867C", "Position", "0-03-00", "Reason", "Enclosure loop b fault");
 
-                var a = Run(ws, "Loop Port Errors");
+                var a = ws.Run("Loop Port Errors");
                 Assert.Equal("Loop Port Errors Summary:\r\n  Controller(867c)+Port(DP-1B) had 2 events of interest.\r\n" +
                     "  Controller(8680)+Port(DP-1A) had 3 events of interest.\r\n", a.GetResults);
                 var grid = Grid(a);
@@ -194,7 +184,7 @@ namespace NavAnalysis.Tests
                 ws.Event("06014a08", t.AddHours(1).AddSeconds(30), "Port", "DP-1B", "Controller", "867C");
                 ws.Event("06014a08", t.AddHours(1).AddSeconds(40), "Port", "FP1");
 
-                var a = Run(ws, "Loop Port State");
+                var a = ws.Run("Loop Port State");
                 Assert.Equal("Loop Port State Summary:\r\n  1 'excessive link errors' event found.\r\n  1 'failure to respond' event found.\r\n" +
                     "  1 'transition to normal' event found.\r\n  1 'transition to failed' event found.\r\n", a.GetResults);
                 Assert.Equal(new[] {
@@ -221,7 +211,7 @@ namespace NavAnalysis.Tests
                 ws.Event("0673002d", t.AddMinutes(11), "Port", "DP-1A");
                 ws.Event("0672002d", t.AddMinutes(20), "Port", "DP-1B", "Controller", "867C");
 
-                var a = Run(ws, "Port Transitions");
+                var a = ws.Run("Port Transitions");
                 Assert.Equal("Port Transitions Summary:\r\n  DP-1A had 2 down transitions on ctrlr(8680)\r\n  DP-1B had 1 down transition on ctrlr(867c)\r\n" +
                     "  Devices in 1 different position had a degraded link rate.\r\n  Devices in 1 different position entered an exception state.\r\n", a.GetResults);
                 var grid = Grid(a);
@@ -246,7 +236,7 @@ namespace NavAnalysis.Tests
                 ws.Event("067c002d", t.AddMinutes(2), "Controller", "867C", "Position", "0-02-00", "Reason", "Connector B1; Phy 3; Updated Condition: Degraded;");
                 ws.Event("068b002d", t.AddMinutes(3), "Controller", "867C", "Reason", "Controller 867C has a non-operational path; Port Number: 1; Phy Number: 0;");
 
-                var a = Run(ws, "SAS Paths");
+                var a = ws.Run("SAS Paths");
                 Assert.Equal("SAS Paths Summary:\r\n  DP-1A had 2 instances where a phy went down or was degraded.\r\n" +
                     "  DP-1B had 2 instances where a phy went down or was degraded.\r\n", a.GetResults);
                 const string A = "DP-1A (down or degraded phy counts)|", B = "DP-1B (down or degraded phy counts)|";
@@ -269,7 +259,7 @@ namespace NavAnalysis.Tests
                 ws.Event("06304e13", t.AddMinutes(6), "Port", "DP-1A", "Position", "0-04-00");
                 ws.Event("0936000e", t.AddMinutes(7), "Port", "DP-1A", "Position", "0-04-00");
 
-                var a = Run(ws, "Single Port On Fiber Errors");
+                var a = ws.Run("Single Port On Fiber Errors");
                 Assert.Equal("Single Port On Fiber Errors Summary:\r\n  2 DRIVE SPOF events found.\r\n  1 DRIVE SPOF FIXED event found.\r\n" +
                     "  1 SHELF SPOF event found.\r\n", a.GetResults);
                 Assert.Equal(new[] {

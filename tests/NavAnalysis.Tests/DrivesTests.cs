@@ -11,16 +11,6 @@ namespace NavAnalysis.Tests
         private const string Drive1 = "2000000C50A1B2C3";
         private const string Drive2 = "2000000C50A1B2D4";
 
-        /// <summary>Runs a routine on the closed workspace's Events table; the run must succeed.</summary>
-        private static Analysis Run(Workspace ws, string routine)
-        {
-            ws.Close();
-            var analysis = new Analysis();
-            analysis.GetAnalysisProcedureListForType("ED");
-            Assert.True(analysis.Analyze(routine, ws.File, "Events", "", "", "", false), analysis.Status);
-            return analysis;
-        }
-
         /// <summary>The grid's rows as "a|b|c" texts of the given columns, sorted.</summary>
         private static string[] Grid(Analysis analysis, params string[] columns)
         {
@@ -41,7 +31,7 @@ namespace NavAnalysis.Tests
                 ws.Event("093e420e", t.AddMinutes(3), "WWID", Drive1, "Position", "0-03-05");
                 ws.Event("0936000e", t.AddMinutes(4), "WWID", Drive2, "Position", "0-03-06");
 
-                var a = Run(ws, "Bouncing Drives");
+                var a = ws.Run("Bouncing Drives");
                 Assert.Contains("5 events analyzed.\r\n  1 unique Drive WWID found.\r\n  1 bouncing drive found.", a.GetResults);
                 Assert.Equal(new[] { Drive1 + " (0-03-05)|Appeared|1|3", Drive1 + " (0-03-05)|Disappeared|2|4" },
                     Grid(a, "WWID", "Action", "Seq #-01", "Seq #-02"));
@@ -61,7 +51,7 @@ namespace NavAnalysis.Tests
                 ws.Event("0936000e", t.AddMinutes(3), "Position", "0-03-06");
                 ws.Event("0301400b", t.AddMinutes(4), "Position", "0-03-06");
 
-                var a = Run(ws, "Disk Drive Errors");
+                var a = ws.Run("Disk Drive Errors");
                 Assert.Contains("Found 2 events with relevant check conditions.\r\n  Found 1 events with noteworthy event codes.", a.GetResults);
                 Assert.Equal(new[]
                 {
@@ -89,7 +79,7 @@ namespace NavAnalysis.Tests
                 ws.Event("09314205", t.AddMinutes(5), "WWID", Drive2 + "0000000000000000", "Position", "0-03-06");
                 ws.Event("0936000e", t.AddMinutes(6), "WWID", "2000000C50A1B2E5", "Position", "0-03-07");
 
-                var a = Run(ws, "Inoperable Drives");
+                var a = ws.Run("Inoperable Drives");
                 Assert.Contains("7 events analyzed.\r\n   5 significant events found.\r\n   2 inoperative or degraded drives found.", a.GetResults);
                 Assert.Equal(new[]
                 {
@@ -115,7 +105,7 @@ namespace NavAnalysis.Tests
                 ws.Event("06020009", t.AddMinutes(4), "WWID", Drive2, "Position", "0-03-06", "Sk/Asc/Ascq", "6/29/00", "Reason", "LBA: 0x00000020;");
                 ws.Event("06020009", t.AddMinutes(5), "WWID", Drive2, "Position", "0-03-00", "Sk/Asc/Ascq", "3/11/00", "Reason", "LBA: 0x00000030;");
 
-                var a = Run(ws, "Media Errors");
+                var a = ws.Run("Media Errors");
                 Assert.Contains("2 drive(s) had a total of 4 media error(s).\r\n  The maximum was 3 errors on 03-05 (" + Drive1 + ").", a.GetResults);
                 Assert.Equal(new[]
                 {
@@ -138,7 +128,7 @@ namespace NavAnalysis.Tests
                 ws.Event("06020009", t.AddMinutes(2), "WWID", Drive2, "Port", "DP-2A", "Position", "0-03-06", "Sk/Asc/Ascq", "4/40/01");
                 ws.Event("061d4709", t.AddMinutes(3), "WWID", Drive2, "Port", "DP-2A", "Position", "0-03-06", "Sk/Asc/Ascq", "3/11/00");
 
-                var a = Run(ws, "Sk/Asc/Ascq Analysis");
+                var a = ws.Run("Sk/Asc/Ascq Analysis");
                 Assert.Contains("3 events analyzed.\r\n  2 unique WWIDs found.\r\n  2 unique positions found.\r\n  2 unique codes found.", a.GetResults);
                 Assert.Equal(new[]
                 {

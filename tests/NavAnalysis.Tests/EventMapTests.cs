@@ -16,16 +16,6 @@ namespace NavAnalysis.Tests
         private const string VolumeA = "600508B4000138A70000F00000000410";
         private const string LocationCode = "060e0013";   // a drive event that none of the three routines selects
 
-        /// <summary>Run a routine on the workspace's Events table as a host does; returns the analysis.</summary>
-        private static Analysis Run(Workspace ws, string routine)
-        {
-            ws.Close();
-            var analysis = new Analysis();
-            analysis.GetAnalysisProcedureListForType("ED");
-            Assert.True(analysis.Analyze(routine, ws.File, "Events", "", "", "", false), analysis.Status);
-            return analysis;
-        }
-
         /// <summary>The grid's rows, each as the named columns joined by '|', in ordinal order.</summary>
         private static string[] Grid(DataSet ds, params string[] columns)
         {
@@ -43,7 +33,7 @@ namespace NavAnalysis.Tests
                 ws.Event("09324005", t.AddMinutes(10), "WWID", DriveA);
                 ws.Event("061d4709", t.AddMinutes(20), "AL-PA", "e8", "Port", "DP-1A");
 
-                var analysis = Run(ws, "Disk Life Cycle");
+                var analysis = ws.Run("Disk Life Cycle");
 
                 Assert.Contains("2 events analyzed.", analysis.GetResults);
                 Assert.Contains("2 unique disk WWIDs found.", analysis.GetResults);
@@ -65,7 +55,7 @@ namespace NavAnalysis.Tests
                 ws.Event(LocationCode, t, "WWID", DriveA, "Position", "0-03-05", "Extra", "Volume: " + VolumeA + ";");
                 ws.Event(LocationCode, t.AddHours(1), "WWID", VolumeA, "Position", "0-03-07", "Extra", "Volume: " + VolumeA + ";");
 
-                var analysis = Run(ws, "Drive Location Checks");
+                var analysis = ws.Run("Drive Location Checks");
 
                 Assert.Contains("2 events analyzed.", analysis.GetResults);
                 Assert.Contains("2 unique Drive positions found.", analysis.GetResults);
@@ -87,7 +77,7 @@ namespace NavAnalysis.Tests
                 ws.Event("03624218", t.AddMinutes(70), "Reason", "Volume: 0410; Member state: Reconstructing;");
                 ws.Event("07050015", t.AddMinutes(90), "UUID1", VolumeA, "UUID2", DriveA, "Reason", "State: Reconstructing; Status: success;");
 
-                var analysis = Run(ws, "Migrate/Reconstruct/Revert");
+                var analysis = ws.Run("Migrate/Reconstruct/Revert");
 
                 Assert.Contains("1 operations found for 1 unique volume IDs after searching 3 individual events.", analysis.GetResults);
                 Assert.Contains("1 completed successfully.", analysis.GetResults);
@@ -111,7 +101,7 @@ namespace NavAnalysis.Tests
                 ws.Event("07040015", t.AddHours(3), "UUID1", VolumeA.Replace("0410", "0413"), "UUID2", DriveB, "Reason", "State: Migrating;");
                 ws.Event("07040015", t.AddHours(4), "UUID2", "2000000C50A1FFFF", "Reason", "State: Migrating;");
 
-                var analysis = Run(ws, "Migrate/Reconstruct/Revert");
+                var analysis = ws.Run("Migrate/Reconstruct/Revert");
 
                 Assert.Contains("3 still in progress.", analysis.GetResults);
                 Assert.Contains("1 events with insufficient data to correlate", analysis.GetResults);

@@ -25,15 +25,6 @@ namespace NavAnalysis.Tests
 
         private static readonly DateTime T0 = Workspace.T0;
 
-        private static Analysis Run(Workspace ws, string routine)
-        {
-            ws.Close();
-            var analysis = new Analysis();
-            analysis.GetAnalysisProcedureListForType("ED");
-            Assert.True(analysis.Analyze(routine, ws.File, "Events", "", "", "", false), analysis.Status);
-            return analysis;
-        }
-
         private static DataRow[] Rows(Analysis analysis)
         {
             return analysis.GetDataSet.Tables[0].Rows.Cast<DataRow>().ToArray();
@@ -66,7 +57,7 @@ namespace NavAnalysis.Tests
                 ws.Event("0934000e", T0.AddMinutes(50), "WWID", Dg, "UUID1", Ld, "UUID2", Scvd);
                 ws.Event("0979000f", T0.AddMinutes(55), "WWID", group1, "Extra", "Storage System Virtual Disk: " + Scvd + ";");
 
-                var analysis = Run(ws, "DR Group Life Cycle");
+                var analysis = ws.Run("DR Group Life Cycle");
 
                 Assert.Contains("2 EVA Systems evaluated.", analysis.GetResults);
                 Assert.Contains("2 Data Replication Groups identified.", analysis.GetResults);
@@ -99,7 +90,7 @@ namespace NavAnalysis.Tests
                 ws.Event("0946000e", T0.AddMinutes(30), "WWID", group2);
                 ws.Event("0c09620c", T0.AddMinutes(40), "WWID", group2, "Description", "0c09620c; Data Replication Log reset");
 
-                var analysis = Run(ws, "DR Log State/Activities");
+                var analysis = ws.Run("DR Log State/Activities");
 
                 Assert.Contains("2 Data Replication Log Disk analyzed.", analysis.GetResults);
                 var rows = Rows(analysis);
@@ -132,7 +123,7 @@ namespace NavAnalysis.Tests
                     "Description", "0c160016; Data Replication Path time report message");
                 ws.Event("0c0b000c", T0.AddMinutes(40), "Port", "FP1", "WWID", system2, "Description", "0c0b000c; Data Replication Path opened");
 
-                var analysis = Run(ws, "DR Path/Connection Activities");
+                var analysis = ws.Run("DR Path/Connection Activities");
 
                 var results = analysis.GetResults;
                 Assert.Contains("1 Unique EVA Pair Analyzed.", results);
@@ -164,7 +155,7 @@ namespace NavAnalysis.Tests
                 ws.Event("0c09620c", T0.AddMinutes(20));
                 ws.Event("06020009", T0.AddMinutes(30), "WWID", "2000000C50A1B2C3");
 
-                var analysis = Run(ws, "Disk Group Events");
+                var analysis = ws.Run("Disk Group Events");
 
                 Assert.Contains("2 unique disk groups found.", analysis.GetResults);
                 Assert.Contains("3 'disk group' events found.", analysis.GetResults);
@@ -186,7 +177,7 @@ namespace NavAnalysis.Tests
                 ws.Event("0303000a", T0.AddMinutes(130));
                 ws.Event("07020015", T0.AddHours(3), "UUID1", Dg2, "Reason", "Leveling started;");
 
-                var analysis = Run(ws, "Disk Group Leveling");
+                var analysis = ws.Run("Disk Group Leveling");
 
                 Assert.Contains("4 events analyzed.", analysis.GetResults);
                 Assert.Contains("2 unique identifiers found.", analysis.GetResults);
@@ -215,7 +206,7 @@ namespace NavAnalysis.Tests
                 ws.Event("070e0015", T0.AddMinutes(20), "UUID1", Ld2, "UUID2", "00000100", "Reason", "Bad block bit set;");
                 ws.Event("070e0015", T0.AddMinutes(30), "UUID1", Ld2, "UUID2", "00000100", "Reason", "Bad block bit cleared;");
 
-                var analysis = Run(ws, "Ebits");
+                var analysis = ws.Run("Ebits");
 
                 Assert.Equal("Ebits Summary:\r\n  Logical disk [" + Ld + "] have bad blocks that were not cleared.\r\n", analysis.GetResults);
                 Assert.Equal(new[]
@@ -237,7 +228,7 @@ namespace NavAnalysis.Tests
                 ws.Event("030a0018", T0.AddMinutes(10), "WWID", Dg, "Reason", "Split finished; Target Redundant Storage Set: 0003;");
                 ws.Event("07060015", T0.AddMinutes(20), "WWID", Dg2, "Reason", "Merge started; Target Redundant Storage Set: 0004;");
 
-                var analysis = Run(ws, "RSS Split/Merge");
+                var analysis = ws.Run("RSS Split/Merge");
 
                 Assert.Contains("3 events analyzed.", analysis.GetResults);
                 Assert.Contains("2 unique Disk Group identifiers found.", analysis.GetResults);
@@ -264,7 +255,7 @@ namespace NavAnalysis.Tests
                 ws.Event("0949000e", T0.AddMinutes(10), "UUID1", Ld3, "Extra", parent);
                 ws.Event("090c0005", T0.AddMinutes(20), "WWID", Ld3, "Extra", "parent logical disk: " + Ld2 + ";");
 
-                var analysis = Run(ws, "Snapshot/Snapclone/MirrorClone");
+                var analysis = ws.Run("Snapshot/Snapclone/MirrorClone");
 
                 Assert.Equal("Snapshot/Snapclone/MirrorClone Summary:\r\n  1 snapshot.\r\n  1 snapclone\r\n" +
                     "    1 snapclone unshare event.\r\n  1 presentation event.\r\n", analysis.GetResults);
@@ -292,7 +283,7 @@ namespace NavAnalysis.Tests
                 ws.Event("0979000f", T0.AddMinutes(15), "WWID", group, "UUID1", Scvd);
                 ws.Event("09c85105", T0.AddMinutes(20), "UUID1", Ld2, "Reason", "State: Normal --> Data lost;");
 
-                var analysis = Run(ws, "Virtual Disk Report");
+                var analysis = ws.Run("Virtual Disk Report");
 
                 Assert.Equal("Virtual Disk Report Analysis Summary:\r\n    2 unique virtual disks found.\r\n      1 regular vdisk.\r\n" +
                     "      1 data replication member.\r\n    0 Incomplete sequence operation.\r\n    1 Not completed Vdisk creation.\r\n" +
@@ -325,7 +316,7 @@ namespace NavAnalysis.Tests
                     ws.Event("0310001f", T0.AddMinutes(20 + i), "UUID1", Ld2);
                 }
 
-                var analysis = Run(ws, "Virtual Disk Thrashing");
+                var analysis = ws.Run("Virtual Disk Thrashing");
 
                 Assert.Equal("Virtual Disk Thrashing Analysis Summary:\r\n" +
                     "    1 virtual disk has repeatedly changed controller ownership 10x or more in a day.\r\n", analysis.GetResults);

@@ -23,10 +23,7 @@ namespace NavAnalysis.Tests
             {
                 ws.EventTable();
                 events(ws);
-                ws.Close();
-                var analysis = new Analysis();
-                analysis.GetAnalysisProcedureListForType("ED");
-                Assert.True(analysis.Analyze(routine, ws.File, "Events", "", "", "", false), analysis.Status);
+                var analysis = ws.Run(routine);
                 Assert.Equal("Analysis completed successfully.", analysis.Status);
                 return analysis;
             }

@@ -10,16 +10,6 @@ namespace NavAnalysis.Tests
     {
         private static readonly DateTime T = Workspace.T0;
 
-        /// <summary>Close the workspace, run the routine on its Events table as a host does, and return the analysis.</summary>
-        private static Analysis Run(Workspace ws, string routine)
-        {
-            ws.Close();
-            var analysis = new Analysis();
-            analysis.GetAnalysisProcedureListForType("ED");
-            Assert.True(analysis.Analyze(routine, ws.File, "Events", "", "", "", false), analysis.Status);
-            return analysis;
-        }
-
         /// <summary>The grid's rows.</summary>
         private static DataRow[] Grid(Analysis analysis)
         {
@@ -43,7 +33,7 @@ namespace NavAnalysis.Tests
                     "Reason", "Battery state: Charged --> Under Load Test;");
                 ws.Event("0303000a", T.AddHours(16));
 
-                var analysis = Run(ws, "Battery");
+                var analysis = ws.Run("Battery");
                 var text = analysis.GetResults;
                 Assert.Contains("4 battery related events found.", text);
                 Assert.Contains("1 critical events found for Controller 8680 - Battery 1.", text);
@@ -76,7 +66,7 @@ namespace NavAnalysis.Tests
                 ws.Event("04000300", T.AddHours(2).AddSeconds(5));
                 ws.Event("0303000a", T.AddHours(2).AddMinutes(1));
 
-                var analysis = Run(ws, "Boot Sequence");
+                var analysis = ws.Run("Boot Sequence");
                 var text = analysis.GetResults;
                 Assert.Contains("3 individual data sequences identified, comprised of 4 individual events.", text);
                 Assert.Contains("1 completed successfully.", text);
@@ -105,7 +95,7 @@ namespace NavAnalysis.Tests
                 ws.Event("04000300", T.AddMinutes(3), "WWID", "50001FE1500B8680", "Reason", "Termination; CSM reset;");
                 ws.Event("030d001e", T.AddHours(3), "Controller", "867C", "Reason", "Process: fc_mgr; Reason: heartbeat timeout;");
 
-                var analysis = Run(ws, "Cell State Manager (CSM)");
+                var analysis = ws.Run("Cell State Manager (CSM)");
                 var text = analysis.GetResults;
                 Assert.Contains("1 CSM resets for controller 50001FE1500B8680.\r\n       1 unique controller 'Last Gasp' event found (CSM related last gasp).", text);
                 Assert.Contains("1 CSM resets for controller 867C.\r\n       1 csm reset group without last gasp.", text);
@@ -133,7 +123,7 @@ namespace NavAnalysis.Tests
                 ws.Event("42030007", T.AddMinutes(20), "Port", "FP4");
                 ws.Event("42044a08", T.AddMinutes(30), "Port", "FP4");
 
-                var analysis = Run(ws, "Host Port Errors");
+                var analysis = ws.Run("Host Port Errors");
                 var text = analysis.GetResults;
                 Assert.Contains("5 events found.", text);
                 Assert.Contains("1 transition to link down found.", text);
@@ -160,7 +150,7 @@ namespace NavAnalysis.Tests
                 ws.Event("0e2b0019", T.AddHours(1));
                 ws.Event("04130003", T.AddHours(1).AddMinutes(5), "Reason", "EC:0e2b0019 SeqNr:99 TS:01-Mar-2011 13:00:00");
 
-                var analysis = Run(ws, "Last Event Logged");
+                var analysis = ws.Run("Last Event Logged");
                 var text = analysis.GetResults;
                 Assert.Contains("4 events analyzed.", text);
                 Assert.Contains("2 'Last Event Logged' events found.", text);
@@ -185,7 +175,7 @@ namespace NavAnalysis.Tests
                 ws.Event("0e220019", T.AddMinutes(12), "Controller", "867C", "Description", "0e220019; Power supply status",
                     "Reason", "Power Supply 1: Status: Good; Power Supply 2: Status: Failed;");
 
-                var analysis = Run(ws, "Last Reported Status");
+                var analysis = ws.Run("Last Reported Status");
                 var text = analysis.GetResults;
                 Assert.Contains("4 events analyzed.", text);
                 Assert.Contains("2 controllers/enclosures found.", text);
@@ -211,7 +201,7 @@ namespace NavAnalysis.Tests
                 ws.Event("0e2cdbd9", T.AddMinutes(10));
                 ws.Event("0303000a", T.AddMinutes(20));
 
-                var analysis = Run(ws, "Management Module (ABM)");
+                var analysis = ws.Run("Management Module (ABM)");
                 var text = analysis.GetResults;
                 Assert.Contains("3 Management module events found.", text);
                 Assert.Contains("1 warning events found.", text);
@@ -231,19 +221,19 @@ namespace NavAnalysis.Tests
                 foreach (var routine in new[] { "Battery", "Boot Sequence", "Cell State Manager (CSM)", "Host Port Errors",
                     "Last Event Logged", "Last Reported Status", "Management Module (ABM)" })
                 {
-                    var analysis = Run(ws, routine);
+                    var analysis = ws.Run(routine);
                     Assert.Equal(routine + " Summary:\r\n  No events found.\r\n", analysis.GetResults);
                     Assert.Empty(analysis.GetDataSet.Tables);
                 }
                 foreach (var routine in new[] { "Sequence Number Checks", "Temperature Events", "Time Synch Check", "Controller Code Load",
                     "Disk Drives Online Code Load (NMCL)", "Storage Shelf Code Load" })
                 {
-                    Assert.Equal(routine + " Summary:\r\n  No events found.\r\n", Run(ws, routine).GetResults);
+                    Assert.Equal(routine + " Summary:\r\n  No events found.\r\n", ws.Run(routine).GetResults);
                 }
 
                 // Recent System Issues is left out: on an empty table it subtracts three days from DateTime.MinValue and fails.
                 // Uptime has no such text: with no events and no controllers, the whole log counts as down time.
-                var uptime = Run(ws, "Uptime");
+                var uptime = ws.Run("Uptime");
                 Assert.Contains("  Total up time: 00:00:00\r\n  Total down time: 1.00:00:00\r\n  Uptime percentage: 0.0000%\r\n", uptime.GetResults);
                 Assert.Equal(new[] { "No controllers up!", "No controllers up!" }, Grid(uptime).Select(r => r["Alerts"].ToString()));
             }

@@ -103,6 +103,16 @@ namespace NavAnalysis.Tests
             return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
+        /// <summary>Close the workspace, run the routine on its Events table as a host does, and expect success.</summary>
+        public Analysis Run(string routine)
+        {
+            Close();
+            var analysis = new Analysis();
+            analysis.GetAnalysisProcedureListForType("ED");
+            Assert.True(analysis.Analyze(routine, File, "Events", "", "", "", false), analysis.Status);
+            return analysis;
+        }
+
         /// <summary>Close the workspace so that Analysis opens it.</summary>
         public void Close()
         {
