@@ -707,8 +707,7 @@ namespace NavAnalysis
                 }
                 else
                 {
-                    var line1 = args.results.Substring(0, eol);
-                    args.results = args.results.Replace(line1, line1 + String.Format("\r\n  [[ {0} ]]", "file:Summary"));
+                    args.results = args.results.Insert(eol, String.Format("\r\n  [[ {0} ]]", "file:Summary"));
                 }
             }
 
@@ -1139,6 +1138,8 @@ namespace NavAnalysis
                         _log.Message(@"Unrecognized TOT data field: " + m.Groups["tag"].Value);
                         break;
                 }
+                // Results is the last field; everything after it belongs to the results text.
+                if (m.Groups["tag"].Value == "Results") break;
                 m = m.NextMatch();
             }
 
