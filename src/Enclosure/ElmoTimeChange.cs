@@ -93,6 +93,7 @@ namespace NavAnalysis.Enclosure
 			// table for this routine.
 			if (!reader.HasRows)
 			{
+				reader.Close();
 				args.displayAsGrid = false;
 				args.status = "Analysis completed successfully.";
 				args.results = string.Format("{0} Summary:\r\n  No events found.\r\n", routineName);
