@@ -166,10 +166,11 @@ namespace NavAnalysis.Enclosure
                      {
                          // Remove "(explicit)" or "(implicit)" suffix
                          int bracketStart = bypassValue.IndexOf('(');
-                         // A reason without parentheses must be a decimal integer; it is shown as
-                         // two-digit hex, e.g. "22" gives "16". Other text here throws
-                         // FormatException.
-                         bypassValue = bracketStart != -1 ? bypassValue.Substring(0, bracketStart).Trim() : string.Format("{0:X2}", Convert.ToInt32(bypassValue));
+                         // A decimal integer reason without parentheses is shown as
+                         // two-digit hex, e.g. "22" gives "16". Other text is kept as
+                         // it is.
+                         int reasonCode;
+                         bypassValue = bracketStart != -1 ? bypassValue.Substring(0, bracketStart).Trim() : int.TryParse(bypassValue, out reasonCode) ? string.Format("{0:X2}", reasonCode) : bypassValue;
                          // The per-event table keeps only the first reason per port, while the
                          // summary below records every occurrence.
                          if (!portTable.Contains(currentPort))
