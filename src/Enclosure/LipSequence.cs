@@ -155,7 +155,7 @@ namespace NavAnalysis.Enclosure
         {
             get
             {
-                if (_isShelfNumeric)
+                if (this._shelf is int)
                 {
                     return (int)this._shelf;
                 }
@@ -289,9 +289,8 @@ namespace NavAnalysis.Enclosure
             // Check if shelf, loop and slot are the same.
             if (lipEvent._slot == this._slot && lipEvent._loop == this._loop)
             {
-                // The casts rely on every event having the same shelf kind as the static flag
-                // says; mixed kinds would throw an InvalidCastException.
-                if (_isShelfNumeric && (int)lipEvent._shelf == (int)this._shelf)
+                // Each event's own shelf kind is checked before casting; mixed kinds never match.
+                if (this._shelf is int && lipEvent._shelf is int && (int)lipEvent._shelf == (int)this._shelf)
                 {
                     // A matching event takes this sequence's name, so all members share the start
                     // event's name.
@@ -299,7 +298,7 @@ namespace NavAnalysis.Enclosure
                     return true;
                 }
 
-                if (!_isShelfNumeric && (string)lipEvent._shelf == (string)this._shelf)
+                if (this._shelf is string && lipEvent._shelf is string && (string)lipEvent._shelf == (string)this._shelf)
                 {
                     lipEvent._name = this._name;
                     return true;
