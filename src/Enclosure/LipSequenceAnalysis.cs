@@ -741,7 +741,7 @@ namespace NavAnalysis.Enclosure
 
             // The second to fifth comma separated parameters hold the elapsed time as hex digits.
             string[] parameters = param.Split(',');
-            if (parameters.Length > 1)
+            if (parameters.Length > 4)
             {
                 // Concatenate the elapsed time string.
                 string elapsedTimeString = string.Format("{0}{1}{2}{3}", parameters[1].Trim(), parameters[2].Trim(), parameters[3].Trim(), parameters[4].Trim());
