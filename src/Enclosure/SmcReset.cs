@@ -96,7 +96,7 @@ namespace NavAnalysis.Enclosure
                     if (startPos != -1)
                     {
                         int endPos = eventDesc.LastIndexOf("\"");
-                        if (endPos != -1)
+                        if (endPos > startPos)
                             smcStateInfo[6] = eventDesc.Substring(startPos + 1, endPos - (startPos + 1));
                     }
                 }
