@@ -1007,6 +1007,7 @@ namespace NavAnalysis.Event.Backend {
                         arrList.AddRange(tmpList);
                         this._dedGroup.Add(new DisruptorGroup(arrList, dtTmp));
                         tmpList.Clear();
+                        tmpList.Add(objs);
                     }
                     // remember current time as previous
                     tmp1 = objs[5].ToString();
@@ -1233,13 +1234,14 @@ namespace NavAnalysis.Event.Backend {
                 int index = strList[i].ToLower().IndexOf("recovery status: ");
                 if (index != -1) {
                     recoveryTag = strList[i].Substring(index + "recovery status: ".Length).Trim();
+                    recoveryTag = recoveryTag.Split(' ', '=')[0];
                     // Strips a "0x" prefix by cutting after the first 'x'. A value without 'x' is
                     // parsed as hex as it stands; text after the code ("0x2 = Bypass ...") is cut off.
                     index = recoveryTag.IndexOf('x');
                     if (index != -1) {
                         recoveryTag = recoveryTag.Substring(index+1);
                     }
-                    statusCode = Int32.Parse(recoveryTag.Split(' ', '=')[0], System.Globalization.NumberStyles.HexNumber);
+                    statusCode = Int32.Parse(recoveryTag, System.Globalization.NumberStyles.HexNumber);
                 }
                 index = strList[i].ToLower().IndexOf("status text: ");
                 if (index != -1) {
