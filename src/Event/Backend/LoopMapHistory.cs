@@ -588,7 +588,7 @@ namespace NavAnalysis.Event.Backend
             // Every shelf of the longer list must appear in the shorter one; equal lengths check
             // view1 against view2.
             string[] views = str1array.Length > str2array.Length ? str1array : str2array;
-            string baseview = str1array.Length > str2array.Length ? view2 : view1;
+            string[] baseview = str1array.Length > str2array.Length ? str2array : str1array;
 
             bool bFound = true;
             foreach (string v in views)
@@ -598,8 +598,8 @@ namespace NavAnalysis.Event.Backend
                 // entries do not count as shelves.
                 if (!s.StartsWith("C") && s.Length != 4)     // check for controller E-F or E-E
                 {
-                    // Substring search: "E1" is also found inside "E12".
-                    if (baseview.Trim().IndexOf(s) == -1)
+                    // Whole-token search, so "E1" is not found inside "E12".
+                    if (!Array.Exists(baseview, b => b.Trim() == s))
                     {
                         bFound = false;
                         break;
@@ -621,9 +621,9 @@ namespace NavAnalysis.Event.Backend
             string[] str1Array = str1.Split(new[] { ',' });
             string[] str2Array = str2.Split(new[] { ',' });
 
-            // The loop runs from the last index down to 1 when reversed, so index 0 is never
-            // visited in reverse; forward it covers every element.
-            for (int i = reversed ? str1Array.Length - 1 : 0; reversed ? (i > 0) : (i < str1Array.Length); i += (reversed ? -1 : 1))
+            // The loop runs from the last index down to 0 when reversed; forward it covers every
+            // element.
+            for (int i = reversed ? str1Array.Length - 1 : 0; reversed ? (i >= 0) : (i < str1Array.Length); i += (reversed ? -1 : 1))
             {
                 string s = str1Array[i].Trim();
                 if (!s.StartsWith("C") && s.Length != 4)     // check for controller E-F or E-E
@@ -663,9 +663,8 @@ namespace NavAnalysis.Event.Backend
             // missing from one side are ignored.
             foreach (string str in str1Array)
             {
-                // IndexOf on the joined string, so a token may match inside a longer one, e.g. E1
-                // in E12.
-                int curIdx = str2.IndexOf(str);
+                // Whole-token lookup in the split list, so E1 does not match inside E12.
+                int curIdx = Array.IndexOf(str2Array, str);
                 if (curIdx != -1)
                 {
                     if (prevIdx != -1 && prevIdx > curIdx)
