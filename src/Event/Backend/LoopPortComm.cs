@@ -450,7 +450,7 @@ namespace NavAnalysis.Event.Backend
                     {
                         // One log entry may report several timeouts. The map adds that number,
                         // while iTotalRefs counts entries, not timeouts.
-                        int iTimeouts = GetReferenceCount((String)eventReader["Reason"]);
+                        int iTimeouts = GetReferenceCount(eventReader["Reason"] as String);
                         if (cvMirrorMap.CountRefs(sPort, sAlpa, iTimeouts, sEventCode))
                             iTotalRefs++;
                     }
@@ -479,7 +479,7 @@ namespace NavAnalysis.Event.Backend
                 ((LoopMap)cvLoopMaps[sPortCurrent]).MapAlpa(sAlpa, iShelf, iBay);
                 if (bBelongResult == true)
                 {
-                    int iTimeouts = GetReferenceCount((String)eventReader["Reason"]);
+                    int iTimeouts = GetReferenceCount(eventReader["Reason"] as String);
                     if (((LoopMap)cvLoopMaps[sPortCurrent]).CountRefs(sAlpa, iShelf, iBay, iTimeouts, sEventCode))
                         iTotalRefs++;
                 }
