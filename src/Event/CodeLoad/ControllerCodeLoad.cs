@@ -134,9 +134,11 @@ namespace NavAnalysis.Event.CodeLoad
 				StringBuilder sb = new StringBuilder(4096);
 				sb.AppendFormat("{0} Summary:\r\n", RoutineName);
 				sb.AppendFormat("  {0} event{1} analyzed total.\r\n", count, count == 1 ? "" : "s");
-				// Reads Tables[0], so it assumes the grid table was added first; in summary-only
-				// mode this depends on the caller's dataset already holding a table.
-				sb.AppendFormat("  {0} significant event{1} identified.\r\n", args.ds.Tables[0].Rows.Count, args.ds.Tables[0].Rows.Count == 1 ? "" : "s");
+				// Counts the events of every operation, which matches the grid's row count.
+				int significantCount = 0;
+				foreach (ControllerCodeLoadDetails entry in codeLoadList)
+					significantCount += entry.EventList.Count;
+				sb.AppendFormat("  {0} significant event{1} identified.\r\n", significantCount, significantCount == 1 ? "" : "s");
 
 				// Drive loads are counted inside codeLoadList, so they are subtracted out to get
 				// controller operations only.
@@ -727,7 +729,7 @@ namespace NavAnalysis.Event.CodeLoad
 							else
 							{
 								if ((priorEventCode == eventCodeShutDownRequest ||
-									 priorEventCode == eventCodeShutDownComplete) && priorSeqNum - seqNum < 10)
+									 priorEventCode == eventCodeShutDownComplete) && seqNum - priorSeqNum < 10)
 								{
 									new_ccl.EventList.Add(unusedEvents[j]);
 								}
