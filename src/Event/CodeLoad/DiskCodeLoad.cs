@@ -296,14 +296,13 @@ namespace NavAnalysis.Event.CodeLoad
             // column carries "name - Success" or "name - Fail".
             var strResult = (string)o[(int)Columns.Position];
             // Only a group still labelled success and lasting over 5 minutes counts as a time
-            // failure. Such a group is also counted as a success below, because the label is read
-            // before it is rewritten.
+            // failure. Such a group is not counted as a success below.
             bool failure = timeSpan.TotalMinutes > 5.0 &&
                            !(strResult.IndexOf("success", StringComparison.CurrentCultureIgnoreCase) == -1);
             if (failure)
                 _codeLoadFailures++;
 
-            if ((strResult.IndexOf("success", StringComparison.CurrentCultureIgnoreCase) != -1))
+            else if ((strResult.IndexOf("success", StringComparison.CurrentCultureIgnoreCase) != -1))
                 _codeLoadSuccess++;
 
             foreach (object[] row in events)
@@ -600,9 +599,9 @@ namespace NavAnalysis.Event.CodeLoad
                     foreach (string strBit in reasonSplit)
                     {
                         if (String.IsNullOrEmpty(strBit)) continue;
-                        // The three fields are stored only when a later non-empty segment follows
+                        // The three fields are stored when a later non-empty segment follows
                         // the last one found. If "latest known revision" is the final segment, the
-                        // values parsed for that event are never saved.
+                        // values parsed for that event are saved after the loop.
                         if (String.IsNullOrEmpty(strModel) == false &&
                             String.IsNullOrEmpty(strRevPrev) == false && String.IsNullOrEmpty(strRevCurr) == false)
                         {
@@ -644,6 +643,22 @@ namespace NavAnalysis.Event.CodeLoad
                             var parts = strBit.Split(':');
                             if (parts.Length == 2)
                                 strRevCurr = parts[1].Trim();
+                        }
+                    }
+                    if (String.IsNullOrEmpty(strModel) == false &&
+                        String.IsNullOrEmpty(strRevPrev) == false && String.IsNullOrEmpty(strRevCurr) == false)
+                    {
+                        if (!_deviceHt.ContainsKey(strPosition))
+                        {
+                            deviceInfo = new DeviceInfo(reader["WWID"].ToString().Trim()) { modelNo = strModel, fwRevisionPrev = strRevPrev, fwRevisionLatest = strRevCurr };
+                            _deviceHt.Add(strPosition, deviceInfo);
+                        }
+                        else
+                        {
+                            deviceInfo = (DeviceInfo)_deviceHt[strPosition];
+                            deviceInfo.modelNo = strModel;
+                            deviceInfo.fwRevisionPrev = strRevPrev;
+                            deviceInfo.fwRevisionLatest = strRevCurr;
                         }
                     }
                 }
