@@ -175,7 +175,7 @@ namespace NavAnalysis.Event.DataReplication
                     if (string.IsNullOrEmpty(exclude))
                     {
                         object[] values = new object[columns.Length];
-                        if (!String.IsNullOrEmpty((string)reader["Firmware"]))
+                        if (!String.IsNullOrEmpty(reader["Firmware"] as string))
                             df = Convert.ToUInt32((string)reader["Firmware"]);
                         for (int imp = 0; imp < values.Length; imp++)
                         {
@@ -344,6 +344,7 @@ namespace NavAnalysis.Event.DataReplication
                                     UpdateMode(dr, "Destination");
                                     info.mode = "Source";
                                     values[2] = info.mode;
+                                    if (_drTable.Contains(dr)) _drTable[dr] = info;
                                     break;
                                 case DrEvent.RoleTransitionDest:
                                     // Mirror of the source transition: earlier unlabelled events
@@ -351,6 +352,7 @@ namespace NavAnalysis.Event.DataReplication
                                     UpdateMode(dr, "Source");
                                     info.mode = "Destination";
                                     values[2] = info.mode;
+                                    if (_drTable.Contains(dr)) _drTable[dr] = info;
                                     break;
                                 default:
                                     // Replaces dr with the first DR-group id found in WWID, UUID1,
@@ -520,6 +522,7 @@ namespace NavAnalysis.Event.DataReplication
 
         private void UpdateMode(string uuid, string mode)
         {
+            if (!_drTable.Contains(uuid)) return;
             ArrayList array = ((DRInfo)_drTable[uuid]).events;
             for (int i = 0; i < array.Count; i++)
             {
