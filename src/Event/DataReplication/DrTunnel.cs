@@ -156,7 +156,7 @@ namespace NavAnalysis.Event.DataReplication {
 			string desc;
 
 			while (reader.Read()) {
-				isPoll = false;
+
 				desc = (string)reader["Description"];
 				eventCode = reader["Event Code"].ToString().Trim();
 
@@ -166,6 +166,7 @@ namespace NavAnalysis.Event.DataReplication {
 					continue;
 				}
 				bool isHostPortError = false;
+				isPoll = false;
 				// Rows whose description lacks the path text are kept only for host port error
 				// codes or the extra DR codes; a non-hex event code throws here.
 				if (desc.IndexOf("Data Replication Path", StringComparison.CurrentCultureIgnoreCase) == -1) {
@@ -314,7 +315,7 @@ namespace NavAnalysis.Event.DataReplication {
 					// left by the previous replication row.
 					needAddEvent = EventAction(reader["Description"].ToString().ToLower().Trim(), ref row[6]);
 				}
-				if (needAddEvent) {
+				if (needAddEvent && !isHostPortError) {
 					DateTime side;
 					TimeSpan timespan;
 					DateTime main;
