@@ -145,7 +145,7 @@ namespace NavAnalysis.Event.Drives
                 if (!String.IsNullOrEmpty(wwid))
                 {
                     // look inside to see if there is a Volume number, if so let's replace the WWID with that
-                    String extra = (String)odr["Extra"];
+                    String extra = odr["Extra"] as String;
                     if (!String.IsNullOrEmpty(extra))
                     {
                         // Captures the hex digits after "Volume:" up to the first ';', for example
