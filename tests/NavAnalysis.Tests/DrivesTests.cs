@@ -32,7 +32,7 @@ namespace NavAnalysis.Tests
                 ws.Event("0936000e", t.AddMinutes(4), "WWID", Drive2, "Position", "0-03-06");
 
                 var a = ws.Run("Bouncing Drives");
-                Assert.Contains("5 events analyzed.\r\n  1 unique Drive WWID found.\r\n  1 bouncing drive found.", a.GetResults);
+                Assert.Contains("5 events analyzed.\r\n  2 unique Drive WWIDs found.\r\n  1 bouncing drive found.", a.GetResults);
                 Assert.Equal(new[] { Drive1 + " (0-03-05)|Appeared|1|3", Drive1 + " (0-03-05)|Disappeared|2|4" },
                     Grid(a, "WWID", "Action", "Seq #-01", "Seq #-02"));
             }

@@ -102,6 +102,7 @@ namespace NavAnalysis.Event.Drives
             // check for case where no events were found
             if (!dataReader.HasRows)
             {
+                dataReader.Close();
                 // set results and status
                 resultsText.AppendFormat("{0} Summary:\r\n  No events found.\r\n", routineName);
                 args.results = resultsText.ToString();
@@ -244,6 +245,8 @@ namespace NavAnalysis.Event.Drives
                 }
             }
 
+            int uniqueDrivesFound = countsTable.Count;
+
             // now that we're done enumerating countsTable, cull the removal list
             foreach (string s in removalKeys)
             {
@@ -376,7 +379,7 @@ namespace NavAnalysis.Event.Drives
             // The plural "s" is added only when more than one. Zero is never reached here because
             // the no-rows case returned earlier.
             resultsText.AppendFormat("  {0} event{1} analyzed.\r\n", totalCount, (totalCount > 1 ? "s" : ""));
-            resultsText.AppendFormat("  {0} unique Drive WWID{1} found.\r\n", countsTable.Count, (countsTable.Count > 1 ? "s" : ""));
+            resultsText.AppendFormat("  {0} unique Drive WWID{1} found.\r\n", uniqueDrivesFound, (uniqueDrivesFound > 1 ? "s" : ""));
             // The check is != 1 so that "0 bouncing drives" reads correctly.
             resultsText.AppendFormat("  {0} bouncing drive{1} found.\r\n", bouncedDrivesFound, (bouncedDrivesFound != 1 ? "s" : ""));
             if (bouncedDrivesFound > 0)
