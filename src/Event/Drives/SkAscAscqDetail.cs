@@ -301,12 +301,8 @@ namespace NavAnalysis.Event.Drives
                     }
                 }
             }
-            // The total column exists only when a month window was computed, yet rows write to it
-            // regardless of that.
-            if (monthList.Count > 0)
-            {
-                dgTable.Columns.Add(columnTotalCount, typeof(int));
-            }
+            // The total column is always created, since every row writes to it.
+            dgTable.Columns.Add(columnTotalCount, typeof(int));
 
             // This column is initially hidden until an issue is found.
             dgTable.Columns.Add(columnAlertType, typeof(string));
@@ -725,7 +721,7 @@ namespace NavAnalysis.Event.Drives
                         {
                             // "alAscAscq" contains a matching entry for skAscAscq, verify the model.
                             Hashtable issueEntry = (Hashtable)this._issues[alAscAscq];
-                            foreach (string model in (ArrayList)issueEntry[ErrorProfile.KeyModelList])
+                            foreach (string model in (ArrayList)issueEntry[ErrorProfile.KeyModelList] ?? new ArrayList())
                             {
                                 // A model entry of "*" matches any drive. Otherwise the entry must
                                 // be a prefix of the upper-cased model number, which is an empty
