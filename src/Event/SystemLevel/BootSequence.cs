@@ -762,14 +762,14 @@ namespace NavAnalysis.Event.SystemLevel
                                     }
 
                                     // Battery event code processing.
-                                    if (IsEventCodeInList(eventCode, this.eventsBattGood))
+                                    if (BS.BatteryStatus.Length > 0 && IsEventCodeInList(eventCode, this.eventsBattGood))
                                     {
                                         // BatteryStatus[0] requires the array to have at least one
                                         // slot. When the firmware is empty, the array has length
-                                        // 0, and this line throws.
+                                        // 0, and the length check skips the update.
                                         BS.BatteryStatus[0] = true;
                                     }
-                                    else if (IsEventCodeInList(eventCode, this.eventsBattError))
+                                    else if (BS.BatteryStatus.Length > 0 && IsEventCodeInList(eventCode, this.eventsBattError))
                                     {
                                         BS.BatteryStatus[0] = false;
                                     }
