@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -248,6 +249,8 @@ namespace NavAnalysis.Event.SystemLevel
                 }
             }
 
+            CheckTermEvents(cellStateEvents);
+
             eventTable.Clear();
             eventTable.Dispose();
 
@@ -339,7 +342,7 @@ namespace NavAnalysis.Event.SystemLevel
             // Dates are written in a US month/day form inside #...# literals, so the query depends
             // on the database reading that form.
             var filter = string.Format("SELECT * from {0} WHERE [{1}] BETWEEN #{2}# AND #{3}#",
-                                                 args.eventTable, "Date/Time", stop.ToString("M/dd/yyyy h:mm:ss tt"), stop2.ToString("M/dd/yyyy h:mm:ss tt"));
+                                                 args.eventTable, "Date/Time", stop.ToString("M/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture), stop2.ToString("M/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture));
             var eventStageRset = new DataSet();
 
             // A failed query or an empty window leaves the group unchanged.
@@ -631,7 +634,8 @@ namespace NavAnalysis.Event.SystemLevel
                                 found = true;
                                 // A Termination group opened earlier at this entry's timestamp is
                                 // dropped once the entry joins a last gasp.
-                                if (_gaspCollection.ContainsKey(time))
+                                if (_gaspCollection.ContainsKey(time) &&
+                                    ((LastGaspInfo)_gaspCollection[time]).Type == GaspType.Termination)
                                 {
                                     _gaspCollection.Remove(time);
                                 }
