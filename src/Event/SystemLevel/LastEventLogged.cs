@@ -92,12 +92,13 @@ namespace NavAnalysis.Event.SystemLevel
                     if (rowIndex == 0)
                     {
                         result = "Unmatched";
+                        unmatchedRows++;
                     }
                     else
                     {
                         // Grab the reason string and do a regex to extract the three fields of interest (see the regex above)
 
-                        string reason = (string)rowCurrentEvent["Reason"];
+                        string reason = rowCurrentEvent["Reason"] as string;
 
                         // A marker with an empty reason is skipped entirely. It is counted in
                         // foundLogged but adds no grid row and is not counted as unmatched.
