@@ -311,8 +311,8 @@ namespace System.Data.OleDb
 
         private static bool TryParseDate(string text, out DateTime date)
         {
-            return DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out date) ||
-                   DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out date);
+            // Jet reads a #...# literal month first, whatever the culture.
+            return DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out date);
         }
 
         /// <summary>A declared column type as Jet would return it; null when the type says nothing.</summary>

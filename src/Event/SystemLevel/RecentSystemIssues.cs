@@ -1,5 +1,6 @@
 using System;
 using System.Data.OleDb;
+using System.Globalization;
 using System.Text;
 using System.Data;
 using NavDbClassLibrary;
@@ -161,6 +162,12 @@ ecVdiskOvercommit
 
       // get date of last event
       DateTime dtLast  = GetLastEventDate(args.dbHandle, args.eventTable);
+      if (DateTime.MinValue == dtLast)
+      {
+        args.results = string.Format("{0} Summary:\r\n  No events found.\r\n", routineName);
+        args.status  = "Analysis completed successfully.";
+        return true;
+      }
       // Stripping the time puts the window on a day boundary rather than exactly 72 hours before
       // the last event.
       DateTime dtStart = new DateTime(dtLast.Year, dtLast.Month, dtLast.Day).AddDays( -1 * NUM_OF_DAYS);    // strip off time
@@ -255,7 +262,7 @@ ecVdiskOvercommit
       }
       // Dates are written as #...# literals. Because the start is at midnight, the >= test
       // includes every event on the start day.
-      stmt.AppendFormat(")) AND ([{0}] >= #{1}#) ORDER BY [{0}] ASC, [{2}] ASC", "Date/Time", dtStart.ToShortDateString(), "Seq #");
+      stmt.AppendFormat(")) AND ([{0}] >= #{1}#) ORDER BY [{0}] ASC, [{2}] ASC", "Date/Time", dtStart.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), "Seq #");
 
       return args.dbHandle.DataReader(args.eventTable, stmt.ToString());
     }
