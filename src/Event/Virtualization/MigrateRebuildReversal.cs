@@ -455,8 +455,8 @@ namespace NavAnalysis.Event.Virtualization
                     }
 
                     // A success that follows failures turns those failures into recoveries: for
-                    // example, fail, fail, success gives 3 successes with 2 recovered. Note that
-                    // failCount is not reset after a recovery.
+                    // example, fail, fail, success gives 3 successes with 2 recovered. failCount
+                    // is reset after each recovery.
                     if (record.Result.ToLower() == "success")
                     {
                         countFinishedSuccess++;
@@ -465,6 +465,7 @@ namespace NavAnalysis.Event.Virtualization
                             doTest = false;
                             restarted += failCount;
                             countFinishedSuccess += failCount;
+                            failCount = 0;
                         }
                     }
                     else
@@ -607,7 +608,7 @@ namespace NavAnalysis.Event.Virtualization
 
                 if (startDT <= eventTime)
                 {
-                    string eventVolID = (string)dr["UUID1"];
+                    string eventVolID = dr["UUID1"] as string;
                     if (eventVolID == targetID)
                     {
                         row = dr;
