@@ -1025,8 +1025,8 @@ namespace NavAnalysis.Event.Virtualization
                     FindLogicalDisk(reader, parentUuid, ref uuid);
                     rowValues[3] = uuid;
                     // The successor is already filed under another parent, so its rows are
-                    // rewritten to the new parent and re-filed there, and the old parent entry is
-                    // removed.
+                    // rewritten to the new parent and re-filed there, and cleared from the old
+                    // parent entry.
                     if (_successorTable.Contains(uuid))
                     {
                         var successorEntry = (SuccessorInfo)_successorTable[uuid];
@@ -1050,7 +1050,7 @@ namespace NavAnalysis.Event.Virtualization
                                 events2[1] = parentUuid;
                                 UpdateLdHashTable(parentUuid, events2, reader["Date/Time"].ToString());
                             }
-                            _parentLdTable.Remove(parent);
+                            ((ParentLDInfo)_parentLdTable[parent]).Clear(uuid);
                         }
                     }
                     // The unshared clone becomes a parent in its own right and inherits the
@@ -1258,13 +1258,16 @@ namespace NavAnalysis.Event.Virtualization
 
                         //update parent with its add it to existing parent events
                         var temp = (ParentLDInfo)_parentLdTable[sourceVd.UUID];
-                        foreach (var item in parentMirrors)
-                            temp.AddEvent(item);
+                        // Rows already filed under the source stay where they are.
+                        if (temp != disk1)
+                            foreach (var item in parentMirrors)
+                                temp.AddEvent(item);
 
                         _parentLdTable[sourceVd.UUID] = temp;
 
                         //remove old hashtable entry
-                        disk1.Clear(sourceVd.UUID);
+                        if (temp != disk1)
+                            disk1.Clear(parParentUuid);
 
                         //replace successor table entry as well
                         if (_successorTable.ContainsKey(uuid))
