@@ -823,7 +823,7 @@ namespace NavAnalysis.Event.Virtualization
 									sqlObjArray[(int)VDiskColumns.DiskGroup] = orgListUpdate.Dg;
 									sqlObjArray[(int)VDiskColumns.UUID] = ldStr;
 									sqlObjArray[(int)VDiskColumns.Type] = AnalysisHelpers.GetEnumDesc(orgListUpdate.Type);
-									((VdiskInfo)VdTable[ldStr]).EventList.Add(sqlObjArray);
+									((VdiskInfo)VdTable[ldStr]).EventList.Add(sqlObjArray.Clone());
 								}
 							}
 							else
@@ -831,13 +831,13 @@ namespace NavAnalysis.Event.Virtualization
 								if (sqlObjArray[(int)VDiskColumns.UUID] != null)
 								{
 									sqlObjArray[(int)VDiskColumns.UUID] = ldStr;
-									AddToVdiskCollection(sqlObjArray, VdiskType.Unknown);
+									AddToVdiskCollection((object[])sqlObjArray.Clone(), VdiskType.Unknown);
 								}
 							}
 						}
 						else
 						{
-							rowObject[(int)VDiskColumns.UUID] = scvdStr;
+							rowObject[(int)VDiskColumns.UUID] = ldStr;
 							rowObject[(int)VDiskColumns.DiskGroup] = UnknownDg;
 						}
 
