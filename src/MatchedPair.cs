@@ -161,6 +161,12 @@ namespace NavAnalysis
             }
             set {
                 eventCodes = value;
+                startEvents.Clear();
+                endEvents.Clear();
+                if (value != null && value.Length >= 2) {
+                    startEvents.Add(value[0].ToUpper());
+                    endEvents.Add(value[1].ToUpper());
+                }
             }
         }
 
@@ -292,7 +298,8 @@ namespace NavAnalysis
                 occ.outputColumnData = new string[outputColumns.GetLength(0)];
                 int c = 0;
                 foreach (string column in outputColumns) {
-                    occ.outputColumnData[c] = (string)dr[column];
+                    occ.outputColumnData[c] = dr.Table.Columns.Contains(column) && dr[column] != DBNull.Value
+                        ? dr[column].ToString() : null;
                     if (column == "Position" && string.IsNullOrEmpty(occ.outputColumnData[c]) && _findPosition)
                         occ.outputColumnData[c] = outerKey;
                     c++;
