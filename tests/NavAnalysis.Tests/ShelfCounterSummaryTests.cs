@@ -15,8 +15,13 @@ namespace NavAnalysis.Tests
         /// <summary>A shelf table named Shelf (type SD); each row is index, time, shelf, slot, loop, event, entity, meaning, parameter data.</summary>
         private static Workspace ShelfWorkspace(params object[][] rows)
         {
+            return ShelfWorkspace(ShelfColumns, rows);
+        }
+
+        private static Workspace ShelfWorkspace(string columns, params object[][] rows)
+        {
             var ws = new Workspace();
-            ws.Table("Shelf", "SD", ShelfColumns, Workspace.T0, Workspace.T0.AddDays(1));
+            ws.Table("Shelf", "SD", columns, Workspace.T0, Workspace.T0.AddDays(1));
             foreach (var r in rows)
             {
                 var time = (DateTime)r[1];
@@ -100,6 +105,18 @@ namespace NavAnalysis.Tests
         }
 
         [Fact]
+        public void BypassEventsKeepsAStateWithoutReasonCode()
+        {
+            using (var ws = ShelfWorkspace(
+                new object[] { 1, T0, 1, "A", 1, "Bypass (0x16)", "0x17 (Device Port)", "Port=3;Port State=Bypassed", "" }))
+            {
+                var analysis = Run(ws, "Bypass Events");
+                Assert.Contains("Bay 03 was bypassed 1 times: (1 x Bypassed).\r\n", analysis.GetResults);
+                Assert.EndsWith("|1|Bypassed", Grid(analysis.GetDataSet).Single());
+            }
+        }
+
+        [Fact]
         public void LipSequenceGroupsStartAndDonePerLoopPort()
         {
             // Loop port 1B starts its sequence at the same tick as 1A: it still counts as its own group.
@@ -126,6 +143,37 @@ namespace NavAnalysis.Tests
         }
 
         [Fact]
+        public void LipSequenceAcceptsADoneEventWithShortParameterData()
+        {
+            var t = T0.AddHours(1);
+            using (var ws = ShelfWorkspace(
+                new object[] { 1, t, 1, "A", 1, "CTS LIP Start (0x92)", "", "", "" },
+                new object[] { 2, t.AddMilliseconds(500), 1, "A", 1, "CTS LIP Done (0x12)", "", "", "0x12,01,F4" }))
+            {
+                var analysis = Run(ws, "LIP Sequence");
+                Assert.StartsWith("LIP Sequence Summary:\n  1 Total LIP Sequence groups found.\n", analysis.GetResults);
+                Assert.Equal(2, Grid(analysis.GetDataSet).Length);
+            }
+        }
+
+        [Fact]
+        public void LipSequenceGroupsRowsWithoutShelfBesideTextShelves()
+        {
+            // Shelf held as text; a null shelf counts as shelf 0 and sorts first.
+            var t = T0.AddHours(1);
+            using (var ws = ShelfWorkspace(ShelfColumns.Replace("[Shelf] LONG", "[Shelf] TEXT(4)"),
+                new object[] { 1, t, null, "A", 1, "CTS LIP Start (0x92)", "", "", "" },
+                new object[] { 2, t, null, "A", 1, "CTS LIP Done (0x12)", "", "", "0x12,00,00,00,00" },
+                new object[] { 3, t.AddSeconds(1), "01", "A", 1, "CTS LIP Start (0x92)", "", "", "" },
+                new object[] { 4, t.AddSeconds(1), "01", "A", 1, "CTS LIP Done (0x12)", "", "", "0x12,00,00,00,00" }))
+            {
+                var analysis = Run(ws, "LIP Sequence");
+                Assert.Contains("Loop Port 1A: Shelf 0 has 2; Shelf 1 has 2; \n", analysis.GetResults);
+                Assert.Equal(4, Grid(analysis.GetDataSet).Length);
+            }
+        }
+
+        [Fact]
         public void SmcResetsCountsResetsPerShelfAndLoopPair()
         {
             using (var ws = ShelfWorkspace(
@@ -144,6 +192,18 @@ namespace NavAnalysis.Tests
                 Assert.StartsWith("02|B|2|", grid[0]);
                 Assert.EndsWith("|1|Reason = Watchdog (3); FW Rev = \"0150\"|0150|Watchdog", grid[0]);
                 Assert.EndsWith("|2|Reason = Power On (1); FW Rev = \"0160\"|0160|Power On", grid[1]);
+            }
+        }
+
+        [Fact]
+        public void SmcResetsReportsUnknownFirmwareForAnUnclosedRevision()
+        {
+            using (var ws = ShelfWorkspace(
+                new object[] { 1, T0, 1, "A", 1, "Reset (0x04)", "", "Reason = Power On (1); FW Rev = \"0160", "" }))
+            {
+                var analysis = Run(ws, "SMC Resets");
+                Assert.Contains("Total Resets Found: 1\r\n", analysis.GetResults);
+                Assert.EndsWith("|Unknown|Power On", Grid(analysis.GetDataSet).Single());
             }
         }
 
