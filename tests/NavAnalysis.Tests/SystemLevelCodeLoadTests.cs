@@ -169,6 +169,24 @@ namespace NavAnalysis.Tests
         }
 
         [Fact]
+        public void ControllerCodeLoadLeavesOutAShutdownFarBackInSequence()
+        {
+            // A load found in the first pass; a later boot on new firmware is rebuilt in the second pass,
+            // without the shutdown logged 100 sequence numbers before it.
+            var a = Run("Controller Code Load", ws =>
+            {
+                ws.Event("0b06001a", T0, "Firmware", "06100000", "Reason", "State: codeload started;");
+                ws.Event("0303000a", T0.AddMinutes(20), "Firmware", "06220000");
+                ws.Event("0303000a", T0.AddHours(1), "Firmware", "06220000");
+                ws.Event("0971000f", T0.AddHours(2), "Firmware", "06220000", "Seq #", 100);
+                ws.Event("0303000a", T0.AddHours(3), "Controller", "867C", "Firmware", "06300000", "Seq #", 200);
+            });
+
+            Assert.Contains("  3 significant events identified.\r\n  2 controller code load operations found.\r\n", a.GetResults);
+            Assert.Equal(new[] { "0b06001a", "0303000a", "0303000a" }, Column(a, "Event Code"));
+        }
+
+        [Fact]
         public void DiskDrivesOnlineCodeLoadTimesEachDriveAndFailsOnCheckConditions()
         {
             var a = Run("Disk Drives Online Code Load (NMCL)", ws =>
@@ -191,6 +209,24 @@ namespace NavAnalysis.Tests
             Assert.Equal(new[] { "HP05", "HP05", "No Info", "No Info" }, Column(a, "Current FW"));
             Assert.Equal(new[] { "", "", "Check Conditions.", "Check Conditions." }, Column(a, "Alerts"));
             Assert.Equal(new[] { DriveA, DriveA, DriveB, DriveB }, Column(a, "Disk Drive"));
+        }
+
+        [Fact]
+        public void DiskDrivesOnlineCodeLoadOverFiveMinutesIsOnlyAFailure()
+        {
+            // A load lasting six minutes fails on time; the revision event ends with the latest known revision.
+            var a = Run("Disk Drives Online Code Load (NMCL)", ws =>
+            {
+                ws.Event("06354d04", T0.AddMinutes(-10), "Position", "0-03-05", "WWID", DriveA,
+                    "Reason", "SCSI Product ID: BF0728A4CB;Current Firmware Revision: HP03;Latest Known Revision: HP05;");
+                ws.Event("097d000f", T0, "Position", "0-03-05", "WWID", DriveA, "Description", "097d000f; Disk drive maintenance mode changed",
+                    "Reason", "Previous state: 00;New state: 08;");
+                ws.Event("07050015", T0.AddMinutes(6), "Position", "0-03-05", "WWID", DriveA);
+            });
+
+            Assert.Contains("  1 devices attempted code load.\r\n  0 code load succeeded.\r\n  1 code load failures.\r\n", a.GetResults);
+            Assert.Equal(new[] { "Exceeded codeload time.", "Exceeded codeload time." }, Column(a, "Alerts"));
+            Assert.Equal(new[] { "BF0728A4CB", "BF0728A4CB" }, Column(a, "Model #"));
         }
 
         [Fact]

@@ -56,7 +56,7 @@ namespace NavAnalysis.Tests
             {
                 ws.EventTable();
                 // A boot that finishes; a boot after a resynch, with a termination, cut short by a
-                // second boot that never ends.
+                // second boot that never ends, logged without firmware and followed by a battery event.
                 ws.Event("0303000a", T, "WWID", "50001FE1500B8680");
                 ws.Event("0e2b0019", T.AddSeconds(10));
                 ws.Event("091e0005", T.AddSeconds(20));
@@ -64,20 +64,21 @@ namespace NavAnalysis.Tests
                 ws.Event("0b000010", T.AddHours(2).AddSeconds(-5));
                 ws.Event("0303000a", T.AddHours(2));
                 ws.Event("04000300", T.AddHours(2).AddSeconds(5));
-                ws.Event("0303000a", T.AddHours(2).AddMinutes(1));
+                ws.Event("0303000a", T.AddHours(2).AddMinutes(1), "Firmware", "");
+                ws.Event("09210005", T.AddHours(2).AddMinutes(2));
 
                 var analysis = ws.Run("Boot Sequence");
                 var text = analysis.GetResults;
-                Assert.Contains("3 individual data sequences identified, comprised of 4 individual events.", text);
+                Assert.Contains("3 individual data sequences identified, comprised of 5 individual events.", text);
                 Assert.Contains("1 completed successfully.", text);
                 Assert.Contains("1 did not complete", text);
                 Assert.Contains("1 was undetermined.", text);
                 var groups = Grid(analysis).GroupBy(r => (string)r["Results"]).ToArray();
-                Assert.Equal(new[] { 4, 3, 1 }, groups.Select(g => g.Count()));
+                Assert.Equal(new[] { 4, 3, 2 }, groups.Select(g => g.Count()));
                 Assert.Equal("001: [8680] Finished successfully, 00:00:30 @ 2011-Mar-01 12:00:00, 4 events", groups[0].Key);
                 Assert.Equal("002: [] Did not complete, 00:01:00 @ 2011-Mar-01 14:00:00, 3 events, Resynch, Term", groups[1].Key);
                 Assert.Equal(new[] { "0303000a", "0b000010", "04000300" }, groups[1].Select(r => r["Event Code"]));
-                Assert.StartsWith("003: [] Undetermined", groups[2].Key);
+                Assert.Equal("003: [8680] Undetermined, 00:00:00, 2 events", groups[2].Key);
             }
         }
 
@@ -104,6 +105,20 @@ namespace NavAnalysis.Tests
                 Assert.All(grid.Take(4), r => Assert.Equal("2011-Mar-01 12:02:00 @ Controller - 50001FE1500B8680 (CSM related last gasp)", r["Last Gasp"]));
                 Assert.Equal("-1 hour (2011-Mar-01 11:02:00) from last gasp event.", grid[0]["Events"]);
                 Assert.Equal("2011-Mar-01 15:00:00 @ Controller - 867C (CSM resets without last gasp)", grid[4]["Last Gasp"]);
+            }
+        }
+
+        [Fact]
+        public void CellStateManagerTerminationEntryWithoutLastGasp()
+        {
+            using (var ws = new Workspace())
+            {
+                ws.EventTable();
+                ws.Event("04000300", T, "WWID", "50001FE1500B8680", "Reason", "Termination; CSM reset;");
+
+                var analysis = ws.Run("Cell State Manager (CSM)");
+                Assert.Contains("1 CSM resets for controller 50001FE1500B8680.\r\n       1 termination entry without csm reset and last gasp events.", analysis.GetResults);
+                Assert.Equal("Termination entry", Grid(analysis).Single()["Process Name"]);
             }
         }
 
@@ -158,6 +173,23 @@ namespace NavAnalysis.Tests
                 var grid = Grid(analysis);
                 Assert.Equal(new[] { "001: Correct", "001: Correct", "002: Incorrect", "002: Incorrect" }, grid.Select(r => r["Results"]));
                 Assert.Equal(new object[] { 100, 101 }, grid.Take(2).Select(r => r["Seq #"]));
+            }
+        }
+
+        [Fact]
+        public void LastEventLoggedMarkerFirstInTheLogIsUnmatched()
+        {
+            using (var ws = new Workspace())
+            {
+                // A marker first in the log has nothing before it; a later marker without a Reason is skipped.
+                ws.Table("Events", "ED", Workspace.EventColumns.Replace(" NOT NULL DEFAULT ''", ""), T, T.AddDays(1));
+                ws.Event("04130003", T, "Reason", "Sequence number: 7; Report time: 01-Mar-2011 11:59:58; Event code: 0b000010");
+                ws.Event("0b000010", T.AddMinutes(1));
+                ws.Event("04130003", T.AddMinutes(2), "Reason", null);
+
+                var analysis = ws.Run("Last Event Logged");
+                Assert.Contains("2 'Last Event Logged' events found.\r\n  1 'Last Event Logged' event did not match the previously logged event.", analysis.GetResults);
+                Assert.Equal(new[] { "001: Unmatched" }, Grid(analysis).Select(r => r["Results"]));
             }
         }
 
@@ -225,13 +257,13 @@ namespace NavAnalysis.Tests
                     Assert.Equal(routine + " Summary:\r\n  No events found.\r\n", analysis.GetResults);
                     Assert.Empty(analysis.GetDataSet.Tables);
                 }
-                foreach (var routine in new[] { "Sequence Number Checks", "Temperature Events", "Time Synch Check", "Controller Code Load",
-                    "Disk Drives Online Code Load (NMCL)", "Storage Shelf Code Load" })
+                // Recent System Issues adds its empty grid table before it looks for events.
+                foreach (var routine in new[] { "Recent System Issues", "Sequence Number Checks", "Temperature Events", "Time Synch Check",
+                    "Controller Code Load", "Disk Drives Online Code Load (NMCL)", "Storage Shelf Code Load" })
                 {
                     Assert.Equal(routine + " Summary:\r\n  No events found.\r\n", ws.Run(routine).GetResults);
                 }
 
-                // Recent System Issues is left out: on an empty table it subtracts three days from DateTime.MinValue and fails.
                 // Uptime has no such text: with no events and no controllers, the whole log counts as down time.
                 var uptime = ws.Run("Uptime");
                 Assert.Contains("  Total up time: 00:00:00\r\n  Total down time: 1.00:00:00\r\n  Uptime percentage: 0.0000%\r\n", uptime.GetResults);
