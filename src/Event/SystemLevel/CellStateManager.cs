@@ -391,15 +391,13 @@ namespace NavAnalysis.Event.SystemLevel
             for (int i = 0; i < Enum.GetValues(typeof(AnalysisTableColumns)).Length; i++)
             {
                 Type type;
-                // Indexes 3 and 4 are the DateTime and SeqNum members of AnalysisTableColumns.
-                // These must move if that enum is reordered.
-                if (i == 3)
+                if (i == (int)AnalysisTableColumns.DateTime)
                 {
                     type = typeof(DateTime);
                 }
                 else
                 {
-                    type = i == 4 ? typeof(Int32) : typeof(String);
+                    type = i == (int)AnalysisTableColumns.SeqNum ? typeof(Int32) : typeof(String);
                 }
 
                 var item = (AnalysisTableColumns)Enum.GetValues(typeof(AnalysisTableColumns)).GetValue(i);
@@ -482,8 +480,8 @@ namespace NavAnalysis.Event.SystemLevel
 
                 foreach (object[] entry in info.Events)
                 {
-                    // Slot 0 is the LastGaspTitle column that the grid groups by.
-                    entry[0] = title;
+                    // LastGaspTitle is the column that the grid groups by.
+                    entry[(int)AnalysisTableColumns.LastGaspTitle] = title;
 
                     var controllerTxt = ((string)entry[(int)AnalysisTableColumns.Controller]).Substring(0, 4);
                     if (controllerName.IndexOf(controllerTxt, StringComparison.CurrentCultureIgnoreCase) == -1)
