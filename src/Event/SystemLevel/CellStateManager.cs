@@ -133,17 +133,17 @@ namespace NavAnalysis.Event.SystemLevel
                             // for it.
                             if (!_gaspCollection.ContainsKey(lastCsmRestTime))
                             {
-                                var title = true;
-                                var adviseTitle = (String)dr["Reason"];
+                                var isCsmRelated = true;
+                                var reason = (String)dr["Reason"];
                                 // A last gasp whose Reason lacks "csm reset" (any case) becomes a
                                 // Non-CSM group and never absorbs CSM reset groups.
-                                if (adviseTitle.IndexOf("csm reset", StringComparison.CurrentCultureIgnoreCase) == -1)
+                                if (reason.IndexOf("csm reset", StringComparison.CurrentCultureIgnoreCase) == -1)
                                 {
-                                    title = false;
+                                    isCsmRelated = false;
                                 }
 
                                 var info = new LastGaspInfo(lastCsmRestTime, new ArrayList(),
-                                    title ? LastGaspTitle : LastGaspNotCsmTitle, (String)dr["WWID"], title ? GaspType.LastGasp : GaspType.LastGaspNotCsm);
+                                    isCsmRelated ? LastGaspTitle : LastGaspNotCsmTitle, (String)dr["WWID"], isCsmRelated ? GaspType.LastGasp : GaspType.LastGaspNotCsm);
                                 info.Events.Add(values);
                                 _gaspCollection.Add(lastCsmRestTime, info);
 
@@ -337,24 +337,24 @@ namespace NavAnalysis.Event.SystemLevel
         private void GetLastGaspEvents(LastGaspInfo info, AnalysisParameters args)
         {
             var start = info.DateTime;
-            var stop = start.AddMinutes(-65);
-            var stop2 = start.AddMinutes(-50);
+            var windowStart = start.AddMinutes(-65);
+            var windowEnd = start.AddMinutes(-50);
             // Dates are written in a US month/day form inside #...# literals, so the query depends
             // on the database reading that form.
             var filter = string.Format("SELECT * from {0} WHERE [{1}] BETWEEN #{2}# AND #{3}#",
-                                                 args.eventTable, "Date/Time", stop.ToString("M/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture), stop2.ToString("M/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture));
-            var eventStageRset = new DataSet();
+                                                 args.eventTable, "Date/Time", windowStart.ToString("M/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture), windowEnd.ToString("M/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture));
+            var windowEvents = new DataSet();
 
             // A failed query or an empty window leaves the group unchanged.
-            if (!args.dbHandle.DatasetFill(eventStageRset, args.eventTable, filter) ||
-                eventStageRset.Tables[0].Rows.Count == 0)
+            if (!args.dbHandle.DatasetFill(windowEvents, args.eventTable, filter) ||
+                windowEvents.Tables[0].Rows.Count == 0)
             {
                 return;
             }
 
-            for (var i = eventStageRset.Tables[0].Rows.Count - 1; i >= 0; i--)
+            for (var i = windowEvents.Tables[0].Rows.Count - 1; i >= 0; i--)
             {
-                var dr = eventStageRset.Tables[0].Rows[i];
+                var dr = windowEvents.Tables[0].Rows[i];
                 var values = new object[Enum.GetValues(typeof(AnalysisTableColumns)).Length];
                 CollectEvents(values, dr);
 
@@ -370,8 +370,8 @@ namespace NavAnalysis.Event.SystemLevel
 
                 info.Events.Add(values);
             }
-            eventStageRset.Clear();
-            eventStageRset.Dispose();
+            windowEvents.Clear();
+            windowEvents.Dispose();
         }
 
         /// <summary>
