@@ -191,13 +191,13 @@ namespace NavAnalysis.Event.SystemLevel
                 Type colType;
                 // Types are chosen by position, so reordering TbmColumns breaks the row-to-column
                 // type match.
-                if (i == 1)
+                if (i == (int)TbmColumns.DateTime)
                 {
                     colType = typeof(DateTime);
                 }
                 else
                 {
-                    colType = ((i == 2) ? typeof(int) : typeof(string));
+                    colType = ((i == (int)TbmColumns.SeqNo) ? typeof(int) : typeof(string));
                 }
                 tbmEventGrid.Columns.Add(AnalysisHelpers.GetEnumDesc((TbmColumns)i), colType);
             }
