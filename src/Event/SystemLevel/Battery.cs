@@ -192,11 +192,10 @@ namespace NavAnalysis.Event.SystemLevel
                         }
                         else
                         {
-                            // Index 5 is Position; system-level rows get an empty serial rather
-                            // than "Unknown".
+                            // System-level rows get an empty serial rather than "Unknown".
                             rowToAdd[index] = batterySerialNumList.ContainsKey(key) 
                                               ? batterySerialNumList[key] 
-                                              : (rowToAdd[5].ToString() == "System" ? "" : "Unknown");
+                                              : (rowToAdd[(int)BatteryColumns.Position].ToString() == "System" ? "" : "Unknown");
                         }
                     }
                 }
