@@ -126,10 +126,10 @@ namespace NavAnalysis.Event.SystemLevel
 
                 for (var index = 0; index < elmoColumnsInfo.Length; index++)
                 {
-                    string elmoestr = AnalysisHelpers.GetEnumDesc((BatteryColumns) elmoColumnsInfo.GetValue(index));
-                    if (fields.Contains(elmoestr))
+                    string elmoColumnName = AnalysisHelpers.GetEnumDesc((BatteryColumns) elmoColumnsInfo.GetValue(index));
+                    if (fields.Contains(elmoColumnName))
                     {
-                        if (elmoestr == "Position")
+                        if (elmoColumnName == "Position")
                         {
                             batteryPos = reader["Position"].ToString().Trim();
                             // With no Position value, the number is taken from the first quoted
@@ -147,11 +147,11 @@ namespace NavAnalysis.Event.SystemLevel
                                 batteryPos = rowToAdd[index].ToString();
                             }
                         }
-                        else if (elmoestr == "Controller")
+                        else if (elmoColumnName == "Controller")
                         {
                             rowToAdd[index] = controller;
                         }
-                        else if (elmoestr == "Alerts")
+                        else if (elmoColumnName == "Alerts")
                         {
                             string alertStr = reader["Alerts"].ToString().Trim();
                             isCritical = !string.IsNullOrEmpty(alertStr);
@@ -159,9 +159,9 @@ namespace NavAnalysis.Event.SystemLevel
 
                         // Columns not filled above take the raw trimmed reader value. Alerts is
                         // left null above, so it also takes the raw text here.
-                        rowToAdd[index] = rowToAdd[index] ?? reader[elmoestr].ToString().Trim();
+                        rowToAdd[index] = rowToAdd[index] ?? reader[elmoColumnName].ToString().Trim();
                     }
-                    else if (elmoestr == AnalysisHelpers.GetEnumDesc(BatteryColumns.SerialNum))
+                    else if (elmoColumnName == AnalysisHelpers.GetEnumDesc(BatteryColumns.SerialNum))
                     {
                         // Check on reason column to find serial number. This is for upgrade of Elmo v1.06 to v1.07, which changed 
                         // From having a 'SerialNum' column, to having serial number in 'Reason' column, including the status. 
