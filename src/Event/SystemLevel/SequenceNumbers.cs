@@ -92,8 +92,6 @@ namespace NavAnalysis.Event.SystemLevel
                 }
                 else if (currSeqNo >= prevSeqNo)
                 {
-                    // Arguments go in as (prev, curr) although the parameters are named (curr,
-                    // last), so the row range reads previous to current.
                     string abruptMsg = CheckTimeStamp((DateTime) dr["Date/Time"], lastDate, prevSeqNo, currSeqNo);
                     if (!string.IsNullOrEmpty(abruptMsg))
                     {
@@ -215,10 +213,10 @@ namespace NavAnalysis.Event.SystemLevel
         /// </summary>
         /// <param name="currDate">The current date/time</param>
         /// <param name="prevDate">The most recent date/time</param>
+        /// <param name="prevSeqNo">The previous sequence number.</param>
         /// <param name="currSeqNo">The current sequence number.</param>
-        /// <param name="lastSeqNo">The most recent sequence number.</param>
         /// <returns>A message indicating the discrepancy, if any.</returns>
-        private string CheckTimeStamp(DateTime currDate, DateTime prevDate, int currSeqNo, int lastSeqNo)
+        private string CheckTimeStamp(DateTime currDate, DateTime prevDate, int prevSeqNo, int currSeqNo)
         {
             int dateComp = currDate.CompareTo(prevDate);
             if (dateComp < 0)
