@@ -37,7 +37,7 @@ namespace NavAnalysis.Event.SystemLevel
         public override bool Analyze(ref AnalysisParameters args)
         {
             DataTable table = null;
-            StringBuilder info = new StringBuilder(4096);
+            StringBuilder query = new StringBuilder(4096);
             StringBuilder result = new StringBuilder(4096);
             int maxSeqNo = 0;
             int minSeqNo = -1;
@@ -54,9 +54,9 @@ namespace NavAnalysis.Event.SystemLevel
             int dupStart = -1;
             int dupEnd = -1;
 
-            info.AppendFormat(@"SELECT * FROM {0} ORDER BY [{1}] ASC", args.eventTable, "Seq #");
+            query.AppendFormat(@"SELECT * FROM {0} ORDER BY [{1}] ASC", args.eventTable, "Seq #");
 
-            OleDbDataReader dr = args.dbHandle.DataReader(args.eventTable, info.ToString());
+            OleDbDataReader dr = args.dbHandle.DataReader(args.eventTable, query.ToString());
             if (dr == null)
             {
                 args.status = args.dbHandle.TxtStatus;
