@@ -223,7 +223,6 @@ namespace NavAnalysis.Event.SystemLevel
             {
                 // Negative here, so Duration() is used for the size of the jump.
                 TimeSpan diffTimeSpan = currDate - prevDate;
-                string findMsg;
 
                 //Since Power on Diagnostics can cause a datetimestamp earlier than multiple events, that we consider to
                 //be potential firmware upgrade triggers, let's make sure the POD time difference is greater than 12
@@ -232,10 +231,9 @@ namespace NavAnalysis.Event.SystemLevel
                 // A backward step of 12 hours or less is ignored; only larger jumps are reported.
                 if (timeDiff.TotalHours > 12)
                 {
-                    findMsg = string.Format("{0} <- {1} ({2:0.00} hrs.)", prevDate.ToString(@"yyyy-MMM-dd HH:mm:ss"),
+                    return string.Format("{0} <- {1} ({2:0.00} hrs.)", prevDate.ToString(@"yyyy-MMM-dd HH:mm:ss"),
                                                                           currDate.ToString(@"yyyy-MMM-dd HH:mm:ss"),
                                                                           diffTimeSpan.Duration().TotalHours);
-                    return findMsg;
                 }
             }
             return null;
