@@ -817,8 +817,8 @@ namespace NavAnalysis.Event.SystemLevel
                 row = 0;
                 foreach (BootSequenceRecord BS in BootSeqs)
                 {
-                    // Element to display sort command.
-                    String sortCmd = String.Format(" @ {0}", ((DateTime)BS.start[DB_COL_DATETME]).ToString("yyyy-MMM-dd HH:mm:ss"));
+                    // Element to display start time.
+                    String startTimeText = String.Format(" @ {0}", ((DateTime)BS.start[DB_COL_DATETME]).ToString("yyyy-MMM-dd HH:mm:ss"));
 
                     // Elapsed time runs from the start to the first end if one exists, otherwise
                     // to the restart that closed the window. A sequence that is still open shows
@@ -835,7 +835,7 @@ namespace NavAnalysis.Event.SystemLevel
                     else
                     {
                         S = TimeSpan.Zero;
-                        sortCmd = String.Empty;
+                        startTimeText = String.Empty;
                     }
 
                     int NumEvents = BS.otherEvents.Count + BS.reasons.Count;
@@ -884,19 +884,19 @@ namespace NavAnalysis.Event.SystemLevel
                     {
                         // All rows of a sequence share one results label, so the grid groups them
                         // together.
-                        dt.Rows.Add(BootSequence.BuildRowFromHash(dt, BS.start, row, ctrlrName, NumEvents, BS.results, S, sortCmd, BS.ResynchEventSeen, BS.TerminationEventSeen));
+                        dt.Rows.Add(BootSequence.BuildRowFromHash(dt, BS.start, row, ctrlrName, NumEvents, BS.results, S, startTimeText, BS.ResynchEventSeen, BS.TerminationEventSeen));
                     }
                     foreach (Hashtable H in BS.otherEvents)
                     {
-                        dt.Rows.Add(BootSequence.BuildRowFromHash(dt, H, row, ctrlrName, NumEvents, BS.results, S, sortCmd, BS.ResynchEventSeen, BS.TerminationEventSeen));
+                        dt.Rows.Add(BootSequence.BuildRowFromHash(dt, H, row, ctrlrName, NumEvents, BS.results, S, startTimeText, BS.ResynchEventSeen, BS.TerminationEventSeen));
                     }
                     foreach (Hashtable H in BS.reasons)
                     {
-                        dt.Rows.Add(BootSequence.BuildRowFromHash(dt, H, row, ctrlrName, NumEvents, BS.results, S, sortCmd, BS.ResynchEventSeen, BS.TerminationEventSeen));
+                        dt.Rows.Add(BootSequence.BuildRowFromHash(dt, H, row, ctrlrName, NumEvents, BS.results, S, startTimeText, BS.ResynchEventSeen, BS.TerminationEventSeen));
                     }
                     if (BS.end != null)
                     {
-                        dt.Rows.Add(BootSequence.BuildRowFromHash(dt, BS.end, row, ctrlrName, NumEvents, BS.results, S, sortCmd, BS.ResynchEventSeen, BS.TerminationEventSeen));
+                        dt.Rows.Add(BootSequence.BuildRowFromHash(dt, BS.end, row, ctrlrName, NumEvents, BS.results, S, startTimeText, BS.ResynchEventSeen, BS.TerminationEventSeen));
                     }
 
                     row++;
