@@ -607,7 +607,7 @@ namespace NavAnalysis.Event.SystemLevel
                     {
                         // DCP1 FW starts with 5000, DCP2 FW starts with 0.
                         // 0704 FW is the culprit, returning '0704' for firmware level.
-                        i = int.Parse((string)r[DB_COL_FIRMWARE]) >= 5000 ? 4 : 2;
+                        i = int.Parse(fw) >= 5000 ? 4 : 2;
                     }
                     BS.BatteryStatus = new bool[i];
 
