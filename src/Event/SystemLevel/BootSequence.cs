@@ -392,7 +392,7 @@ namespace NavAnalysis.Event.SystemLevel
             // The controller column is read as a string, so a DBNull value in it throws here.
             string controller = (string)r[DB_COL_CONTROLLER];
 
-            // IAP DH4-08551 remove the 'M' from the controller ID, if we are showing the master.
+            // Remove the 'M' from the controller ID, if we are showing the master.
             // we have to do this so we have a concensus of the controller ID.
             if (controller.EndsWith(" M"))
             {
