@@ -139,8 +139,7 @@ namespace NavAnalysis.Event.SystemLevel
                             // extract the previous date/time value, and verify it is still in this group of events
                             if (currDateTime == -1)
                             {
-                                DateTime currDateTimeUtc = (DateTime)rowPrevEvent["Date/Time"];
-                                currDateTime = currDateTimeUtc.Ticks;
+                                currDateTime = ((DateTime)rowPrevEvent["Date/Time"]).Ticks;
                             }
                             long currDateTime2 = ((DateTime)rowPrevEvent["Date/Time"]).Ticks;
 
