@@ -428,7 +428,7 @@ namespace NavAnalysis.Event.SystemLevel
         private bool DetermineFailureStateFromText(string str)
         {
             bool ret = false;
-            string buildString;
+            string statusText;
 
             // Extract the substring for the status operator
             Match reg1 = stateSatusDecode.Match(str);
@@ -437,23 +437,23 @@ namespace NavAnalysis.Event.SystemLevel
             if ((str.IndexOf("Link went down") != -1) ||
                 (str.IndexOf("Phy went down") != -1))
             {
-                buildString = "Failed";
+                statusText = "Failed";
             }
             else if (reg1.Success)
             {
-                buildString = ((!String.IsNullOrEmpty(reg1.Groups["state"].Value)) ? reg1.Groups["state"].Value : reg1.Groups["newStatus"].Value);
+                statusText = ((!String.IsNullOrEmpty(reg1.Groups["state"].Value)) ? reg1.Groups["state"].Value : reg1.Groups["newStatus"].Value);
             }
             else if (reg2.Success)
             {
-                buildString = ((!String.IsNullOrEmpty(reg2.Groups["current"].Value)) ? reg2.Groups["current"].Value : reg2.Groups["last"].Value);
+                statusText = ((!String.IsNullOrEmpty(reg2.Groups["current"].Value)) ? reg2.Groups["current"].Value : reg2.Groups["last"].Value);
             }
             else
             {
-                buildString = str;
+                statusText = str;
             }
-            Match m = failureDecode.Match(buildString);
+            Match m = failureDecode.Match(statusText);
             // Retry-success text can contain failure words, so it is explicitly exempted.
-            if (m.Success && buildString.IndexOf("successfully retried") == -1)
+            if (m.Success && statusText.IndexOf("successfully retried") == -1)
             {
                  ret = true;
             }
@@ -473,10 +473,10 @@ namespace NavAnalysis.Event.SystemLevel
             ret.Add(tagDateTime, bootDt);
             ret.Add(tagSequenceNum, bootSeqNum);
             ret.Add(tagFirstRow, rowNum);
-            int mdlNum = desc.ToUpper().IndexOf("HSV");
-            if (mdlNum != -1)
+            int modelIndex = desc.ToUpper().IndexOf("HSV");
+            if (modelIndex != -1)
             {
-                ret.Add(tagControllerModel, desc.Substring(mdlNum, 6));
+                ret.Add(tagControllerModel, desc.Substring(modelIndex, 6));
             }
             return ret;
         }
@@ -506,7 +506,7 @@ namespace NavAnalysis.Event.SystemLevel
         /// "Battery2". A later event for the same key overwrites the earlier one, which leaves the
         /// last reported status.
         /// </summary>
-        private void UpdateElements(IDictionary T, string element, string position, string status, int seqNum, DateTime dt)
+        private void UpdateElements(IDictionary elements, string element, string position, string status, int seqNum, DateTime dt)
         {
             Hashtable eleHash = BuildElementRef(status, dt, seqNum);
 
@@ -514,7 +514,7 @@ namespace NavAnalysis.Event.SystemLevel
             // that need to be pulled from status text or are known otherwise
             if (!String.IsNullOrEmpty(position))
             {
-                T[element + position] = eleHash;
+                elements[element + position] = eleHash;
                 return;
             }
             else
@@ -522,7 +522,7 @@ namespace NavAnalysis.Event.SystemLevel
                 // Handle controller, ROHS and management modules
                 if ((element == tagController) || (element == tagROHS) || (element == tagManagementModule))
                 {
-                    T[element] = eleHash;
+                    elements[element] = eleHash;
                     return;
                 }
                 // Handle network switch - only provided with reporting controller number
@@ -532,7 +532,7 @@ namespace NavAnalysis.Event.SystemLevel
                     Regex regex = new Regex(@"Reporting Cntrl\s*:\s*(?<num>\d+)", RegexOptions.IgnoreCase);
                     Match m = regex.Match(status);
                     position = (m.Success ? m.Groups["num"].ToString() : "?");
-                    T[element + position] = eleHash;
+                    elements[element + position] = eleHash;
                     return;
                 }
                 // Handle temperature sensors - must decode position
@@ -549,11 +549,11 @@ namespace NavAnalysis.Event.SystemLevel
                         Match m2 = regex2.Match(status);
                         position = (m2.Success ? m2.Groups["label"].ToString().ToUpper() : String.Empty);
                     }
-                    T[element + position] = eleHash;
+                    elements[element + position] = eleHash;
                     return;
                 }
                 // Shouldn't happen - need to find a match for any other elements somehow
-                IDictionaryEnumerator eleEnum = T.GetEnumerator();
+                IDictionaryEnumerator eleEnum = elements.GetEnumerator();
                 ArrayList keyMatches = new ArrayList();
                 while (eleEnum.MoveNext())
                 {
@@ -564,18 +564,18 @@ namespace NavAnalysis.Event.SystemLevel
                 }
                 foreach (string key in keyMatches)
                 {
-                    T[key] = eleHash;
+                    elements[key] = eleHash;
                 }
             }
         }
 
-        private void DecodeSignifcantData(IDictionary T, string elementType, string position, int seqNum, DateTime dt, string description, string reason, string extra)
+        private void DecodeSignifcantData(IDictionary elements, string elementType, string position, int seqNum, DateTime dt, string description, string reason, string extra)
         {
             #region RoHS
             //multiple match for RoHS, event 83-30 is before event, 03_0F before StatusUpdate
             if (reason.IndexOf(tagROHS) != -1)
             {
-                UpdateElements(T, elementType, position, reason, seqNum, dt);
+                UpdateElements(elements, elementType, position, reason, seqNum, dt);
                 return;
             }
             #endregion
@@ -586,19 +586,19 @@ namespace NavAnalysis.Event.SystemLevel
                 // Skips the ";" and the single space after it. If there is no ";", IndexOf returns
                 // -1 and the status starts at the second character.
                 string str = description.Substring(description.IndexOf(";") + 2);
-                UpdateElements(T, elementType, position, str, seqNum, dt);
+                UpdateElements(elements, elementType, position, str, seqNum, dt);
                 return;
             }
             if (description.ToUpper().IndexOf(eventCodeLinkDown) != -1)
             {
                 string str = String.Format("Link went down; {0}", reason);
-                UpdateElements(T, elementType, position, str, seqNum, dt);
+                UpdateElements(elements, elementType, position, str, seqNum, dt);
                 return;
             }
             if (description.ToUpper().IndexOf(eventCodeLinkUp) != -1)
             {
                 string str = String.Format("Link came up;  {0}", reason);
-                UpdateElements(T, elementType, position, str, seqNum, dt);
+                UpdateElements(elements, elementType, position, str, seqNum, dt);
                 return;
             }
             if (description.ToUpper().IndexOf(eventCodePhyTransition) != -1)
@@ -610,7 +610,7 @@ namespace NavAnalysis.Event.SystemLevel
                     // Each phy gets its own key, for example position "3" and phy 1 gives "3 -
                     // Phy1". Transitions with no phy number are ignored.
                     position += String.Format(" - Phy{0}", m.Groups["phy"].Value);
-                    UpdateElements(T, elementType, position, reason, seqNum, dt);
+                    UpdateElements(elements, elementType, position, reason, seqNum, dt);
                     return;
                 }
                 return;
@@ -622,25 +622,25 @@ namespace NavAnalysis.Event.SystemLevel
             // case since it matched the broader cases first.
             if (reason.IndexOf("-->") != -1)
             {
-                UpdateElements(T, elementType, position, reason, seqNum, dt);
+                UpdateElements(elements, elementType, position, reason, seqNum, dt);
                 return;
             }
             if (extra.IndexOf("-->") != -1)
             {
-                UpdateElements(T, elementType, position, extra, seqNum, dt);
+                UpdateElements(elements, elementType, position, extra, seqNum, dt);
                 return;
             }
             // From sub-event 1400/1401 (SEMA containers), fifth entry is appropriate - it's condition transition string
             if (description.IndexOf("83") == 0)
             {
-                UpdateElements(T, elementType, position, reason, seqNum, dt);
+                UpdateElements(elements, elementType, position, reason, seqNum, dt);
                 return;
             }
             #endregion
             #region Reason if 0C event, should be forced to the condition field only if 0E - if it was from 83 or 03 we'd never get here.
             // If reason is used first, decode the ";" separated reason field
             StringBuilder sb = new StringBuilder();
-            Hashtable T1 = new Hashtable(10);
+            Hashtable statusByNumber = new Hashtable(10);
 
             // Builds the status text for each numbered element in the reason field. Several
             // segments for the same number are concatenated, and the untyped text is appended
@@ -697,23 +697,23 @@ namespace NavAnalysis.Event.SystemLevel
                     // cache battery temps and don't belong in the temperature sensor list
                     if ((elementType != tagTemperature1) || (!m1.Groups["data"].Value.StartsWith("Celsius")))
                     {
-                        T1[devNum] = T1[devNum] + devStatus;
+                        statusByNumber[devNum] = statusByNumber[devNum] + devStatus;
                     }
                 }
             }
             // Output decoded elements into temporary hashtable if any are discovered
-            if (T1.Keys.Count != 0)
+            if (statusByNumber.Keys.Count != 0)
             {
-                foreach (string ele in T1.Keys)
+                foreach (string ele in statusByNumber.Keys)
                 {
-                    UpdateElements(T, elementType, ele, T1[ele] + sb.ToString(), seqNum, dt);
+                    UpdateElements(elements, elementType, ele, statusByNumber[ele] + sb.ToString(), seqNum, dt);
                 }
             }
             // In the case of over-temperature events there is no number identifier for element code, so just
             // update the contents with what we have.
             else
             {
-                UpdateElements(T, elementType, position, reason, seqNum, dt);
+                UpdateElements(elements, elementType, position, reason, seqNum, dt);
             }
             #endregion
         }
