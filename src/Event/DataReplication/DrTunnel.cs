@@ -231,7 +231,7 @@ namespace NavAnalysis.Event.DataReplication {
 							isPoll = true;
 						}
 						catch {
-							row[9] = "Exception";
+							row[(int)TunnelColumns.Extra] = "Exception";
 						}
 					} else {
 						pollPeerID = reader["WWID"].ToString().Trim();
@@ -291,7 +291,7 @@ namespace NavAnalysis.Event.DataReplication {
 				bool swapped = GetPair(pairList, ref tmpPeerID, ref pollPeerID);
 				sb.Remove(0, sb.Length);
 				sb.AppendFormat("Local ({0}) - Peer ({1})", tmpPeerID, pollPeerID);
-				row[0] = sb.ToString();
+				row[(int)TunnelColumns.EvaSystem] = sb.ToString();
 				if (!swapped && !isHostPortError) {
 					_summary.AddPair(sb.ToString());
 				}
@@ -307,13 +307,13 @@ namespace NavAnalysis.Event.DataReplication {
 				} else {
 					sb.AppendFormat((!swapped) ? "Local ({0}/{1}) - Peer ({2})" : "Peer ({0}/{1}) - Local ({2})", controllerEvaUpper, port, GetPort(reader["WWID"].ToString().Trim()));
 				}
-				row[1] = sb.ToString();
+				row[(int)TunnelColumns.Tunnel] = sb.ToString();
 				tmpLocal = tmpPeerID;
 
 				if (!isHostPortError) {
 					// needAddEvent becomes true only for closures; host port errors keep the value
 					// left by the previous replication row.
-					needAddEvent = EventAction(reader["Description"].ToString().ToLower().Trim(), ref row[6]);
+					needAddEvent = EventAction(reader["Description"].ToString().ToLower().Trim(), ref row[(int)TunnelColumns.Action]);
 				}
 				if (needAddEvent && !isHostPortError) {
 					DateTime side;
@@ -323,11 +323,11 @@ namespace NavAnalysis.Event.DataReplication {
 					// Collects buffered host port errors from the same port and controller within
 					// one minute either side of this closure.
 					foreach (object[] o in uniqueEntryList) {
-						side = Convert.ToDateTime(o[2]);
+						side = Convert.ToDateTime(o[(int)TunnelColumns.DateTime]);
 						timespan = main - side;
 						if (timespan.Duration().TotalMinutes > 1.0) {
 							continue;
-						} else if (!Equals(o[4], reader["Port"].ToString().Trim()) || !Equals(o[5], reader["Controller"].ToString().Trim())) {
+						} else if (!Equals(o[(int)TunnelColumns.Port], reader["Port"].ToString().Trim()) || !Equals(o[(int)TunnelColumns.Controller], reader["Controller"].ToString().Trim())) {
 							continue;
 						}
 						bufferList.Add(o);
@@ -505,7 +505,7 @@ namespace NavAnalysis.Event.DataReplication {
 
 			// The gap is shown as an absolute duration, so clock skew between the arrays never
 			// makes it negative.
-			row[9] = "Send/Recv Timespan (hh/mm/ss): " + diff.Duration();
+			row[(int)TunnelColumns.Extra] = "Send/Recv Timespan (hh/mm/ss): " + diff.Duration();
 			return true;
 		}
 		#endregion
@@ -541,8 +541,7 @@ namespace NavAnalysis.Event.DataReplication {
 
 		#region GetDrSystemUuid
 		/// <summary>
-		/// Column order sets both the grid layout and the row indexes used elsewhere: row[0] pair,
-		/// row[1] tunnel, row[6] Action, row[9] Extra.
+		/// Column order sets both the grid layout and the row indexes used elsewhere.
 		/// </summary>
 		private enum TunnelColumns {
 			[System.ComponentModel.Description("EVA Pair")]
