@@ -149,9 +149,9 @@ namespace NavAnalysis.Event.DataReplication {
 			Hashtable logEvaIDLookup = DrHelpers.GetLogEVAIDInfo;
 			DrHelpers.SystemInfo sysInfo;
 
-			string tmpLocal = string.Empty;
-			string tmpPeerStr = string.Empty;
-			string pollTimespanStr = string.Empty;
+			string lastLocalSystemId = string.Empty;
+			string lastPeerId = string.Empty;
+			string pollPeerController = string.Empty;
 			string eventCode;
 			string desc;
 
@@ -227,7 +227,7 @@ namespace NavAnalysis.Event.DataReplication {
 							// Characters 12 to 15 of the sender id, uppercased with " M" added,
 							// stand in for the peer's controller in the tunnel text; an id shorter
 							// than 16 characters throws and the row is marked "Exception".
-							pollTimespanStr = pollPeerID.Substring(12, 4).ToUpper() + " M";
+							pollPeerController = pollPeerID.Substring(12, 4).ToUpper() + " M";
 							isPoll = true;
 						}
 						catch {
@@ -270,27 +270,27 @@ namespace NavAnalysis.Event.DataReplication {
 							}
 						}
 					}
-					tmpPeerStr = pollPeerID;
+					lastPeerId = pollPeerID;
 				} else {
 					// Host port errors carry no peer, so they reuse the peer from the last
 					// replication row seen.
-					pollPeerID = tmpPeerStr;
+					pollPeerID = lastPeerId;
 				}
 
-				string tmpPeerID = DrHelpers.GetEvaSystem(controllerLocal);
+				string localSystemId = DrHelpers.GetEvaSystem(controllerLocal);
 				if (isHostPortError) {
 					if (String.IsNullOrEmpty(pollPeerID)) {
 						continue;
-					} else if (tmpPeerID == pollPeerID) {
-						pollPeerID = tmpLocal;
+					} else if (localSystemId == pollPeerID) {
+						pollPeerID = lastLocalSystemId;
 					}
 				}
 
 				// A reversed pair is normalised to the order it was first seen, so both directions
 				// fall into one grid group and count as one pair.
-				bool swapped = GetPair(pairList, ref tmpPeerID, ref pollPeerID);
+				bool swapped = GetPair(pairList, ref localSystemId, ref pollPeerID);
 				sb.Remove(0, sb.Length);
-				sb.AppendFormat("Local ({0}) - Peer ({1})", tmpPeerID, pollPeerID);
+				sb.AppendFormat("Local ({0}) - Peer ({1})", localSystemId, pollPeerID);
 				row[(int)TunnelColumns.EvaSystem] = sb.ToString();
 				if (!swapped && !isHostPortError) {
 					_summary.AddPair(sb.ToString());
@@ -303,12 +303,12 @@ namespace NavAnalysis.Event.DataReplication {
 				sb.Remove(0, sb.Length);
 				string controllerEvaUpper = controllerEva.ToUpper();
 				if (isPoll) {
-					sb.AppendFormat((!swapped) ? "Local ({0}/{1}) - Peer ({2}/FP?)" : "Peer ({0}/{1}) - Local ({2}/FP?)", controllerEvaUpper, port, pollTimespanStr);
+					sb.AppendFormat((!swapped) ? "Local ({0}/{1}) - Peer ({2}/FP?)" : "Peer ({0}/{1}) - Local ({2}/FP?)", controllerEvaUpper, port, pollPeerController);
 				} else {
 					sb.AppendFormat((!swapped) ? "Local ({0}/{1}) - Peer ({2})" : "Peer ({0}/{1}) - Local ({2})", controllerEvaUpper, port, GetPort(reader["WWID"].ToString().Trim()));
 				}
 				row[(int)TunnelColumns.Tunnel] = sb.ToString();
-				tmpLocal = tmpPeerID;
+				lastLocalSystemId = localSystemId;
 
 				if (!isHostPortError) {
 					// needAddEvent becomes true only for closures; host port errors keep the value
@@ -341,7 +341,7 @@ namespace NavAnalysis.Event.DataReplication {
 				} else if (needAddEvent) {
 					// The matched host port errors are placed right after the closure that pulled
 					// them in and counted as host port events.
-					_summary.AddTunnel(tmpPeerID + pollPeerID + controllerEva + port + GetPort(reader["WWID"].ToString().Trim()));
+					_summary.AddTunnel(localSystemId + pollPeerID + controllerEva + port + GetPort(reader["WWID"].ToString().Trim()));
 					eventList.Add(row);
 					foreach (object[] o in bufferList) {
 						_summary.FpErrorCount++;
@@ -350,7 +350,7 @@ namespace NavAnalysis.Event.DataReplication {
 					bufferList.Clear();
 					uniqueEntryList.Clear();
 				} else {
-					_summary.AddTunnel(tmpPeerID + pollPeerID + controllerEva + port + GetPort(reader["WWID"].ToString().Trim()));
+					_summary.AddTunnel(localSystemId + pollPeerID + controllerEva + port + GetPort(reader["WWID"].ToString().Trim()));
 					eventList.Add(row);
 				}
 			}
@@ -500,8 +500,8 @@ namespace NavAnalysis.Event.DataReplication {
 				index = reason.IndexOf(';');
 				receiveTime = reason.Substring(0, index).TrimStart();
 			}
-			DateTime receiveTimespan = Convert.ToDateTime(receiveTime);
-			TimeSpan diff = receiveTimespan - sendTimestamp;
+			DateTime receiveTimestamp = Convert.ToDateTime(receiveTime);
+			TimeSpan diff = receiveTimestamp - sendTimestamp;
 
 			// The gap is shown as an absolute duration, so clock skew between the arrays never
 			// makes it negative.
@@ -515,7 +515,7 @@ namespace NavAnalysis.Event.DataReplication {
 		/// Labels the Action cell and counts the event by the first keyword found in its
 		/// description; returns true only for closures.
 		/// </summary>
-		private bool EventAction(string action, ref object row) {
+		private bool EventAction(string action, ref object actionCell) {
 			bool isClose = false;
 			if (action.IndexOf("open") != -1) {
 				action = "Opened";
@@ -534,7 +534,7 @@ namespace NavAnalysis.Event.DataReplication {
 				_summary.OtherCount++;
 				action = "Others";
 			}
-			row = action;
+			actionCell = action;
 			return isClose;
 		}
 		#endregion
