@@ -214,21 +214,21 @@ namespace NavAnalysis.Event.DataReplication
                             // Columns 0 to 2 are overwritten by the DrColumns order: system, group
                             // id, mode. At this point they hold the values known before this
                             // event.
-                            values[1] = info.uuid = dr;
-                            values[0] = info.localSystem;
-                            values[2] = info.mode;
+                            values[(int)DrColumns.DrGrpUUID] = info.uuid = dr;
+                            values[(int)DrColumns.LocalSystem] = info.localSystem;
+                            values[(int)DrColumns.Mode] = info.mode;
                             switch ((DrEvent)eventType)
                             {
                                 case DrEvent.DrCreated:
                                     // Mode is taken from Reason first; when Reason names neither
                                     // role, Extra is tried.
                                     info.mode = DrHelpers.GetMode(((string)reader["Reason"]));
-                                    if (info.mode != UNKNOWN) { values[2] = info.mode; }
-                                    else { info.mode = DrHelpers.GetMode((string)reader["Extra"]); values[2] = info.mode; }
+                                    if (info.mode != UNKNOWN) { values[(int)DrColumns.Mode] = info.mode; }
+                                    else { info.mode = DrHelpers.GetMode((string)reader["Extra"]); values[(int)DrColumns.Mode] = info.mode; }
                                     if (!_drTable.Contains(dr))
                                     {
                                         info.localSystem = DrHelpers.GetEvaSystem(dr);
-                                        values[0] = info.localSystem;
+                                        values[(int)DrColumns.LocalSystem] = info.localSystem;
                                         _drTable.Add(dr, info);
                                     }
                                     else
@@ -237,7 +237,7 @@ namespace NavAnalysis.Event.DataReplication
                                     }
                                     StringBuilder link1 = new StringBuilder();
                                     link1.AppendFormat("{0} Analysis-{1}", ((DRLog)_drLogObject).RoutineName, dr);
-                                    values[3] = link1.ToString();
+                                    values[(int)DrColumns.HiddenLink] = link1.ToString();
                                     break;
                                 case DrEvent.PeerSystemFound:
                                     string g1 = (string)reader["UUID3"].ToString().Trim();
@@ -250,7 +250,7 @@ namespace NavAnalysis.Event.DataReplication
                                     else
                                     {
                                         info.localSystem = DrHelpers.GetEvaSystem(dr);
-                                        values[0] = info.localSystem;
+                                        values[(int)DrColumns.LocalSystem] = info.localSystem;
                                         _drTable.Add(dr, info);
                                     }
                                     // Peer-system-found events only update the group's remote
@@ -280,14 +280,14 @@ namespace NavAnalysis.Event.DataReplication
                                     else
                                     {
                                         info.localSystem = DrHelpers.GetEvaSystem(dr);
-                                        values[0] = info.localSystem;
+                                        values[(int)DrColumns.LocalSystem] = info.localSystem;
                                         _drTable.Add(dr, info);
                                     }
                                     break;
                                 case DrEvent.DrDeleted:
                                     link1 = new StringBuilder();
                                     link1.AppendFormat("{0} Analysis-{1}", ((DRLog)_drLogObject).RoutineName, dr);
-                                    values[3] = link1.ToString();
+                                    values[(int)DrColumns.HiddenLink] = link1.ToString();
                                     break;
                                 case DrEvent.MemberAdded:
                                 case DrEvent.MemberRemoved:
@@ -296,7 +296,7 @@ namespace NavAnalysis.Event.DataReplication
                                     // otherwise no partner can exist.
                                     if (summary.nEVASystem.Count > 1 && info.commonUUID != UNKNOWN) { UpdateDrGroup(ref info); }
 
-                                    values[2] = info.mode;
+                                    values[(int)DrColumns.Mode] = info.mode;
                                     if (_drTable.Contains(dr))
                                         _drTable[dr] = info;
                                     String storageSnap = AnalysisHelpers.GetUUIDFromDataColumn(reader["Extra"].ToString(),
@@ -305,14 +305,14 @@ namespace NavAnalysis.Event.DataReplication
                                     {
                                         link1 = new StringBuilder();
                                         link1.AppendFormat("{0} Analysis-{1}", ((VDiskReport)_vDiskObject).RoutineName, ((ScvdLdTable)_scvdLdTable[storageSnap]).LogicalDiskEntry);
-                                        values[3] = link1.ToString();
+                                        values[(int)DrColumns.HiddenLink] = link1.ToString();
                                     }
                                     break;
                                 case DrEvent.Failover:
                                     String modeStr = info.mode = DrHelpers.GetMode(reader["Reason"].ToString().Trim());
                                     if (_drTable.Contains(dr))
                                     {
-                                        values[2] = info.mode;
+                                        values[(int)DrColumns.Mode] = info.mode;
                                         ArrayList array = info.events;
                                         // df holds the last non-empty Firmware value read, so the
                                         // firmware check uses whatever row set it most recently,
@@ -320,21 +320,21 @@ namespace NavAnalysis.Event.DataReplication
                                         for (int i = 0; i < array.Count && df < 6000; i++)
                                         {
                                             object[] obj = (object[])info.events[i];
-                                            if ((string)obj[2] == UNKNOWN)
+                                            if ((string)obj[(int)DrColumns.Mode] == UNKNOWN)
                                             {
                                                 // Events recorded before the group's role was known
                                                 // get the opposite of the failover mode, since the
                                                 // failover reason names the role after the switch;
                                                 // this runs only while the parsed firmware number is
                                                 // below 6000.
-                                                obj[2] = modeStr == "Source" ? "Destination" : "Source";
+                                                obj[(int)DrColumns.Mode] = modeStr == "Source" ? "Destination" : "Source";
                                             }
                                         }
                                         _drTable[dr] = info;
                                     }
                                     else
                                     {
-                                        values[2] = modeStr;
+                                        values[(int)DrColumns.Mode] = modeStr;
                                     }
                                     break;
                                 case DrEvent.RoleTransitionSource:
@@ -343,7 +343,7 @@ namespace NavAnalysis.Event.DataReplication
                                     // back-filled before the new mode is set.
                                     UpdateMode(dr, "Destination");
                                     info.mode = "Source";
-                                    values[2] = info.mode;
+                                    values[(int)DrColumns.Mode] = info.mode;
                                     if (_drTable.Contains(dr)) _drTable[dr] = info;
                                     break;
                                 case DrEvent.RoleTransitionDest:
@@ -351,7 +351,7 @@ namespace NavAnalysis.Event.DataReplication
                                     // are back-filled as Source.
                                     UpdateMode(dr, "Source");
                                     info.mode = "Destination";
-                                    values[2] = info.mode;
+                                    values[(int)DrColumns.Mode] = info.mode;
                                     if (_drTable.Contains(dr)) _drTable[dr] = info;
                                     break;
                                 default:
@@ -364,7 +364,7 @@ namespace NavAnalysis.Event.DataReplication
                             if (!_drTable.Contains(dr))
                             {
                                 info.localSystem = DrHelpers.GetEvaSystem(dr);
-                                values[0] = info.localSystem;
+                                values[(int)DrColumns.LocalSystem] = info.localSystem;
                                 _drTable.Add(dr, info);
                             }
                             // Adds the row to the stored list; ArrayList is a reference type, so
@@ -434,7 +434,7 @@ namespace NavAnalysis.Event.DataReplication
                 table.Columns.Add(key, type);
                 // Index 3, the analysis link, and index 9, Alerts, are present in the data but
                 // hidden from the grid.
-                if (imp == 3 || imp == 9)
+                if (imp == (int)DrColumns.HiddenLink || imp == (int)DrColumns.Alerts)
                     table.Columns[imp].ColumnMapping = MappingType.Hidden;
             }
             foreach (Object[] temp in rowValueList)
@@ -487,8 +487,8 @@ namespace NavAnalysis.Event.DataReplication
             remote.AppendFormat("({0}) {1} ({2})", info.uuid, info.mode == "Source" ? "->" : "<-", info.remoteDr);
             for (int i = 0; i < info.events.Count; i++)
             {
-                ((object[])info.events[i])[0] = local.ToString();
-                ((object[])info.events[i])[1] = remote.ToString();
+                ((object[])info.events[i])[(int)DrColumns.LocalSystem] = local.ToString();
+                ((object[])info.events[i])[(int)DrColumns.DrGrpUUID] = remote.ToString();
             }
             list.AddRange(info.events);
             // The partner's events follow a marker row and carry this group's labels, so both
@@ -497,16 +497,16 @@ namespace NavAnalysis.Event.DataReplication
             if (_drTable.Contains(info.remoteDr))
             {
                 object[] values = new object[Enum.GetValues(typeof(DrColumns)).Length];
-                values[0] = local.ToString();
-                values[1] = remote.ToString();
-                values[2] = ">>> Remote events >>>";
+                values[(int)DrColumns.LocalSystem] = local.ToString();
+                values[(int)DrColumns.DrGrpUUID] = remote.ToString();
+                values[(int)DrColumns.Mode] = ">>> Remote events >>>";
                 list.Add(values);
                 ArrayList array = ((DRInfo)_drTable[info.remoteDr]).events;
                 for (int i = 0; i < array.Count; i++)
                 {
                     object[] values1 = new object[Enum.GetValues(typeof(DrColumns)).Length];
-                    values1[0] = local.ToString();
-                    values1[1] = remote.ToString();
+                    values1[(int)DrColumns.LocalSystem] = local.ToString();
+                    values1[(int)DrColumns.DrGrpUUID] = remote.ToString();
                     // Bounded by values.Length, which is the column count, so every column after
                     // the two labels is copied.
                     for (int j = 2; j < values.Length; j++)
@@ -529,9 +529,9 @@ namespace NavAnalysis.Event.DataReplication
                 object[] e = (object[])array[i];
                 // Stops at the first event that already has a known mode, so only the leading run
                 // of Unknown events is relabelled; later Unknown events keep their value.
-                if (string.Compare((string)e[2], UNKNOWN, true) != 0)
+                if (string.Compare((string)e[(int)DrColumns.Mode], UNKNOWN, true) != 0)
                     return;
-                e[2] = mode;
+                e[(int)DrColumns.Mode] = mode;
             }
         }
 
@@ -562,7 +562,7 @@ namespace NavAnalysis.Event.DataReplication
                     for (int i = 0; i < temp.events.Count && update != false; i++)
                     {
                         object[] temp1 = (object[])temp.events[i];
-                        temp1[0] = temp.localSystem; temp1[2] = temp.mode;
+                        temp1[(int)DrColumns.LocalSystem] = temp.localSystem; temp1[(int)DrColumns.Mode] = temp.mode;
                     }
                     _drTable[de.Key] = temp;
                     break;
