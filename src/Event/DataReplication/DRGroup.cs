@@ -159,7 +159,7 @@ namespace NavAnalysis.Event.DataReplication
             }
             DRInfo info;
             Array columns = Enum.GetValues(typeof(DrColumns));
-            uint df = 0;
+            uint firmware = 0;
             while (reader.Read())
             {
                 String descriptionValue = (String)reader["Description"];
@@ -176,12 +176,12 @@ namespace NavAnalysis.Event.DataReplication
                     {
                         object[] values = new object[columns.Length];
                         if (!String.IsNullOrEmpty(reader["Firmware"] as string))
-                            df = Convert.ToUInt32((string)reader["Firmware"]);
-                        for (int imp = 0; imp < values.Length; imp++)
+                            firmware = Convert.ToUInt32((string)reader["Firmware"]);
+                        for (int i = 0; i < values.Length; i++)
                         {
-                            string colHeader = AnalysisHelpers.GetEnumDesc((DrColumns)columns.GetValue(imp));
+                            string colHeader = AnalysisHelpers.GetEnumDesc((DrColumns)columns.GetValue(i));
                             if (schemaTable.ContainsKey(colHeader))
-                                values[imp] = reader[colHeader].ToString().Trim();
+                                values[i] = reader[colHeader].ToString().Trim();
                         }
                         UInt32 eventType = Convert.ToUInt32(eventCode, 16);
                         String dr = reader["WWID"].ToString().Trim();
@@ -240,9 +240,9 @@ namespace NavAnalysis.Event.DataReplication
                                     values[(int)DrColumns.HiddenLink] = link1.ToString();
                                     break;
                                 case DrEvent.PeerSystemFound:
-                                    string g1 = (string)reader["UUID3"].ToString().Trim();
-                                    if (AnalysisHelpers.IsStorageSystem(g1))
-                                        info.remoteSystem = g1;
+                                    string peerSystem = reader["UUID3"].ToString().Trim();
+                                    if (AnalysisHelpers.IsStorageSystem(peerSystem))
+                                        info.remoteSystem = peerSystem;
                                     if (_drTable.Contains(dr))
                                     {
                                         _drTable[dr] = info;
@@ -259,15 +259,15 @@ namespace NavAnalysis.Event.DataReplication
                                 case DrEvent.FullCopyComplete:
                                     String uuid = AnalysisHelpers.GetUUIDFromDataColumn((string)reader["Extra"], "data replication group: ");
                                     info.commonUUID = uuid;
-                                    g1 =
+                                    peerSystem =
                                         AnalysisHelpers.GetUUIDFromDataColumn((string)reader["Extra"],
                                                                                 "data replication destination storage system: ");
-                                    if (!AnalysisHelpers.IsStorageSystem(g1))
+                                    if (!AnalysisHelpers.IsStorageSystem(peerSystem))
                                     {
-                                        g1 = reader["WWID"].ToString().Trim();
-                                        if (!AnalysisHelpers.IsStorageSystem(g1)) { g1 = reader["UUID3"].ToString().Trim(); }
+                                        peerSystem = reader["WWID"].ToString().Trim();
+                                        if (!AnalysisHelpers.IsStorageSystem(peerSystem)) { peerSystem = reader["UUID3"].ToString().Trim(); }
                                     }
-                                    if (AnalysisHelpers.IsStorageSystem(g1)) info.remoteSystem = g1;
+                                    if (AnalysisHelpers.IsStorageSystem(peerSystem)) info.remoteSystem = peerSystem;
                                     if (_drTable.Contains(dr))
                                     {
                                         // The partner is searched for only the first time; once
@@ -314,10 +314,10 @@ namespace NavAnalysis.Event.DataReplication
                                     {
                                         values[(int)DrColumns.Mode] = info.mode;
                                         ArrayList array = info.events;
-                                        // df holds the last non-empty Firmware value read, so the
+                                        // firmware holds the last non-empty Firmware value read, so the
                                         // firmware check uses whatever row set it most recently,
                                         // not necessarily this group's row.
-                                        for (int i = 0; i < array.Count && df < 6000; i++)
+                                        for (int i = 0; i < array.Count && firmware < 6000; i++)
                                         {
                                             object[] obj = (object[])info.events[i];
                                             if ((string)obj[(int)DrColumns.Mode] == UNKNOWN)
@@ -418,9 +418,9 @@ namespace NavAnalysis.Event.DataReplication
             args.ds.DataSetName = String.Format("Analysis: {0}", DRGroup.routineName);
             DataTable table = args.ds.Tables.Add(DRGroup.routineName);
             Array columns = Enum.GetValues(typeof(DrColumns));
-            for (int imp = 0; imp < columns.Length; imp++)
+            for (int i = 0; i < columns.Length; i++)
             {
-                DrColumns c = (DrColumns)columns.GetValue(imp);
+                DrColumns c = (DrColumns)columns.GetValue(i);
                 string key = AnalysisHelpers.GetEnumDesc(c);
                 Type type;
                 // Date/Time and Seq # get typed columns so the grid sorts them by value; every
@@ -434,8 +434,8 @@ namespace NavAnalysis.Event.DataReplication
                 table.Columns.Add(key, type);
                 // Index 3, the analysis link, and index 9, Alerts, are present in the data but
                 // hidden from the grid.
-                if (imp == (int)DrColumns.HiddenLink || imp == (int)DrColumns.Alerts)
-                    table.Columns[imp].ColumnMapping = MappingType.Hidden;
+                if (i == (int)DrColumns.HiddenLink || i == (int)DrColumns.Alerts)
+                    table.Columns[i].ColumnMapping = MappingType.Hidden;
             }
             foreach (Object[] temp in rowValueList)
             {
