@@ -276,9 +276,8 @@ namespace NavAnalysis.Event.DataReplication
 
                             StringBuilder linkBuilder = new StringBuilder();
                             linkBuilder.AppendFormat("{0} Analysis-{1}", ((DRGroup)this._drGroupObject).RoutineName, drGroupUuid);
-                            // Column 3 is the hidden analysis link; it names the DRGroup analysis
-                            // and this group.
-                            data[3] = linkBuilder.ToString();
+                            // The hidden analysis link names the DRGroup analysis and this group.
+                            data[(int)LogColumns.HiddenDrGroup] = linkBuilder.ToString();
                             // The held UUID is used up by one creation event so a later group
                             // cannot take it.
                             uuid = string.Empty;
@@ -398,9 +397,8 @@ namespace NavAnalysis.Event.DataReplication
                         break;
                 }
 
-                // Index 3 is the Analysis Link column; it is hidden so the link is kept with the
-                // row but not shown.
-                if (i == 3)
+                // The Analysis Link column is hidden so the link is kept with the row but not shown.
+                if (i == (int)LogColumns.HiddenDrGroup)
                 {
                     analysis.Columns.Add(columnName, columnDataType);
                     analysis.Columns[i].ColumnMapping = MappingType.Hidden;
