@@ -432,8 +432,8 @@ namespace NavAnalysis.Event.DataReplication
                 else
                     type = typeof(string);
                 table.Columns.Add(key, type);
-                // Index 3, the analysis link, and index 9, Alerts, are present in the data but
-                // hidden from the grid.
+                // The analysis link and Alerts columns are present in the data but hidden from
+                // the grid.
                 if (i == (int)DrColumns.HiddenLink || i == (int)DrColumns.Alerts)
                     table.Columns[i].ColumnMapping = MappingType.Hidden;
             }
