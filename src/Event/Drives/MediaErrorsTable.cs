@@ -157,8 +157,7 @@ namespace NavAnalysis.Event.Drives
             {
                 // Keys for a SortedList can be read by index without copying.
                 string inKey = keys[iIndex];
-                // This uses '|' directly; it must stay equal to KEY_DELIMITER.
-                int index = inKey.IndexOf('|');
+                int index = inKey.IndexOf(KEY_DELIMITER);
                 // For the key "2-5 (abc)|0000a1b2", this gives drive "2-5 (abc)" and LBA
                 // "0000a1b2".
                 sDrive = inKey.Substring(0, index);
