@@ -20,8 +20,8 @@ namespace NavAnalysis.Event.Drives
         private const string columnNameMultiple = "Seq #-";
         private const string columnNameAction = "Action";
 
-        private readonly string[] readEvents = { "0936000e", // DISK_PORT_LOOP_DISCOVERED
-                                                 "093e420e" }; // DISK_PORT_LOOP_DISAPPEARED
+        private readonly string[] readEvents = { eventCodeDriveDiscovered,
+                                                 eventCodeDriveDisappeared };
 
         private readonly string[] loadColumns = { "Event Code",
                                                   "Seq #",
