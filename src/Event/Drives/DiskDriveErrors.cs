@@ -159,7 +159,7 @@ namespace NavAnalysis.Event.Drives
             dt.Columns.Add(COL_DISKID, System.Type.GetType("System.String"));
 
             int relevantCount = 0;
-            int informationalCount = 0;
+            int noteworthyCount = 0;
             Regex regIgnoreHead = new Regex("^(?<code>[0-9a-fA-F]+)");
             // Takes the 16 hex digits that follow "Physical disk drive:" in the extra text. If
             // there is no match, the disk ID is left empty.
@@ -227,10 +227,7 @@ namespace NavAnalysis.Event.Drives
                         }
                         else
                         {
-                            // This counter counts the non-informational codes, which the summary
-                            // reports as "noteworthy". Informational rows are shown but not
-                            // counted.
-                            informationalCount++;
+                            noteworthyCount++;
                         }
 
                         ProcessEvent = true;
@@ -257,7 +254,7 @@ namespace NavAnalysis.Event.Drives
 
             // If every returned row was informational or was dropped, the summary says "No events
             // found" even though the grid has rows.
-            if (relevantCount == 0 && informationalCount == 0)
+            if (relevantCount == 0 && noteworthyCount == 0)
             {
                 args.results = String.Format("{0} Summary:\r\n  No events found.\r\n", routineName);
             }
@@ -266,7 +263,7 @@ namespace NavAnalysis.Event.Drives
                 // Build the results out.
                 args.results = String.Format("{0} Summary:\r\n", routineName);
                 args.results += String.Format("  Found {0} events with relevant check conditions.\r\n", relevantCount);
-                args.results += String.Format("  Found {0} events with noteworthy event codes.\r\n", informationalCount);
+                args.results += String.Format("  Found {0} events with noteworthy event codes.\r\n", noteworthyCount);
             }
 
             // Account for the SAW_DOC
