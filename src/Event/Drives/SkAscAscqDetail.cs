@@ -32,7 +32,7 @@ namespace NavAnalysis.Event.Drives
             Hashtable drives = new Hashtable();
             StringBuilder sbSql = new StringBuilder(2048);
             StringBuilder sbSummary = new StringBuilder(4096);
-            bool displayFwVersion = false;      // Flag used to indicate a column is displayed.
+            bool displaySerialNum = false;      // Flag used to indicate a column is displayed.
             bool displayIssueType = false;      // Flag used to indicate a column is displayed.
             bool displayExtraDate = false;      // Flag used to indicate a column is displayed.
             int failureCount = 0;               // Count of how many drives had an automatic alert condition.
@@ -41,11 +41,11 @@ namespace NavAnalysis.Event.Drives
             ArrayList monthList = new ArrayList();  // Contains all the months DateTimes for this analysis.
 
             // Determine how far back to examine data.
-            string initialRoundStage;
+            string unused;
             DateTime tableDate, firstQueryDate;
             DateTime analysisEndDate, analysisStartDate;
-            if (args.dbHandle.TableGet(args.eventTable, out initialRoundStage, out tableDate, out firstQueryDate, out analysisEndDate,
-                                        out initialRoundStage, out initialRoundStage, out initialRoundStage, out initialRoundStage, out initialRoundStage))
+            if (args.dbHandle.TableGet(args.eventTable, out unused, out tableDate, out firstQueryDate, out analysisEndDate,
+                                        out unused, out unused, out unused, out unused, out unused))
             {
                 // An end date more than a day ahead of the local clock is clamped to now.
                 TimeSpan tsTemp = analysisEndDate - DateTime.Now;
@@ -127,7 +127,7 @@ namespace NavAnalysis.Event.Drives
                     DriveData dd = InitializeDriveDataObject(driveProps, wwid);
                     if (!string.IsNullOrEmpty(dd.SerialNum))
                     {
-                        displayFwVersion = true;
+                        displaySerialNum = true;
                     }
                     drives[wwid] = dd;
                 }
@@ -163,7 +163,7 @@ namespace NavAnalysis.Event.Drives
                         drives[wwid] = dd;
                         if (!string.IsNullOrEmpty(dd.SerialNum))
                         {
-                            displayFwVersion = true;
+                            displaySerialNum = true;
                         }
                     }
                     // Save position.
@@ -339,7 +339,7 @@ namespace NavAnalysis.Event.Drives
                     sbSql.AppendFormat("; {0}", dd.FwVersion);
                 }
                 // The serial number is shown only when at least one drive had one.
-                if (displayFwVersion && !string.IsNullOrEmpty(dd.SerialNum))
+                if (displaySerialNum && !string.IsNullOrEmpty(dd.SerialNum))
                 {
                     sbSql.AppendFormat("; SN: {0}", dd.SerialNum);
                 }
@@ -384,7 +384,7 @@ namespace NavAnalysis.Event.Drives
                     }
                     // Display all appropriate counts.
                     Hashtable monthCounts = new Hashtable(monthList.Count);
-                    int results;
+                    int total;
                     foreach (string skAscAscq in dd.ChkConds.Keys)
                     {
                         // Each check-condition code gets its own detail row that copies the
@@ -407,7 +407,7 @@ namespace NavAnalysis.Event.Drives
                         int month = ((DateTime)chkConds[0]).Month;
                         int year = ((DateTime)chkConds[0]).Year;
                         string monthStr = ((DateTime)chkConds[0]).ToString(dateFormat);
-                        results = 0;
+                        total = 0;
                         foreach (DateTime dt in chkConds)
                         {
                             if (dt.Month == month && dt.Year == year)
@@ -419,7 +419,7 @@ namespace NavAnalysis.Event.Drives
                                 // Closes the previous month's run: adds it to the row total, to
                                 // this row's month cell, and to the drive's per-month totals for
                                 // the header row.
-                                results += count;
+                                total += count;
                                 // Add current info to detail line.
                                 trow[monthStr] = count;
                                 // Add current info to month totals.
@@ -440,7 +440,7 @@ namespace NavAnalysis.Event.Drives
                                 count = 1;
                             }
                         }
-                        results += count;
+                        total += count;
                         // Add current info to detail line.
                         if (!dgTable.Columns.Contains(monthStr))
                         {
@@ -458,21 +458,21 @@ namespace NavAnalysis.Event.Drives
                             monthCounts[monthStr] = count;
                         }
                         // Add current info to detail line.  We could calcaulte this off the month totals, however if a month should be omitted, then the result would be wrong.
-                        trow[columnTotalCount] = results;
+                        trow[columnTotalCount] = total;
 
                         // Put this detail line into the table.
                         dgTable.Rows.Add(trow);
                     }
 
                     // Add the month totals to the header line.
-                    results = 0;
+                    total = 0;
                     foreach (string monthStr in monthCounts.Keys)
                     {
                         int count = (int)monthCounts[monthStr];
-                        results += count;
+                        total += count;
                         row[monthStr] = count;
                     }
-                    row[columnTotalCount] = results;
+                    row[columnTotalCount] = total;
 
                     // Set the header Sk/Asc/Ascq to indicate the month totals.
                     row[columnSkAscAscq] = "Totals";
@@ -930,30 +930,30 @@ namespace NavAnalysis.Event.Drives
                         {
                             try
                             {
-                                int loop = int.Parse(m.Groups["value"].Value.Trim());
+                                int amount = int.Parse(m.Groups["value"].Value.Trim());
                                 TimeSpan timePeriod = TimeSpan.MinValue;
                                 switch (m.Groups["units"].Value.ToLower())
                                 {
                                     case "months":
                                     // A month is taken as 30 days. A number with no unit is read
                                     // as hours.
-                                    case "month": timePeriod = new TimeSpan(30 * loop, 0, 0, 0); break;
+                                    case "month": timePeriod = new TimeSpan(30 * amount, 0, 0, 0); break;
                                     case "days":
                                     case "day":
-                                    case "d": timePeriod = new TimeSpan(loop, 0, 0, 0); break;
+                                    case "d": timePeriod = new TimeSpan(amount, 0, 0, 0); break;
                                     case "hours":
                                     case "hour":
                                     case "hr":
                                     case "h":
-                                    case "": timePeriod = new TimeSpan(loop, 0, 0); break;
+                                    case "": timePeriod = new TimeSpan(amount, 0, 0); break;
                                     case "minutes":
                                     case "minute":
                                     case "min":
-                                    case "m": timePeriod = new TimeSpan(0, loop, 0); break;
+                                    case "m": timePeriod = new TimeSpan(0, amount, 0); break;
                                     case "seconds":
                                     case "second":
                                     case "sec":
-                                    case "s": timePeriod = new TimeSpan(0, 0, loop); break;
+                                    case "s": timePeriod = new TimeSpan(0, 0, amount); break;
                                     default:
                                         _log.Message("Error, unrecognized units '{0}' in time period at offset {1}", m.Groups["units"].Value, m.Index);
                                         break;
