@@ -211,31 +211,29 @@ namespace NavAnalysis.Event.Drives
 
             // Search for the totals of media errors to output a summary
             int uniqueDrives = 0;
-            // This sums the per-drive counts, so it equals the total error count, not the number
-            // of distinct LBAs.
-            int uniqueLbas = 0;
+            int totalErrors = 0;
             // Only a strictly higher count replaces the current maximum, so on a tie the drive
             // that sorts first is kept.
-            int maxLbaCnt = 0;
-            string maxLbaDrv = string.Empty;
+            int maxDriveErrors = 0;
+            string maxErrorsDrive = string.Empty;
             foreach (KeyValuePair<string, int> drv in meTable.UniqueDrivesList)
             {
                 // UniqueDrivesList has one entry per drive key, so this counts distinct drives.
                 uniqueDrives++;
-                uniqueLbas += drv.Value;
-                if (drv.Value > maxLbaCnt)
+                totalErrors += drv.Value;
+                if (drv.Value > maxDriveErrors)
                 {
-                    maxLbaCnt = drv.Value;
-                    maxLbaDrv = drv.Key;
+                    maxDriveErrors = drv.Value;
+                    maxErrorsDrive = drv.Key;
                 }
             }
 
             // Return output to the calling routine
             results = $"{routineName} Summary:\r\n";
-            results += $"  {uniqueDrives} drive(s) had a total of {uniqueLbas} media error(s).\r\n";
+            results += $"  {uniqueDrives} drive(s) had a total of {totalErrors} media error(s).\r\n";
             // This always holds here, because at least one error was added.
-            if (maxLbaCnt > 0)
-                results += $"  The maximum was {maxLbaCnt} errors on {maxLbaDrv}.\r\n";
+            if (maxDriveErrors > 0)
+                results += $"  The maximum was {maxDriveErrors} errors on {maxErrorsDrive}.\r\n";
             args.results = results;
             args.status = AnalysisReportBaseClass.analysisSuccess;
             return true;
