@@ -38,7 +38,7 @@ namespace NavAnalysis.Event.Drives
 			Hashtable drivesInoperative = new Hashtable();
 			Hashtable uuidHash = new Hashtable();
 			Hashtable checkConditions = new Hashtable();
-			ArrayList duplicateEventHash = new ArrayList();
+			ArrayList seenEventKeys = new ArrayList();
 
 			sb.AppendFormat("SELECT * FROM {0}", args.eventTable);
 
@@ -125,7 +125,7 @@ namespace NavAnalysis.Event.Drives
 						// The WWID is cut to the same length as the first-pass keys, so a longer
 						// WWID still finds its drive.
 						if(InoperableDrives.CopyRowToOutputTable(dt, r, (int)drivesInoperative[wwid], wwid,
-								checkConditions, duplicateEventHash)) 
+								checkConditions, seenEventKeys)) 
 							eventsFound++;
 
 						if(!string.IsNullOrEmpty(wwid) && !string.IsNullOrEmpty(uuid) && drivesInoperative.ContainsKey(wwid))
@@ -182,7 +182,7 @@ namespace NavAnalysis.Event.Drives
 								// The cast is safe because every WWID in uuidHash was added only
 								// after drivesInoperative was found to contain it.
 								if(InoperableDrives.CopyRowToOutputTable(dt, r, (int)drivesInoperative[eachWWID], eachWWID,
-									checkConditions, duplicateEventHash)) 
+									checkConditions, seenEventKeys)) 
 									eventsFound++;
 							}
 						}
@@ -250,7 +250,7 @@ namespace NavAnalysis.Event.Drives
 		}
 
 		private static bool CopyRowToOutputTable(DataTable table, DataRow row, int group, string wwid,
-			Hashtable checkConditions, IList duplicateEventHash)
+			Hashtable checkConditions, IList seenEventKeys)
 		{
 			bool result = false;
 
@@ -259,7 +259,7 @@ namespace NavAnalysis.Event.Drives
 
 			// Events reporting many check conditions are not copied.
 			String eventCode = (String) row["Event Code"];
-			// Many-check-condition events are dropped and are not recorded in duplicateEventHash.
+			// Many-check-condition events are dropped and are not recorded in seenEventKeys.
 			if (String.Compare(eventCode, InoperableDrives.eventCodeManyCheckConditions, true) == 0)
 			{
 				return result;
@@ -270,10 +270,10 @@ namespace NavAnalysis.Event.Drives
 				// reached through both the WWID pass and the UUID pass, and this way it is counted
 				// once.
 				string checkConditionKeyForEvent = GenerateKey(row);
-				if (!duplicateEventHash.Contains(checkConditionKeyForEvent))
+				if (!seenEventKeys.Contains(checkConditionKeyForEvent))
 				{
 					//Duplicate event not found, add row and update hash
-					duplicateEventHash.Add(checkConditionKeyForEvent);
+					seenEventKeys.Add(checkConditionKeyForEvent);
 					result = true;
 
 
@@ -315,9 +315,9 @@ namespace NavAnalysis.Event.Drives
 			else
 			{
 				String hashKeyCurrentRow = GenerateKey(row);
-				if (!duplicateEventHash.Contains(hashKeyCurrentRow))
+				if (!seenEventKeys.Contains(hashKeyCurrentRow))
 				{
-					duplicateEventHash.Add(hashKeyCurrentRow);
+					seenEventKeys.Add(hashKeyCurrentRow);
 
 					DataRow newRow = table.NewRow();
 					foreach (DataColumn c in row.Table.Columns)
@@ -350,9 +350,8 @@ namespace NavAnalysis.Event.Drives
 		static String GenerateKey (DataRow r)
 		{
 			//Used to find duplicates; events with same type, timecode, and sequence are considered the same
-			string hashKeyCurrentRow = (string) r["Event Code"] + ";" + r["Date/Time Ticks"] + ";"
-			                           + (int) r["Seq #"] + ";";
-			return hashKeyCurrentRow;
+			return (string) r["Event Code"] + ";" + r["Date/Time Ticks"] + ";"
+			       + (int) r["Seq #"] + ";";
 		}
 
 		// Intializes a new output data set and uses the input columns to set up its columns
