@@ -110,8 +110,7 @@ namespace NavAnalysis.Event.Virtualization
 		/// <summary>
 		/// The declaration order sets each column's index in a row object[] and the column order in
 		/// the grid. A Description attribute gives the database column name used when reading and
-		/// the grid header. When reordering, the hard-coded indices 0, 1, 2, 6, 7 and 10 used
-		/// elsewhere must be changed to match.
+		/// the grid header.
 		/// </summary>
 		private enum VDiskColumns : int
 		{
@@ -263,24 +262,24 @@ namespace NavAnalysis.Event.Virtualization
 		}
 
 		/// <summary>
-		/// Adds a disk under values[1] (the UUID) only if it is not already present, with the row
+		/// Adds a disk under its UUID only if it is not already present, with the row
 		/// as its first event. Empty UUIDs and duplicates are dropped without notice. The Type
 		/// column is overwritten with the description of the given type.
 		/// </summary>
 		private void AddToVdiskCollection(object[] values, VdiskType type)
 		{
-			string uuid = values[1].ToString();
+			string uuid = values[(int)VDiskColumns.UUID].ToString();
 			if (string.IsNullOrEmpty(uuid)) { return; }
 
 			// do not add again if data already stored
 			if (VdTable.Contains(uuid)) { return; }
 
-			values[1] = uuid;
-			values[2] = AnalysisHelpers.GetEnumDesc(type);
+			values[(int)VDiskColumns.UUID] = uuid;
+			values[(int)VDiskColumns.Type] = AnalysisHelpers.GetEnumDesc(type);
 			ArrayList list = new ArrayList { values };
 
-			// values[0] is the DiskGroup column, and it becomes the disk's initial Dg.
-			VdiskInfo vdiskInfo = new VdiskInfo(values[0].ToString(), list, type);
+			// The DiskGroup column becomes the disk's initial Dg.
+			VdiskInfo vdiskInfo = new VdiskInfo(values[(int)VDiskColumns.DiskGroup].ToString(), list, type);
 			VdTable.Add(uuid, vdiskInfo);
 		}
 
@@ -315,7 +314,7 @@ namespace NavAnalysis.Event.Virtualization
 				if (tmp.EventList.Count != 0 && tmp.Type != VdiskType.DrLogDisk)
 				{
 					// A disk typed as a snapclone or mirrorclone counts only if one of its Action
-					// texts (obj[7]) names the unshare or detach. Otherwise the whole disk is
+					// texts names the unshare or detach. Otherwise the whole disk is
 					// dropped from both the grid and the counts.
 					if (tmp.Type == VdiskType.UnsharedSnapClone)
 					{
@@ -323,7 +322,7 @@ namespace NavAnalysis.Event.Virtualization
 						bool bFound = false;
 						foreach (object[] obj in tmp.EventList)
 						{
-							string val = (string) obj[7];
+							string val = (string) obj[(int)VDiskColumns.Action];
 							if (val.IndexOf(Unshared, StringComparison.CurrentCultureIgnoreCase) != -1)
 							{
 								bFound = true;
@@ -343,7 +342,7 @@ namespace NavAnalysis.Event.Virtualization
 						var bFound = false;
 						foreach (object[] obj in tmp.EventList)
 						{
-							var val = (string)obj[7];
+							var val = (string)obj[(int)VDiskColumns.Action];
 							if (val.IndexOf(Detached, StringComparison.CurrentCultureIgnoreCase) != -1)
 							{
 								bFound = true;
@@ -366,7 +365,7 @@ namespace NavAnalysis.Event.Virtualization
 						// column, so these rows form their own group.
 						foreach (object[] obj in tmp.EventList)
 						{
-							obj[1] = string.Format("{0} (Inoperative)", obj[1]);
+							obj[(int)VDiskColumns.UUID] = string.Format("{0} (Inoperative)", obj[(int)VDiskColumns.UUID]);
 						}
 						_summary.DataLostCount += 1;
 					}
@@ -443,7 +442,7 @@ namespace NavAnalysis.Event.Virtualization
 		/// Checks only regular disks. For each disk it looks at the last "Created*" and the last
 		/// "Deleted*" Action, scanning in event order. If the last one lacks "Complete", the disk
 		/// is flagged as unfinished. If it is complete but was the only one of its kind, the row is
-		/// marked "Incomplete sequence". The note goes into the Alerts column (index 10).
+		/// marked "Incomplete sequence". The note goes into the Alerts column.
 		/// </summary>
 		private void CheckForIncompleteVdiskOperation(VdiskType type, IList eventList, ref bool bUnfinishedCreation, ref bool bUnfinishedDeletion)
 		{
@@ -459,9 +458,9 @@ namespace NavAnalysis.Event.Virtualization
 			for (int i = 0; i < total; i++)
 			{
 				vals = (object[]) eventList[i];
-				if (vals[7] != null)
+				if (vals[(int)VDiskColumns.Action] != null)
 				{
-					string action = (string) vals[7];
+					string action = (string) vals[(int)VDiskColumns.Action];
 					if (action.StartsWith("Created")) { createStack.Push(i); }
 					else if (action.StartsWith("Deleted")) { deleteStack.Push(i); }
 				}
@@ -469,35 +468,35 @@ namespace NavAnalysis.Event.Virtualization
 
 			if (createStack.Count > 0)
 			{
-				vals = (object[]) eventList[(int) createStack.Peek()];
-				string tmp = (string) vals[7];
+				vals = (object[]) eventList[createStack.Peek()];
+				string tmp = (string) vals[(int)VDiskColumns.Action];
 				if (tmp.IndexOf("Complete", StringComparison.CurrentCultureIgnoreCase) == -1)
 				{
-					vals[10] = "Unfinished creation";
+					vals[(int)VDiskColumns.Alerts] = "Unfinished creation";
 					bUnfinishedCreation = true;
 				}
-				else if (createStack.Count < 2 && !vals[6].ToString().StartsWith("095"))
+				else if (createStack.Count < 2 && !vals[(int)VDiskColumns.Firmware].ToString().StartsWith("095"))
 				{
-					vals[10] = "Incomplete sequence";
+					vals[(int)VDiskColumns.Alerts] = "Incomplete sequence";
 					_summary.IncompleteSequence += 1;
 				}
 			}
 
 			if (deleteStack.Count > 0)
 			{
-				vals = (object[]) eventList[(int) deleteStack.Peek()];
-				string tmp = (string) vals[7];
+				vals = (object[]) eventList[deleteStack.Peek()];
+				string tmp = (string) vals[(int)VDiskColumns.Action];
 				if (tmp.IndexOf("Complete", StringComparison.CurrentCultureIgnoreCase) == -1)
 				{
 					// For an unfinished deletion, the note goes on the disk's last event rather
 					// than on the deletion event.
 					vals = (object[]) eventList[total - 1];
-					vals[10] = "Unfinished deletion";
+					vals[(int)VDiskColumns.Alerts] = "Unfinished deletion";
 					bUnfinishedDeletion = true;
 				}
 				else if (deleteStack.Count < 2)
 				{
-					vals[10] = "Incomplete sequence";
+					vals[(int)VDiskColumns.Alerts] = "Incomplete sequence";
 					_summary.IncompleteSequence += 1;
 				}
 			}
@@ -566,7 +565,7 @@ namespace NavAnalysis.Event.Virtualization
 			// Carries an SCVD creation row that could not be linked to a logical disk. A later
 			// DuCreate row can then attach it once the logical disk is known. It stays set across
 			// rows and is replaced only by the next such row.
-			object[] sqlObjArray = new object[evtList.Length];
+			object[] pendingScvdRow = new object[evtList.Length];
 			while (reader.Read())
 			{
 				object[] rowObject = new object[evtList.Length];
@@ -780,7 +779,7 @@ namespace NavAnalysis.Event.Virtualization
 									AddToVdiskCollection(rowObject, VdiskType.Original);
 								}
 								// Leaves the switch once the row is filed under its logical disk.
-								// Otherwise the row is kept in sqlObjArray for a later DuCreate to
+								// Otherwise the row is kept in pendingScvdRow for a later DuCreate to
 								// pick up.
 								break;
 							}
@@ -788,7 +787,7 @@ namespace NavAnalysis.Event.Virtualization
 
 						if (!string.IsNullOrEmpty(scvdStr))
 						{
-							sqlObjArray = rowObject;
+							pendingScvdRow = rowObject;
 						}
 						break;
 
@@ -816,22 +815,22 @@ namespace NavAnalysis.Event.Virtualization
 							if (VdTable.ContainsKey(ldStr))
 							{
 								// Attaches the held SCVD creation row only if it was filled in.
-								// Before any ScvdCreate row, sqlObjArray holds only nulls.
-								if (sqlObjArray[(int)VDiskColumns.Action] != null)
+								// Before any ScvdCreate row, pendingScvdRow holds only nulls.
+								if (pendingScvdRow[(int)VDiskColumns.Action] != null)
 								{
 									VdiskInfo orgListUpdate = (VdiskInfo)VdTable[ldStr];
-									sqlObjArray[(int)VDiskColumns.DiskGroup] = orgListUpdate.Dg;
-									sqlObjArray[(int)VDiskColumns.UUID] = ldStr;
-									sqlObjArray[(int)VDiskColumns.Type] = AnalysisHelpers.GetEnumDesc(orgListUpdate.Type);
-									((VdiskInfo)VdTable[ldStr]).EventList.Add(sqlObjArray.Clone());
+									pendingScvdRow[(int)VDiskColumns.DiskGroup] = orgListUpdate.Dg;
+									pendingScvdRow[(int)VDiskColumns.UUID] = ldStr;
+									pendingScvdRow[(int)VDiskColumns.Type] = AnalysisHelpers.GetEnumDesc(orgListUpdate.Type);
+									((VdiskInfo)VdTable[ldStr]).EventList.Add(pendingScvdRow.Clone());
 								}
 							}
 							else
 							{
-								if (sqlObjArray[(int)VDiskColumns.UUID] != null)
+								if (pendingScvdRow[(int)VDiskColumns.UUID] != null)
 								{
-									sqlObjArray[(int)VDiskColumns.UUID] = ldStr;
-									AddToVdiskCollection((object[])sqlObjArray.Clone(), VdiskType.Unknown);
+									pendingScvdRow[(int)VDiskColumns.UUID] = ldStr;
+									AddToVdiskCollection((object[])pendingScvdRow.Clone(), VdiskType.Unknown);
 								}
 							}
 						}
@@ -1336,7 +1335,7 @@ namespace NavAnalysis.Event.Virtualization
 		{
 			string ldStr = uuid;
 			uint evCode = Convert.ToUInt32(((string)objectList[(int)VDiskColumns.EventCode]), 16);
-			string uuidStr = (string)objectList[(int)VDiskColumns.DiskGroup];
+			string diskGroup = (string)objectList[(int)VDiskColumns.DiskGroup];
 			if (string.IsNullOrEmpty(ldStr))
 			{
 				return;
@@ -1358,7 +1357,7 @@ namespace NavAnalysis.Event.Virtualization
 			// insert new UUID to vdiskInfo and snapclone hashtables
 			if (!VdTable.ContainsKey(ldStr))
 			{
-				objectList[(int)VDiskColumns.DiskGroup] = AnalysisHelpers.IsDiskGroup(uuidStr) ? uuidStr : UnknownDg;
+				objectList[(int)VDiskColumns.DiskGroup] = AnalysisHelpers.IsDiskGroup(diskGroup) ? diskGroup : UnknownDg;
 				if ((evCode == (uint) VDiskEvent.MirrorCloneDetach) ||
 					(evCode == (uint) VDiskEvent.MirrorCloneDetach6100))
 				{
@@ -1479,13 +1478,13 @@ namespace NavAnalysis.Event.Virtualization
 			}
 
 			// replace the DiskGroup entry since it's unknown before...
-			if (string.Compare(tmp.Dg, UnknownDg, true) == 0 && AnalysisHelpers.IsDiskGroup(uuidStr))
+			if (string.Compare(tmp.Dg, UnknownDg, true) == 0 && AnalysisHelpers.IsDiskGroup(diskGroup))
 			{
 				// update the original list of events
-				tmp.Dg = uuidStr;
+				tmp.Dg = diskGroup;
 				for (int i = 0; i < tmp.EventList.Count; i++)
 				{
-					((object[])tmp.EventList[i])[(int)VDiskColumns.DiskGroup] = uuidStr;
+					((object[])tmp.EventList[i])[(int)VDiskColumns.DiskGroup] = diskGroup;
 				}
 			}
 
