@@ -58,9 +58,9 @@ namespace NavAnalysis.Event.Virtualization
                     string transType = string.Empty;
                     foreach (object[] item in ownerships) // group by 1st UUID column, order by Date/Time asc will be presorted order
                     {
-                        string eventCode = item[6].ToString();
+                        string eventCode = item[(int)VDiskColumns.Description].ToString();
                         eventCode = eventCode.Split(';')[0].Trim();
-                        DateTime currentOwnerTime = Convert.ToDateTime(item[2]);
+                        DateTime currentOwnerTime = Convert.ToDateTime(item[(int)VDiskColumns.DateTime]);
                         // Find and add missing controller of mirrored disk, note we lost one from the SELECT query in the parent routine
                         FindController(item);
                         // Check if different day
@@ -81,7 +81,7 @@ namespace NavAnalysis.Event.Virtualization
                         // the following mastership-change rows.
                         if (eventCode == "4207001b")
                         {
-                            transType = item[7].ToString();
+                            transType = item[(int)VDiskColumns.Reason].ToString();
                         }
                         else if (eventCode == "0310001f")
                         {
@@ -89,7 +89,7 @@ namespace NavAnalysis.Event.Virtualization
                             implicitCount++;
                             // The type is kept only if it mentions explicit or implicit; otherwise
                             // "Unknown" is written into the row.
-                            item[7] = transType.IndexOf("explicit", StringComparison.CurrentCultureIgnoreCase) != -1 ||
+                            item[(int)VDiskColumns.Reason] = transType.IndexOf("explicit", StringComparison.CurrentCultureIgnoreCase) != -1 ||
                                 transType.IndexOf("implicit", StringComparison.CurrentCultureIgnoreCase) != -1 ? transType : "Unknown";
                             collection4OneVdisk.Add(item);
                         }
@@ -116,13 +116,13 @@ namespace NavAnalysis.Event.Virtualization
         }
 
         /// <summary>
-        /// Overwrites slot 5 with the last four characters of the "Current Controller" text, only
+        /// Overwrites OwningController with the last four characters of the "Current Controller" text, only
         /// when that text is exactly sixteen characters.
         /// </summary>
         private void FindController(object[] currentEntry)
         {
             // UUID, D ate,Event Code,Entity
-            string history = currentEntry[8].ToString();
+            string history = currentEntry[(int)VDiskColumns.Extra].ToString();
             // Current Controller: Ctl A (2015-01-29 11:34:25.172);
             Match match = Regex.Match(history, @"Current Controller:\s*(?<currcontroller>.*?);", RegexOptions.IgnoreCase);
             if (match.Success)
@@ -132,8 +132,7 @@ namespace NavAnalysis.Event.Virtualization
                 if (currentController.Length == 16)
                 {
                     // Tail trim
-                    string currentControllerTail8Digit = currentController.Substring(currentController.Length-4);
-                    currentEntry[5] = currentControllerTail8Digit;
+                    currentEntry[(int)VDiskColumns.OwningController] = currentController.Substring(currentController.Length-4);
                 }
             }
         }
@@ -271,13 +270,13 @@ namespace NavAnalysis.Event.Virtualization
             Array columns = Enum.GetValues(typeof(VDiskColumns));
             for (int ctr = 0; ctr < columns.Length; ctr++)
             {
-                // Grid column types follow enum positions: 2 is a DateTime, 3 an int, 7 is renamed
+                // Grid column types follow enum positions: DateTime is a DateTime, SeqNo an int, Reason is renamed
                 // "Trans Type", the rest are strings.
-                if (ctr == 7) // Extra column
+                if (ctr == (int)VDiskColumns.Reason)
                     eventDataTable.Columns.Add("Trans Type", typeof(string));
                 else
                 {
-                    Type columnType = ctr == 2 ? typeof(DateTime) : (ctr == 3 ? typeof(int) : typeof(string));
+                    Type columnType = ctr == (int)VDiskColumns.DateTime ? typeof(DateTime) : (ctr == (int)VDiskColumns.SeqNo ? typeof(int) : typeof(string));
                     eventDataTable.Columns.Add(AnalysisHelpers.GetEnumDesc((VDiskColumns)ctr), columnType);
                 }
             }
