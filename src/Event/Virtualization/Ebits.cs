@@ -105,16 +105,16 @@ namespace NavAnalysis.Event.Virtualization
                 }
 
                 string uuidValue = ebitsEventList["UUID1"].ToString();
-                // These overwrite the values copied above: index 1 is the UUID column, index 2 is
-                // LBA taken from UUID2.
-                newRow[1] = AnalysisHelpers.IsLogicalDisk(uuidValue) ? uuidValue : "Unknown";
+                // These overwrite the values copied above; the UUID column is set here and the
+                // LBA is taken from UUID2.
+                newRow[(int)EbitsColumns.UUID] = AnalysisHelpers.IsLogicalDisk(uuidValue) ? uuidValue : "Unknown";
 
                 // The map is keyed by logical disk, so the lookup checks the key.
                 string ldValue = vdiskDG.ContainsKey(uuidValue) ? ((ScvdLdTable)vdiskDG[uuidValue]).DiskGroupEntry : VDiskReport.UnknownSourceDg;
                 newRow[(int)EbitsColumns.DiskGroup] = ldValue;
 
                 string lbaValue = (string)ebitsEventList["UUID2"];
-                newRow[2] = lbaValue;
+                newRow[(int)EbitsColumns.LBA] = lbaValue;
 
                 eventsList.Add(newRow);
 
@@ -236,14 +236,14 @@ namespace NavAnalysis.Event.Virtualization
             {
                 Type colType;
 
-                if (i == 4)
+                if (i == (int)EbitsColumns.DateTime)
                     colType = typeof(DateTime);
-                else if (i == 5)
+                else if (i == (int)EbitsColumns.SeqNo)
                     colType = typeof(Int32);
                 else
                     colType = typeof(string);
 
-                dTable.Columns.Add(AnalysisHelpers.GetEnumDesc((Enum)(EbitsColumns)i), colType);
+                dTable.Columns.Add(AnalysisHelpers.GetEnumDesc((EbitsColumns)i), colType);
             }
 
             foreach (object[] row in eventsList)
