@@ -291,8 +291,8 @@ namespace NavAnalysis.Event.Virtualization
                                     intUnmatchedEnd++;
                                     if (!args.buildSummaryOnly && outputRow != null)
                                     {
-                                        outputRow[RSSSplitMerge.reportColumnNameAlerts] = "Unmatched Start";
-                                        outputRow[RSSSplitMerge.reportColumnNameStatus] = "Unmatched Start";
+                                        outputRow[RSSSplitMerge.reportColumnNameAlerts] = reportStatusUnmatchedStart;
+                                        outputRow[RSSSplitMerge.reportColumnNameStatus] = reportStatusUnmatchedStart;
                                     }
                                 }
                             }
