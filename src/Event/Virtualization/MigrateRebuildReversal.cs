@@ -160,7 +160,7 @@ namespace NavAnalysis.Event.Virtualization
                 try
                 {
                     string volID = dr["UUID1"].ToString();
-                    string diskGroup = dr["UUID2"].ToString();
+                    string driveID = dr["UUID2"].ToString();
                     DateTime eventTime = (DateTime)dr["Date/Time"];
                     int seqNum = (int)dr["Seq #"];
                     string eventCode = dr["Event Code"].ToString();
@@ -180,21 +180,21 @@ namespace NavAnalysis.Event.Virtualization
                     }
 
                     // Correct volID IDs if volume doesn't have a vdisk ID
-                    if (string.IsNullOrEmpty(volID) && !string.IsNullOrEmpty(diskGroup))
+                    if (string.IsNullOrEmpty(volID) && !string.IsNullOrEmpty(driveID))
                     {
                         // A missing ID is recovered from the event map at the event's time, so a
                         // lookup can still fail and leave volID empty, which routes the row to the
                         // uncorrelated list.
-                        volID = eventMap.FindVolume(diskGroup, eventTime.Ticks);
+                        volID = eventMap.FindVolume(driveID, eventTime.Ticks);
                     }
-                    else if (!string.IsNullOrEmpty(volID) && string.IsNullOrEmpty(diskGroup))
+                    else if (!string.IsNullOrEmpty(volID) && string.IsNullOrEmpty(driveID))
                     {
-                        diskGroup = eventMap.FindDisk(volID, eventTime.Ticks);
+                        driveID = eventMap.FindDisk(volID, eventTime.Ticks);
 
                         // Make sure we have vdisk id
                         if (volID.Length == 4)
                         {
-                            volID = eventMap.FindVolume(diskGroup, eventTime.Ticks);
+                            volID = eventMap.FindVolume(driveID, eventTime.Ticks);
                         }
                     }
 
@@ -202,9 +202,9 @@ namespace NavAnalysis.Event.Virtualization
                     {
                         // A 32-character disk ID is cut to its first 16 characters to match the
                         // form used elsewhere.
-                        if (diskGroup.Length == 32)
+                        if (driveID.Length == 32)
                         {
-                            diskGroup = diskGroup.Substring(0, 16);
+                            driveID = driveID.Substring(0, 16);
                         }
 
                         MRRDrive rec;
@@ -214,7 +214,7 @@ namespace NavAnalysis.Event.Virtualization
                         }
                         else
                         {
-                            rec = new MRRDrive(volID, diskGroup);
+                            rec = new MRRDrive(volID, driveID);
                             inProgressOpsByVolID.Add(volID, rec);
                         }
 
@@ -326,7 +326,7 @@ namespace NavAnalysis.Event.Virtualization
                                         DataRow row;
                                         // Discovered events are matched on the disk ID, not the
                                         // volume ID, using the same 5-minute window.
-                                        if (FindRowFor(dsFoundEvents, diskGroup, eventTime.AddMinutes(-SearchMinutes), eventTime, out row))
+                                        if (FindRowFor(dsFoundEvents, driveID, eventTime.AddMinutes(-SearchMinutes), eventTime, out row))
                                         {
                                             try
                                             {
@@ -357,7 +357,7 @@ namespace NavAnalysis.Event.Virtualization
                                         completedList.Add(rec);
                                         inProgressOpsByVolID.Remove(volID);
 
-                                        rec = new MRRDrive(volID, diskGroup);
+                                        rec = new MRRDrive(volID, driveID);
                                         inProgressOpsByVolID.Add(volID, rec);
                                     }
 
@@ -367,12 +367,12 @@ namespace NavAnalysis.Event.Virtualization
 
                                     if (string.IsNullOrEmpty(rec.Position))
                                     {
-                                        rec.Position = eventMap.FindPosition(diskGroup, eventTime.Ticks);
+                                        rec.Position = eventMap.FindPosition(driveID, eventTime.Ticks);
                                     }
 
                                     if (string.IsNullOrEmpty(rec.RssID))
                                     {
-                                        string idString = eventMap.FindRss(diskGroup, eventTime.Ticks);
+                                        string idString = eventMap.FindRss(driveID, eventTime.Ticks);
                                         if (!string.IsNullOrEmpty(idString))
                                         {
                                             // The event map gives the RSS ID as hex; a zero ID is
@@ -396,7 +396,7 @@ namespace NavAnalysis.Event.Virtualization
                         Hashtable data = new Hashtable(5);
                         data.Add("Date/Time", eventTime);
                         data.Add("Seq #", seqNum);
-                        data.Add(outputColumnDisk, diskGroup);
+                        data.Add(outputColumnDisk, driveID);
 
                         string state = string.Empty;
                         string status = string.Empty;
@@ -437,10 +437,10 @@ namespace NavAnalysis.Event.Virtualization
             // so no volume is counted twice.
             uniqueIDs = completedOpsByVolID.Count;
 
-            int restarted = 0;
-            // doTest is not reset per volume, so a pending failure streak from one list can carry
+            int recovered = 0;
+            // hasPendingFailures is not reset per volume, so a pending failure streak from one list can carry
             // into the next volume's first success.
-            bool doTest = false;
+            bool hasPendingFailures = false;
             // Collect completed events and output to data grid
             foreach (ArrayList list in completedOpsByVolID.Values)
             {
@@ -460,10 +460,10 @@ namespace NavAnalysis.Event.Virtualization
                     if (record.Result.ToLower() == "success")
                     {
                         countFinishedSuccess++;
-                        if (doTest)
+                        if (hasPendingFailures)
                         {
-                            doTest = false;
-                            restarted += failCount;
+                            hasPendingFailures = false;
+                            recovered += failCount;
                             countFinishedSuccess += failCount;
                             failCount = 0;
                         }
@@ -471,11 +471,11 @@ namespace NavAnalysis.Event.Virtualization
                     else
                     {
                         failCount++;
-                        doTest = true;
+                        hasPendingFailures = true;
                     }
                 }
 
-                if (doTest)
+                if (hasPendingFailures)
                 {
                     countFinishedFailed += failCount;
                 }
@@ -505,8 +505,8 @@ namespace NavAnalysis.Event.Virtualization
             {
                 // Look up the position of the disk
                 DateTime dt = (DateTime)fields["Date/Time"];
-                string diskGroup = (string)fields[outputColumnDisk];
-                string position = eventMap.FindPosition(diskGroup, dt.Ticks);
+                string driveID = (string)fields[outputColumnDisk];
+                string position = eventMap.FindPosition(driveID, dt.Ticks);
                 if (string.IsNullOrEmpty(position))
                 {
                     position = "Unknown";
@@ -526,7 +526,7 @@ namespace NavAnalysis.Event.Virtualization
                         countIncompleteEvents++;
                     }
 
-                    row[outputColumnDisk] = diskGroup;
+                    row[outputColumnDisk] = driveID;
 
                     if (dt != DateTime.MinValue)
                     {
@@ -546,11 +546,11 @@ namespace NavAnalysis.Event.Virtualization
             // events.
             sbResult.AppendFormat("   {0} operations found for {1} unique volume IDs after searching {2} individual events.\r\n", uniqueOperations, uniqueIDs, dsMrrEvents.Tables[0].Rows.Count+dsMissingEvents.Tables[0].Rows.Count+dsFoundEvents.Tables[0].Rows.Count);
 
-            sbResult.AppendFormat("   {0} completed successfully{1}", countFinishedSuccess, (restarted > 0 ? " " : ".\r\n"));
+            sbResult.AppendFormat("   {0} completed successfully{1}", countFinishedSuccess, (recovered > 0 ? " " : ".\r\n"));
 
-            if (restarted > 0)
+            if (recovered > 0)
             {
-                sbResult.AppendFormat("({0} recovered from error{1}).\r\n", restarted, restarted > 1 ? "s" : "");
+                sbResult.AppendFormat("({0} recovered from error{1}).\r\n", recovered, recovered > 1 ? "s" : "");
             }
             sbResult.AppendFormat("   {0} completed with failure{1}\r\n", countFinishedFailed > 0 ? countFinishedFailed : 0, countFinishedFailed > 1 ? "s." : ".");
 
@@ -632,7 +632,7 @@ namespace NavAnalysis.Event.Virtualization
 
             args.columnNamesForGrouping = new string[2];
             args.columnNamesForGrouping[0] = "Position";
-            args.columnNamesForGrouping[1] = "Volume ID";
+            args.columnNamesForGrouping[1] = outputColumnVolume;
             args.columnNameForSorting = "Date/Time, Seq #";
 
             args.ds.DataSetName = "Analysis: Migrate/Reconstruct/Revert";
