@@ -506,10 +506,10 @@ namespace NavAnalysis.Event.Virtualization
                 if (uuid.Length == 32)
                 {
                     // Extract the last 4 hex digits from the uuid
-                    string lastNibble = uuid.Substring(uuid.Length - 4);
+                    string bayDigits = uuid.Substring(uuid.Length - 4);
                     // The last 4 hex digits are read as the bay, so a uuid ending "0000a12d" gives
                     // 0xa12d and is not a disk group.
-                    UInt32 vbayNumber = Convert.ToUInt32(lastNibble, 16);
+                    UInt32 vbayNumber = Convert.ToUInt32(bayDigits, 16);
 
                     // Virtual bay 0 will show up as 0x0100; 
                     // Virtual bay 255 will end as 0x01FF
