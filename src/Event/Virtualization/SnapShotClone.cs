@@ -191,7 +191,7 @@ namespace NavAnalysis.Event.Virtualization
         }
 
         /// <summary>
-        /// Rows for one parent, grouped per successor uuid, which is row column 3.
+        /// Rows for one parent, grouped per successor uuid, which is the UUID column.
         /// </summary>
         private class ParentLDInfo
         {
@@ -213,7 +213,7 @@ namespace NavAnalysis.Event.Virtualization
                 if (eventItem is object[])
                 {
                     object[] eventInfo = (object[])eventItem;
-                    uuid = (string)eventInfo[3];
+                    uuid = (string)eventInfo[(int)SnapColumns.UUID];
                     if (_successorEvents.ContainsKey(uuid))
                     {
                         _successorEvents[uuid].Add(eventItem);
@@ -233,7 +233,7 @@ namespace NavAnalysis.Event.Virtualization
                     }
 
                     object[] eventInfo = (object[])eventList[0];
-                    uuid = (string)eventInfo[3];
+                    uuid = (string)eventInfo[(int)SnapColumns.UUID];
 
                     if (_successorEvents.ContainsKey(uuid))
                     {
@@ -300,9 +300,7 @@ namespace NavAnalysis.Event.Virtualization
         #region Columns Enumeration
 
         /// <summary>
-        /// Row arrays are indexed by this order: 0 source DG, 1 source vdisk, 2 type, 3 uuid, 4
-        /// category, 5 creation date, 8 successor DG, 10 action, 11 alerts. Reordering or inserting
-        /// members breaks every numeric index in this class.
+        /// Row arrays are indexed by this order.
         /// </summary>
         private enum SnapColumns
         {
@@ -446,17 +444,16 @@ namespace NavAnalysis.Event.Virtualization
                     // parent action.
                     foreach (object[] eventItem in items)
                     {
-                        var uuid = (string)eventItem[1];
+                        var uuid = (string)eventItem[(int)SnapColumns.ParentVd];
                         // Known parents are marked "(Active)" in the parent vdisk column.
                         // Placeholder parents containing "Unknown" are left as they are.
                         if (uuid.IndexOf(Unknown) == -1)
                         {
                             uuid += " (Active)";
-                            eventItem[1] = uuid;
+                            eventItem[(int)SnapColumns.ParentVd] = uuid;
                         }
 
-                        // Column 4 is the source vdisk category.
-                        eventItem[4] = parentType.GetEnumDesc();
+                        eventItem[(int)SnapColumns.ParentVdCategory] = parentType.GetEnumDesc();
                         displayList.Add(eventItem);
                     }
                 }
@@ -535,7 +532,7 @@ namespace NavAnalysis.Event.Virtualization
             for (int i = 0; i < snapColumns.Length; i++)
             {
                 // Only columns present in the event table are copied. The others stay null, and
-                // column 2 being null is what later marks a row as untyped.
+                // the Type column being null is what later marks a row as untyped.
                 string str = ((SnapColumns)snapColumns.GetValue(i)).GetEnumDesc();
                 // For DB version 2, not all colums might be exist
 
@@ -565,7 +562,7 @@ namespace NavAnalysis.Event.Virtualization
             }
 
             var eventInfo = (object[])items[items.Count-1];
-            string uuid = (string)eventInfo[3];
+            string uuid = (string)eventInfo[(int)SnapColumns.UUID];
 
             //find uuid in the hashtable.
             if (!(_snapshotTable.ContainsKey(uuid)))
@@ -577,7 +574,7 @@ namespace NavAnalysis.Event.Virtualization
             // event has no success log entry. Fill missing values
             if (!(bool)_snapshotTable[uuid])
             {
-                eventInfo[11] = "Incomplete deletion";
+                eventInfo[(int)SnapColumns.Alerts] = "Incomplete deletion";
                 _summary.IncompleteDeletionCount++;
             }
         }
@@ -637,18 +634,18 @@ namespace NavAnalysis.Event.Virtualization
                             uuid = tableInfo.LogicalDiskEntry;
 
 
-                            rowValues[2] = GetObjectType(reader["Reason"].ToString());
+                            rowValues[(int)SnapColumns.Type] = GetObjectType(reader["Reason"].ToString());
 
                             // break if object type is snapshot or clone for scvd removed or detected cases
-                            if ((ObjectType)rowValues[2] == ObjectType.UnknownType)
+                            if ((ObjectType)rowValues[(int)SnapColumns.Type] == ObjectType.UnknownType)
                             {
                                 break;
                             }
 
-                            rowValues[10] = "State Change";
-                            rowValues[3] = uuid;
-                            rowValues[8] = rowValues[0] = rowValues[1] = Unknown;
-                            rowValues[5] = reader["Date/Time"];
+                            rowValues[(int)SnapColumns.Action] = "State Change";
+                            rowValues[(int)SnapColumns.UUID] = uuid;
+                            rowValues[(int)SnapColumns.SuccessorDg] = rowValues[(int)SnapColumns.ParentDg] = rowValues[(int)SnapColumns.ParentVd] = Unknown;
+                            rowValues[(int)SnapColumns.CreationDateTime] = reader["Date/Time"];
 
 
                             // if we do not have an entry in the hashtable for a parent volume then 
@@ -712,15 +709,15 @@ namespace NavAnalysis.Event.Virtualization
                         }
                         else if (str.IndexOf("snap delete", StringComparison.CurrentCultureIgnoreCase) != -1)
                         {
-                            rowValues[2] = ObjectType.SnapShot;
+                            rowValues[(int)SnapColumns.Type] = ObjectType.SnapShot;
                         }
                         else if (str.IndexOf("operation: delete", StringComparison.CurrentCultureIgnoreCase) != -1)
                         {
-                            rowValues[10] = "Deleted";
+                            rowValues[(int)SnapColumns.Action] = "Deleted";
                         }
                         else
                         {
-                            rowValues[10] = "Operation Completed";
+                            rowValues[(int)SnapColumns.Action] = "Operation Completed";
                         }
                     }
                     break;
@@ -814,7 +811,7 @@ namespace NavAnalysis.Event.Virtualization
                     #region mirrorclone sync
 
                     uuid = reader["UUID1"].ToString().Trim();
-                    rowValues[10] = "Synchronized";
+                    rowValues[(int)SnapColumns.Action] = "Synchronized";
                     SourceVDInfo sourceVd = GetParentVdisk(reader);
                     // UUID1--> Child logical disk UUID, UUID2--> Encapsulated disk UUID
                     // UUID3--> Parent logical disk UUID
@@ -848,8 +845,8 @@ namespace NavAnalysis.Event.Virtualization
                                     ArrayList eventsDone = ((ParentLDInfo)_parentLdTable[uuid]).GetEvents(uuid);
                                     foreach (object[] events1 in eventsDone)
                                     {
-                                        events1[0] = sourceVd.DiskGroup;
-                                        events1[1] = sourceVd.UUID;
+                                        events1[(int)SnapColumns.ParentDg] = sourceVd.DiskGroup;
+                                        events1[(int)SnapColumns.ParentVd] = sourceVd.UUID;
                                     }
 
                                     if (sourceVd.UUID != uuid &&
@@ -915,8 +912,8 @@ namespace NavAnalysis.Event.Virtualization
                         }
                     }
 
-                    rowValues[2] = ObjectType.SnapClone;
-                    rowValues[10] = "Created";
+                    rowValues[(int)SnapColumns.Type] = ObjectType.SnapClone;
+                    rowValues[(int)SnapColumns.Action] = "Created";
 
                     //UUID1 is Dg
                     string dg = reader["UUID1"].ToString().Trim();
@@ -929,12 +926,12 @@ namespace NavAnalysis.Event.Virtualization
                             dg = reader["Extra"].ToString().GetUUIDFromDataColumn("Disk Group: ");
                         }
                     }
-                    rowValues[8] = dg;
+                    rowValues[(int)SnapColumns.SuccessorDg] = dg;
 
                     sourceVd = GetParentVdisk(reader);
                     if (!string.IsNullOrEmpty(sourceVd.UUID))
                     {
-                        AddSuccessor(uuid, ObjectType.SnapClone, sourceVd.UUID, sourceVd.DiskGroup, (string)rowValues[8],
+                        AddSuccessor(uuid, ObjectType.SnapClone, sourceVd.UUID, sourceVd.DiskGroup, (string)rowValues[(int)SnapColumns.SuccessorDg],
                             reader["Date/Time"].ToString());
                     }
 
@@ -951,8 +948,8 @@ namespace NavAnalysis.Event.Virtualization
                     {
                         FindLogicalDisk(reader, sourceVd.UUID, ref uuid);
 
-                        rowValues[2] = ObjectType.SnapShot;
-                        rowValues[10] = "Created";
+                        rowValues[(int)SnapColumns.Type] = ObjectType.SnapShot;
+                        rowValues[(int)SnapColumns.Action] = "Created";
 
                         //UUID1 is Dg
                         // old firmware has different fileds for snapshot
@@ -969,7 +966,7 @@ namespace NavAnalysis.Event.Virtualization
                             }
                         }
 
-                        rowValues[0] = wwid.IsDiskGroup() ? wwid : Unknown;
+                        rowValues[(int)SnapColumns.ParentDg] = wwid.IsDiskGroup() ? wwid : Unknown;
 
                         // A parent whose disk group is still Unknown takes the snapshot's disk
                         // group.
@@ -978,7 +975,7 @@ namespace NavAnalysis.Event.Virtualization
                             sourceVd.DiskGroup = wwid.IsDiskGroup() ? wwid : Unknown;
                         }
 
-                        rowValues[8] = rowValues[0];
+                        rowValues[(int)SnapColumns.SuccessorDg] = rowValues[(int)SnapColumns.ParentDg];
 
                         AddSuccessor(uuid, ObjectType.SnapShot, sourceVd.UUID, sourceVd.DiskGroup, (string)reader["UUID2"],
                             reader["Date/Time"].ToString());
@@ -1023,7 +1020,7 @@ namespace NavAnalysis.Event.Virtualization
                         _parentLdTable.Add(parentUuid, disk);
                     }
                     FindLogicalDisk(reader, parentUuid, ref uuid);
-                    rowValues[3] = uuid;
+                    rowValues[(int)SnapColumns.UUID] = uuid;
                     // The successor is already filed under another parent, so its rows are
                     // rewritten to the new parent and re-filed there, and cleared from the old
                     // parent entry.
@@ -1045,9 +1042,9 @@ namespace NavAnalysis.Event.Virtualization
                             for (int i = 0; i < events.Count; i++)
                             {
                                 var events2 = (object[])events[i];
-                                events2[8] = successorEntry.DiskGroup;
-                                events2[0] = successorEntry.DiskGroup;
-                                events2[1] = parentUuid;
+                                events2[(int)SnapColumns.SuccessorDg] = successorEntry.DiskGroup;
+                                events2[(int)SnapColumns.ParentDg] = successorEntry.DiskGroup;
+                                events2[(int)SnapColumns.ParentVd] = parentUuid;
                                 UpdateLdHashTable(parentUuid, events2, reader["Date/Time"].ToString());
                             }
                             ((ParentLDInfo)_parentLdTable[parent]).Clear(uuid);
@@ -1072,17 +1069,17 @@ namespace NavAnalysis.Event.Virtualization
                     }
                     else
                     {
-                        rowValues[1] = parentUuid;
-                        rowValues[0] = ((ParentLDInfo)_parentLdTable[parentUuid]).DiskGroup;
+                        rowValues[(int)SnapColumns.ParentVd] = parentUuid;
+                        rowValues[(int)SnapColumns.ParentDg] = ((ParentLDInfo)_parentLdTable[parentUuid]).DiskGroup;
                     }
-                    rowValues[2] = ObjectType.SnapClone;
-                    rowValues[10] = "Unshared";
+                    rowValues[(int)SnapColumns.Type] = ObjectType.SnapClone;
+                    rowValues[(int)SnapColumns.Action] = "Unshared";
                     isClone = true;
 
                     // Check is the recipe generate "Complete" event, it will have two entries with the same
                     // uuid. So filter only one. 
-                    if (_object != null && _object[10] != null && _object[3] != null &&
-                        (string)_object[10] == "Unshared" && (string)_object[3] == uuid)
+                    if (_object != null && _object[(int)SnapColumns.Action] != null && _object[(int)SnapColumns.UUID] != null &&
+                        (string)_object[(int)SnapColumns.Action] == "Unshared" && (string)_object[(int)SnapColumns.UUID] == uuid)
                     {
                         isIncrCountNeeded = false;
                     }
@@ -1131,9 +1128,9 @@ namespace NavAnalysis.Event.Virtualization
                                         for (int i = 0; i < events.Count; i++)
                                         {
                                             var events2 = (object[])events[i];
-                                            events2[8] = sourceVd.DiskGroup;
-                                            events2[0] = sourceVd.DiskGroup;
-                                            events2[1] = sourceVd.UUID;
+                                            events2[(int)SnapColumns.SuccessorDg] = sourceVd.DiskGroup;
+                                            events2[(int)SnapColumns.ParentDg] = sourceVd.DiskGroup;
+                                            events2[(int)SnapColumns.ParentVd] = sourceVd.UUID;
                                             UpdateLdHashTable(sourceVd.UUID, events2, reader["Date/Time"].ToString());
                                         }
                                         ((ParentLDInfo)_parentLdTable[uuid]).Clear(uuid);
@@ -1163,13 +1160,13 @@ namespace NavAnalysis.Event.Virtualization
 
                     // Type is not set here. It is filled from the successor entry after the
                     // switch, and the code above guarantees that entry exists.
-                    rowValues[10] = "Unshared";
+                    rowValues[(int)SnapColumns.Action] = "Unshared";
                     isClone = true;
 
                     // Check is the recipe generate "Complete" event, it will have two entries with the same
                     // uuid. So filter only one. 
-                    if (_object != null && _object[10] != null && _object[3] != null &&
-                        (string)_object[10] == "Unshared" && (string)_object[3] == uuid)
+                    if (_object != null && _object[(int)SnapColumns.Action] != null && _object[(int)SnapColumns.UUID] != null &&
+                        (string)_object[(int)SnapColumns.Action] == "Unshared" && (string)_object[(int)SnapColumns.UUID] == uuid)
                     {
                         isIncrCountNeeded = false;
                     }
@@ -1180,9 +1177,9 @@ namespace NavAnalysis.Event.Virtualization
                 case (uint)SuccessorEvent.MirrorCloneDetach:
                     #region get uuid from reason column
                     uuid = reader["WWID"].ToString().Trim();
-                    rowValues[3] = uuid;
-                    rowValues[10] = "Detached/Broken";
-                    rowValues[2] = ObjectType.MirrorClone;
+                    rowValues[(int)SnapColumns.UUID] = uuid;
+                    rowValues[(int)SnapColumns.Action] = "Detached/Broken";
+                    rowValues[(int)SnapColumns.Type] = ObjectType.MirrorClone;
 
                     string reasonStr = reader["Reason"].ToString().Trim();
 
@@ -1252,8 +1249,8 @@ namespace NavAnalysis.Event.Virtualization
                         ArrayList parentMirrors = disk1.GetEvents(parParentUuid);
                         foreach (object[] item in parentMirrors)
                         {
-                            item[0] = sourceVd.DiskGroup;
-                            item[1] = sourceVd.UUID;
+                            item[(int)SnapColumns.ParentDg] = sourceVd.DiskGroup;
+                            item[(int)SnapColumns.ParentVd] = sourceVd.UUID;
                         }
 
                         //update parent with its add it to existing parent events
@@ -1313,12 +1310,12 @@ namespace NavAnalysis.Event.Virtualization
                             uuid = scvdInfo.LogicalDiskEntry;
                         }
                     }
-                    rowValues[10] = "LUN Presentation";
+                    rowValues[(int)SnapColumns.Action] = "LUN Presentation";
                     break;
 
                 case (uint)SuccessorEvent.LunUnpresentation:
                     uuid = reader["WWID"].ToString().Trim();
-                    rowValues[10] = "Unpresented to host";
+                    rowValues[(int)SnapColumns.Action] = "Unpresented to host";
                     break;
 
                 case (uint)SuccessorEvent.DuDeletion:
@@ -1327,7 +1324,7 @@ namespace NavAnalysis.Event.Virtualization
                     {
                         uuid = reader["UUID2"].ToString().Trim();
                     }
-                    rowValues[10] = "Deleted";
+                    rowValues[(int)SnapColumns.Action] = "Deleted";
 
                     // deletion is incomplete until a logical disk deletion follows
                     if (_successorTable.ContainsKey(uuid))
@@ -1339,9 +1336,9 @@ namespace NavAnalysis.Event.Virtualization
                 case (uint)SuccessorEvent.MirrorCloneFracture:
                     #region get uuid from reason column
                     uuid = reader["WWID"].ToString().Trim();
-                    rowValues[3] = uuid;
-                    rowValues[10] = "Fractured";
-                    rowValues[2] = ObjectType.MirrorClone;
+                    rowValues[(int)SnapColumns.UUID] = uuid;
+                    rowValues[(int)SnapColumns.Action] = "Fractured";
+                    rowValues[(int)SnapColumns.Type] = ObjectType.MirrorClone;
                     sourceVd = GetParentVdisk(reader);
                     if (!(_parentLdTable.Contains(sourceVd.UUID)))
                     {
@@ -1359,8 +1356,8 @@ namespace NavAnalysis.Event.Virtualization
                         _parentLdTable.Add(parentUuid, disk);
                     }
 
-                    rowValues[1] = sourceVd.UUID;
-                    rowValues[8] = rowValues[0] = sourceVd.DiskGroup;
+                    rowValues[(int)SnapColumns.ParentVd] = sourceVd.UUID;
+                    rowValues[(int)SnapColumns.SuccessorDg] = rowValues[(int)SnapColumns.ParentDg] = sourceVd.DiskGroup;
                     #endregion
 
                     break;
@@ -1443,11 +1440,11 @@ namespace NavAnalysis.Event.Virtualization
                     break;
                 case (uint)SuccessorEvent.InstantRestore:
                     uuid = reader["UUID2"].ToString().Trim();
-                    rowValues[10] = "Instant Restore";
+                    rowValues[(int)SnapColumns.Action] = "Instant Restore";
                     break;
                 case (uint)SuccessorEvent.SnapshotOverCommit:
                     uuid = reader["UUID1"].ToString().Trim();
-                    rowValues[10] = "State Change - Overcommit";
+                    rowValues[(int)SnapColumns.Action] = "State Change - Overcommit";
                     break;
                 default:
 
@@ -1480,12 +1477,12 @@ namespace NavAnalysis.Event.Virtualization
             // Without that entry they stay untyped and are dropped below.
             if (_successorTable.Count > 0 && !string.IsNullOrEmpty(uuid) && _successorTable.ContainsKey(uuid))
             {
-                rowValues[3] = uuid;
-                rowValues[8] = ((SuccessorInfo)_successorTable[uuid]).DiskGroup;
-                rowValues[2] = ((SuccessorInfo)_successorTable[uuid]).Type;
-                rowValues[0] = ((SuccessorInfo)_successorTable[uuid]).ParentVdiskDg;
-                rowValues[1] = ((SuccessorInfo)_successorTable[uuid]).ParentVdisk;
-                rowValues[5] = ((SuccessorInfo)_successorTable[uuid]).CreationDate;
+                rowValues[(int)SnapColumns.UUID] = uuid;
+                rowValues[(int)SnapColumns.SuccessorDg] = ((SuccessorInfo)_successorTable[uuid]).DiskGroup;
+                rowValues[(int)SnapColumns.Type] = ((SuccessorInfo)_successorTable[uuid]).Type;
+                rowValues[(int)SnapColumns.ParentDg] = ((SuccessorInfo)_successorTable[uuid]).ParentVdiskDg;
+                rowValues[(int)SnapColumns.ParentVd] = ((SuccessorInfo)_successorTable[uuid]).ParentVdisk;
+                rowValues[(int)SnapColumns.CreationDateTime] = ((SuccessorInfo)_successorTable[uuid]).CreationDate;
 
                 // A deletion row for a snapclone or mirror clone successor has its type cleared,
                 // so only snapshot deletions reach the display.
@@ -1493,20 +1490,20 @@ namespace NavAnalysis.Event.Virtualization
                 {
                     if (((SuccessorInfo)_successorTable[uuid]).Type != ObjectType.SnapShot)
                     {
-                        rowValues[2] = null;
+                        rowValues[(int)SnapColumns.Type] = null;
                     }
                     //do not increment deleted event count from here because we don't want to include
                     //failed logical disk deletion events
-                    else if (_parentLdTable.ContainsKey(rowValues[1]))
+                    else if (_parentLdTable.ContainsKey(rowValues[(int)SnapColumns.ParentVd]))
                     {
-                        var parentInfo = (ParentLDInfo)_parentLdTable[rowValues[1]];
-                        _parentLdTable[rowValues[1]] = parentInfo;
+                        var parentInfo = (ParentLDInfo)_parentLdTable[rowValues[(int)SnapColumns.ParentVd]];
+                        _parentLdTable[rowValues[(int)SnapColumns.ParentVd]] = parentInfo;
                     }
                 }
             }
             // A row whose type was never set, either by its case or from the successor entry
             // above, is not displayed. Any pending deletion state for that uuid is also discarded.
-            if (rowValues[2] == null)
+            if (rowValues[(int)SnapColumns.Type] == null)
             {
                 //check if it's in snapshotTable
                 if (_snapshotTable.ContainsKey(uuid))
@@ -1516,9 +1513,9 @@ namespace NavAnalysis.Event.Virtualization
                 return false;
             }
 
-            // The row is stored only if column 1 names a parent already in _parentLdTable.
+            // The row is stored only if the ParentVd column names a parent already in _parentLdTable.
             // UpdateLdHashTable ignores unknown or empty keys.
-            UpdateLdHashTable((string)rowValues[1], rowValues, reader["Date/Time"].ToString());
+            UpdateLdHashTable((string)rowValues[(int)SnapColumns.ParentVd], rowValues, reader["Date/Time"].ToString());
 
             // Detach and unshare rows start a 15-minute window for their uuid, which
             // ProcessCloneEvents applies to the rows that follow.
@@ -1893,7 +1890,7 @@ namespace NavAnalysis.Event.Virtualization
             else if (reason.IndexOf("attaching empty container as snapclone in progress --> normal") != -1)
             {
                 uuid = row["WWID"].ToString();
-                rowValues[10] = "Created/Attached to container";
+                rowValues[(int)SnapColumns.Action] = "Created/Attached to container";
                 SuccessorInfo der;
                 if (_parentLdTable.ContainsKey(uuid))
                 {
@@ -1939,7 +1936,7 @@ namespace NavAnalysis.Event.Virtualization
                 if (_parentLdTable.ContainsKey(uuid))
                 {
                     var disk = (ParentLDInfo)_parentLdTable[uuid];
-                    rowValues[10] = "Created/Attached to container";
+                    rowValues[(int)SnapColumns.Action] = "Created/Attached to container";
                     // The mirror clone is recorded with itself as parent, using its own disk
                     // group.
                     AddSuccessor(uuid, ObjectType.MirrorClone, uuid, disk.DiskGroup, disk.DiskGroup,
@@ -1967,29 +1964,29 @@ namespace NavAnalysis.Event.Virtualization
                 return;
             }
 
-            string uuid = eventInfo[3].ToString();
+            string uuid = eventInfo[(int)SnapColumns.UUID].ToString();
             ObjectType type;
             // The first stored row for a successor registers it. The type is recovered from the
-            // string form of column 2, and any type other than MirrorClone or SnapClone becomes
+            // string form of the Type column, and any type other than MirrorClone or SnapClone becomes
             // SnapShot.
             if (!_successorTable.ContainsKey(uuid))
             {
-                if (eventInfo[2].ToString() == ObjectType.MirrorClone.ToString())
+                if (eventInfo[(int)SnapColumns.Type].ToString() == ObjectType.MirrorClone.ToString())
                 {
                     type = ObjectType.MirrorClone;
                 }
                 else
                 {
-                    type = eventInfo[2].ToString() == ObjectType.SnapClone.ToString() ?
+                    type = eventInfo[(int)SnapColumns.Type].ToString() == ObjectType.SnapClone.ToString() ?
                         ObjectType.SnapClone : ObjectType.SnapShot;
                 }
-                eventInfo[5] = dateTime;
+                eventInfo[(int)SnapColumns.CreationDateTime] = dateTime;
 
-                AddSuccessor(uuid, type, key, (string)eventInfo[0], (string)eventInfo[8], dateTime);
+                AddSuccessor(uuid, type, key, (string)eventInfo[(int)SnapColumns.ParentDg], (string)eventInfo[(int)SnapColumns.SuccessorDg], dateTime);
             }
 
             // If there are unknown success events then appended it to this parent.
-            string wwid = eventInfo[3].ToString();
+            string wwid = eventInfo[(int)SnapColumns.UUID].ToString();
             // Rows queued while the parent was unknown are appended ahead of this row, and the
             // queue entry is removed so that they are filed once.
             if (_unknownSuccessor.Contains(wwid))
@@ -2091,7 +2088,7 @@ namespace NavAnalysis.Event.Virtualization
                     }
                 }
             }
-            values[3] = uuid;
+            values[(int)SnapColumns.UUID] = uuid;
 
             string parentUuid;
             string uuidTemp = reader["UUID2"].ToString().Trim();
@@ -2123,31 +2120,31 @@ namespace NavAnalysis.Event.Virtualization
                 parentUuid = Unknown;
             }
 
-            values[1] = parentUuid;
+            values[(int)SnapColumns.ParentVd] = parentUuid;
             if (eventNum == (uint)SuccessorEvent.MirrorCloneFracture6100)
             {
-                values[10] = "Fractured";
+                values[(int)SnapColumns.Action] = "Fractured";
             }
             else if (eventNum == (uint)SuccessorEvent.MirrorCloneSync6100)
             {
-                values[10] = "Synchronized";
+                values[(int)SnapColumns.Action] = "Synchronized";
             }
             else if ((eventNum == (uint)SuccessorEvent.MirrorCloneDetach6100))
             {
                 isDetachDone = true;
-                values[10] = "Detached/Broken";
+                values[(int)SnapColumns.Action] = "Detached/Broken";
             }
             else if (eventNum == (uint)SuccessorEvent.InstantRestore)
             {
-                values[10] = "Instant restore";
+                values[(int)SnapColumns.Action] = "Instant restore";
             }
-            values[2] = ObjectType.MirrorClone;
-            values[8] = values[0] = Unknown;
-            values[5] = reader["Date/Time"];
+            values[(int)SnapColumns.Type] = ObjectType.MirrorClone;
+            values[(int)SnapColumns.SuccessorDg] = values[(int)SnapColumns.ParentDg] = Unknown;
+            values[(int)SnapColumns.CreationDateTime] = reader["Date/Time"];
 
             if (_parentLdTable.Contains(parentUuid))
             {
-                values[0] = values[8] = ((ParentLDInfo)_parentLdTable[parentUuid]).DiskGroup;
+                values[(int)SnapColumns.ParentDg] = values[(int)SnapColumns.SuccessorDg] = ((ParentLDInfo)_parentLdTable[parentUuid]).DiskGroup;
             }
             else
             {
@@ -2159,11 +2156,11 @@ namespace NavAnalysis.Event.Virtualization
                         ArrayList events = (ArrayList)_unknownSuccessor[uuid];
                         foreach (object[] events1 in events)
                         {
-                            events1[1] = parentUuid;
+                            events1[(int)SnapColumns.ParentVd] = parentUuid;
                         }
                         if (parentUuid == Unknown)
                         {
-                            values[5] = ((object[])events[0])[5];
+                            values[(int)SnapColumns.CreationDateTime] = ((object[])events[0])[(int)SnapColumns.CreationDateTime];
                             events.Add(values);
                         }
                     }
@@ -2221,17 +2218,17 @@ namespace NavAnalysis.Event.Virtualization
                     }
                 }
             }
-            values[3] = uuidStr;
+            values[(int)SnapColumns.UUID] = uuidStr;
 
             SourceVDInfo sourceVd = GetParentVdisk(reader);
-            values[1] = sourceVd.UUID;
-            values[0] = sourceVd.DiskGroup;
+            values[(int)SnapColumns.ParentVd] = sourceVd.UUID;
+            values[(int)SnapColumns.ParentDg] = sourceVd.DiskGroup;
 
-            values[10] = "Created/Attached to container";
+            values[(int)SnapColumns.Action] = "Created/Attached to container";
 
             var objType = (ObjectType)GetObjectType(reader["Reason"].ToString());
-            values[2] = objType;
-            values[8] = normdg;
+            values[(int)SnapColumns.Type] = objType;
+            values[(int)SnapColumns.SuccessorDg] = normdg;
 
             string creationDateTime = string.Empty;
             if (getEntry)
@@ -2243,12 +2240,12 @@ namespace NavAnalysis.Event.Virtualization
                 {
                     if (string.IsNullOrEmpty(creationDateTime))
                     {
-                        creationDateTime = v[5].ToString();
+                        creationDateTime = v[(int)SnapColumns.CreationDateTime].ToString();
                     }
 
-                    v[1] = sourceVd.UUID;
-                    v[0] = sourceVd.DiskGroup;
-                    v[8] = normdg;
+                    v[(int)SnapColumns.ParentVd] = sourceVd.UUID;
+                    v[(int)SnapColumns.ParentDg] = sourceVd.DiskGroup;
+                    v[(int)SnapColumns.SuccessorDg] = normdg;
                 }
             }
 
@@ -2258,7 +2255,7 @@ namespace NavAnalysis.Event.Virtualization
             }
 
             // An UnknownType from the reason is registered as is and counted as a snapshot.
-            AddSuccessor(uuidStr, objType, sourceVd.UUID, sourceVd.DiskGroup, (string)values[8], creationDateTime);
+            AddSuccessor(uuidStr, objType, sourceVd.UUID, sourceVd.DiskGroup, (string)values[(int)SnapColumns.SuccessorDg], creationDateTime);
 
             return uuidStr;
         }
