@@ -83,7 +83,7 @@ namespace NavAnalysis.Event.Virtualization
         private static AnalysisParameters _tempArgs;
         private int _currentDsIndex;
         private DataSet _ds;
-        private object[] _object;
+        private object[] _lastStoredRow;
 
         /// <summary>
         ///  This structure is used to store information for creating the summary report.
@@ -111,29 +111,29 @@ namespace NavAnalysis.Event.Virtualization
                 {
                     // Codes not listed here are ignored, and both firmware forms of an operation
                     // add to the same counter.
-                    case (uint)((SuccessorEvent)SuccessorEvent.DuDeletion):
+                    case (uint)SuccessorEvent.DuDeletion:
                         DeletionCount++;
                         break;
-                    case (uint)((SuccessorEvent)SuccessorEvent.LunPresentation):
+                    case (uint)SuccessorEvent.LunPresentation:
                         PresentationCount++;
                         break;
-                    case (uint)((SuccessorEvent)SuccessorEvent.LunUnpresentation):
+                    case (uint)SuccessorEvent.LunUnpresentation:
                         UnpresentationCount++;
                         break;
-                    case (uint)((SuccessorEvent)SuccessorEvent.SnapCloneUnshare6100):
-                    case (uint)((SuccessorEvent)SuccessorEvent.SnapCloneUnshare):
+                    case (uint)SuccessorEvent.SnapCloneUnshare6100:
+                    case (uint)SuccessorEvent.SnapCloneUnshare:
                         UnshareCount++;
                         break;
-                    case (uint)((SuccessorEvent)SuccessorEvent.MirrorCloneDetach6100):
-                    case (uint)((SuccessorEvent)SuccessorEvent.MirrorCloneDetach):
+                    case (uint)SuccessorEvent.MirrorCloneDetach6100:
+                    case (uint)SuccessorEvent.MirrorCloneDetach:
                         DetachCount++;
                         break;
-                    case (uint)((SuccessorEvent)SuccessorEvent.MirrorCloneSync6100):
-                    case (uint)((SuccessorEvent)SuccessorEvent.MirrorCloneSync):
+                    case (uint)SuccessorEvent.MirrorCloneSync6100:
+                    case (uint)SuccessorEvent.MirrorCloneSync:
                         ResynchCount++;
                         break;
-                    case (uint)((SuccessorEvent)SuccessorEvent.MirrorCloneFracture6100):
-                    case (uint)((SuccessorEvent)SuccessorEvent.MirrorCloneFracture):
+                    case (uint)SuccessorEvent.MirrorCloneFracture6100:
+                    case (uint)SuccessorEvent.MirrorCloneFracture:
                         FractureCount++;
                         break;
                 }
@@ -606,7 +606,7 @@ namespace NavAnalysis.Event.Virtualization
 
             var eventCodeStr = reader["Event Code"].ToString().Trim();
             // Check if it's old firmware
-            var is6010 = reader["Firmware"].ToString().Trim() == "6100";
+            var is6100 = reader["Firmware"].ToString().Trim() == "6100";
 
             // Convert event code to hex
             uint eventCode = Convert.ToUInt32(eventCodeStr, 16);
@@ -953,7 +953,7 @@ namespace NavAnalysis.Event.Virtualization
 
                         //UUID1 is Dg
                         // old firmware has different fileds for snapshot
-                        if (is6010)
+                        if (is6100)
                         {
                             wwid = reader["WWID"].ToString();
                         }
@@ -1078,8 +1078,8 @@ namespace NavAnalysis.Event.Virtualization
 
                     // Check is the recipe generate "Complete" event, it will have two entries with the same
                     // uuid. So filter only one. 
-                    if (_object != null && _object[(int)SnapColumns.Action] != null && _object[(int)SnapColumns.UUID] != null &&
-                        (string)_object[(int)SnapColumns.Action] == "Unshared" && (string)_object[(int)SnapColumns.UUID] == uuid)
+                    if (_lastStoredRow != null && _lastStoredRow[(int)SnapColumns.Action] != null && _lastStoredRow[(int)SnapColumns.UUID] != null &&
+                        (string)_lastStoredRow[(int)SnapColumns.Action] == "Unshared" && (string)_lastStoredRow[(int)SnapColumns.UUID] == uuid)
                     {
                         isIncrCountNeeded = false;
                     }
@@ -1165,8 +1165,8 @@ namespace NavAnalysis.Event.Virtualization
 
                     // Check is the recipe generate "Complete" event, it will have two entries with the same
                     // uuid. So filter only one. 
-                    if (_object != null && _object[(int)SnapColumns.Action] != null && _object[(int)SnapColumns.UUID] != null &&
-                        (string)_object[(int)SnapColumns.Action] == "Unshared" && (string)_object[(int)SnapColumns.UUID] == uuid)
+                    if (_lastStoredRow != null && _lastStoredRow[(int)SnapColumns.Action] != null && _lastStoredRow[(int)SnapColumns.UUID] != null &&
+                        (string)_lastStoredRow[(int)SnapColumns.Action] == "Unshared" && (string)_lastStoredRow[(int)SnapColumns.UUID] == uuid)
                     {
                         isIncrCountNeeded = false;
                     }
@@ -1282,7 +1282,7 @@ namespace NavAnalysis.Event.Virtualization
                     // The longer "Associated Virtual Disk: " label is tried before "virtual disk:
                     // ", first in Extra and then in Reason. Only after all four fail is the mapped
                     // scvd tried.
-                    uuid = is6010 ? reader["WWID"].ToString().Trim() : reader["UUID3"].ToString().Trim();
+                    uuid = is6100 ? reader["WWID"].ToString().Trim() : reader["UUID3"].ToString().Trim();
                     if (!uuid.IsLogicalDisk())
                     {
                         uuid = reader["Extra"].ToString().Trim().GetUUIDFromDataColumn("Associated Virtual Disk: ");
@@ -1370,7 +1370,7 @@ namespace NavAnalysis.Event.Virtualization
                 case (uint)SuccessorEvent.EmptyContainerAttach:
                     // ProcessLdChangeEvent may look ahead up to three rows from _currentDsIndex,
                     // which still points at this row.
-                    if (is6010 == false)
+                    if (is6100 == false)
                     {
                         ProcessLdChangeEvent(reader, ref uuid, rowValues, reader["Date/Time"].ToString());
                     }
@@ -1486,7 +1486,7 @@ namespace NavAnalysis.Event.Virtualization
 
                 // A deletion row for a snapclone or mirror clone successor has its type cleared,
                 // so only snapshot deletions reach the display.
-                if (eventCode == (uint)((SuccessorEvent)SuccessorEvent.DuDeletion))
+                if (eventCode == (uint)SuccessorEvent.DuDeletion)
                 {
                     if (((SuccessorInfo)_successorTable[uuid]).Type != ObjectType.SnapShot)
                     {
@@ -1527,7 +1527,7 @@ namespace NavAnalysis.Event.Virtualization
 
             // Remembers the last stored row so that the next unshare can tell whether it repeats
             // the same uuid. Rejected rows never update it.
-            _object = rowValues;
+            _lastStoredRow = rowValues;
 
             // False keeps the row's event code out of the summary counters, even though the row
             // may still have been stored above.
@@ -1593,10 +1593,10 @@ namespace NavAnalysis.Event.Virtualization
             args.columnNameForSorting = "Date/Time, Seq #";
 
             args.columnNamesForGrouping = new string[4];
-            args.columnNamesForGrouping[0] = ((SnapColumns)SnapColumns.ParentDg).GetEnumDesc();
-            args.columnNamesForGrouping[1] = ((SnapColumns)SnapColumns.ParentVd).GetEnumDesc();
-            args.columnNamesForGrouping[2] = ((SnapColumns)SnapColumns.Type).GetEnumDesc();
-            args.columnNamesForGrouping[3] = ((SnapColumns)SnapColumns.UUID).GetEnumDesc();
+            args.columnNamesForGrouping[0] = SnapColumns.ParentDg.GetEnumDesc();
+            args.columnNamesForGrouping[1] = SnapColumns.ParentVd.GetEnumDesc();
+            args.columnNamesForGrouping[2] = SnapColumns.Type.GetEnumDesc();
+            args.columnNamesForGrouping[3] = SnapColumns.UUID.GetEnumDesc();
 
 
             args.ds.DataSetName = "Analysis: Snapshot/Snapclone/MirrorClone";
@@ -1771,7 +1771,7 @@ namespace NavAnalysis.Event.Virtualization
                 }
 
                 //now find a matching UUID where VD is the last four digits.
-                bool isAssignedDefVal = false;
+                bool isParentFound = false;
                 // Matching is an exact, case-sensitive comparison against the last four characters
                 // of each non-deleted parent key. The first match in Hashtable order wins.
                 foreach (DictionaryEntry parentEntry in _parentLdTable)
@@ -1789,14 +1789,14 @@ namespace NavAnalysis.Event.Virtualization
                     {
                         sourceVd.UUID = (string)parentEntry.Key;
                         sourceVd.DiskGroup = parInfo.DiskGroup;
-                        isAssignedDefVal = true;
+                        isParentFound = true;
                         break;
                     }
                 }
                 // With no match, a fresh placeholder parent "Unknown<n>-<hex>" is created. n is
                 // the lowest number not yet used for that hex, so the same number seen twice
                 // yields "Unknown0-001c" and then "Unknown1-001c".
-                if (!isAssignedDefVal)
+                if (!isParentFound)
                 {
                     var tempVd = new StringBuilder();
                     int keyCount = 0;
@@ -1891,11 +1891,11 @@ namespace NavAnalysis.Event.Virtualization
             {
                 uuid = row["WWID"].ToString();
                 rowValues[(int)SnapColumns.Action] = "Created/Attached to container";
-                SuccessorInfo der;
+                SuccessorInfo successor;
                 if (_parentLdTable.ContainsKey(uuid))
                 {
                     var disk = (ParentLDInfo)_parentLdTable[uuid];
-                    der = new SuccessorInfo(uuid, disk.DiskGroup, ObjectType.SnapClone, disk.DiskGroup, creationDateTime);
+                    successor = new SuccessorInfo(uuid, disk.DiskGroup, ObjectType.SnapClone, disk.DiskGroup, creationDateTime);
                 }
                 else
                 {
@@ -1904,12 +1904,12 @@ namespace NavAnalysis.Event.Virtualization
                     {
                         _parentLdTable.Add(uuid, disk);
                     }
-                    der = new SuccessorInfo(uuid, Unknown, ObjectType.SnapClone, Unknown, creationDateTime);
+                    successor = new SuccessorInfo(uuid, Unknown, ObjectType.SnapClone, Unknown, creationDateTime);
                 }
 
                 // For a snapclone attached to an empty container, the successor is likewise its
                 // own parent.
-                AddSuccessor(uuid, ObjectType.SnapClone, der.ParentVdisk, der.ParentVdiskDg, der.DiskGroup, creationDateTime);
+                AddSuccessor(uuid, ObjectType.SnapClone, successor.ParentVdisk, successor.ParentVdiskDg, successor.DiskGroup, creationDateTime);
             }
             else if (reason.IndexOf("attaching empty container as mirror clone in progress") != -1)
             {
@@ -2199,7 +2199,7 @@ namespace NavAnalysis.Event.Virtualization
             // there could be multiple event rows to append the entry
             var successorEventsList = new ArrayList();
             bool getEntry = false;
-            string normdg = Unknown;
+            string scvdDiskGroup = Unknown;
             // The uuid comes from Extra, else from a mapped scvd in UUID1. Only the mapped path
             // collects rows queued earlier for that disk, together with the scvd's disk group.
             string uuidStr = reader["Extra"].ToString().GetUUIDFromDataColumn("logical disk: ");
@@ -2209,7 +2209,7 @@ namespace NavAnalysis.Event.Virtualization
                 uuidStr = reader["UUID1"].ToString();
                 if (uuidStr.IsScvd() && _scvdLdTable.ContainsKey(uuidStr))
                 {
-                    normdg = ((ScvdLdTable)_scvdLdTable[uuidStr]).DiskGroupEntry;
+                    scvdDiskGroup = ((ScvdLdTable)_scvdLdTable[uuidStr]).DiskGroupEntry;
                     uuidStr = ((ScvdLdTable)_scvdLdTable[uuidStr]).LogicalDiskEntry;
                     if (_unknownSuccessor.Contains(uuidStr))
                     {
@@ -2228,7 +2228,7 @@ namespace NavAnalysis.Event.Virtualization
 
             var objType = (ObjectType)GetObjectType(reader["Reason"].ToString());
             values[(int)SnapColumns.Type] = objType;
-            values[(int)SnapColumns.SuccessorDg] = normdg;
+            values[(int)SnapColumns.SuccessorDg] = scvdDiskGroup;
 
             string creationDateTime = string.Empty;
             if (getEntry)
@@ -2245,7 +2245,7 @@ namespace NavAnalysis.Event.Virtualization
 
                     v[(int)SnapColumns.ParentVd] = sourceVd.UUID;
                     v[(int)SnapColumns.ParentDg] = sourceVd.DiskGroup;
-                    v[(int)SnapColumns.SuccessorDg] = normdg;
+                    v[(int)SnapColumns.SuccessorDg] = scvdDiskGroup;
                 }
             }
 
