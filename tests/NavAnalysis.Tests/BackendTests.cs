@@ -67,6 +67,30 @@ namespace NavAnalysis.Tests
         }
 
         [Fact]
+        public void LoopDisruptorKeepsEachDedGroupAfterALongGap()
+        {
+            using (var ws = new Workspace())
+            {
+                ws.EventTable();
+                const string Started = "EMU 1920 Loop Recovery Started: enclosure storage collision detected; shelf 6.2 ; failure cause: unknown;";
+                // Two DED groups from the M controller, a day apart, each followed by its recovery.
+                foreach (var t in new[] { Workspace.T0, Workspace.T0.AddDays(1) })
+                {
+                    ws.Event("063d9b09", t.AddMinutes(-2), "Port", "DP-1A");
+                    ws.Event("063d9b09", t.AddMinutes(-1), "Port", "DP-1A");
+                    ws.Event("06490008", t, "Port", "DP-1A", "Reason", Started);
+                }
+
+                var a = ws.Run("Loop Disruptor (LID/DDD/DED)");
+                Assert.Equal("Loop Disruptor (LID/DDD/DED) Analysis Summary:\r\n" +
+                    "  2 Drive Enclosure Disruptor (DED) groups found.\r\n" +
+                    "  2 DED recovery attempts. Result:\r\n" +
+                    "    2 - Unknown result.\r\n", a.GetResults);
+                Assert.Equal(2, Grid(a).Count(row => row.StartsWith("DED @ 2011-Mar-02 11:59:00|Detection|")));
+            }
+        }
+
+        [Fact]
         public void LoopMapHistorySasPathFindsInconsistentShelfOrder()
         {
             using (var ws = new Workspace())
@@ -90,6 +114,31 @@ namespace NavAnalysis.Tests
                 Assert.Equal("8680,E2,E1", table.Rows[2]["8680/DP-1A"]);
                 Assert.Equal("Inconsistent shelf ordering with 867C/DP-1B", table.Rows[2]["Alerts"]);
                 Assert.Equal("No I/O module or shelves reported", table.Rows[3]["Alerts"]);
+            }
+        }
+
+        [Fact]
+        public void LoopMapHistorySasPathComparesBothControllersOnOnePort()
+        {
+            using (var ws = new Workspace())
+            {
+                ws.EventTable();
+                var t = Workspace.T0;
+                const string Change = "Enclosure device map has changed; ";
+                // 867C sees the DP-1A chain from the other end (controller last), yet lists the shelves in 8680's order: inconsistent.
+                ws.Event("0678002d", t, "Port", "DP-1A", "Reason", Change + "Controller 8680 1234:abcdef; Enclosure 1 0001:123456; Enclosure 2 0002:654321;");
+                ws.Event("0678002d", t, "Port", "DP-1A", "Controller", "867C", "Reason", Change + "Enclosure 1 0001:123456; Enclosure 2 0002:654321; Controller 867C 5678:fedcba;");
+                // Later 867C no longer sees enclosure 1, only 12, while 8680 sees both.
+                ws.Event("0678002d", t.AddMinutes(10), "Port", "DP-1A", "Reason", Change + "Controller 8680 1234:abcdef; Enclosure 1 0001:123456; Enclosure 12 000c:abcdef;");
+                ws.Event("0678002d", t.AddMinutes(10), "Port", "DP-1A", "Controller", "867C", "Reason", Change + "Controller 867C 5678:fedcba; Enclosure 12 000c:abcdef;");
+
+                var a = ws.Run("Loop Map History");
+                var table = a.GetDataSet.Tables[0];
+                Assert.Equal(4, table.Rows.Count);
+                Assert.Equal("E1,E2,867C", table.Rows[1]["867C/DP-1A"]);
+                Assert.Equal("Inconsistent shelf ordering with 8680/DP-1A", table.Rows[1]["Alerts"]);
+                Assert.Equal("867C,E12", table.Rows[3]["867C/DP-1A"]);
+                Assert.Equal("Enclosure differences", table.Rows[3]["Alerts"]);
             }
         }
 
@@ -143,6 +192,22 @@ namespace NavAnalysis.Tests
                 Assert.Contains(grid, row => row.StartsWith("DP-1A\n") && row.Contains("|Shelf 03|3\n(0/0/0/3/0)||3\n(0/0/0/3/0)|"));
                 Assert.Contains(grid, row => row.StartsWith("DP-1B\n") && row.Contains("|Shelf 04|1\n(0/0/0/0/1)|1\n(0/0/0/0/1)|"));
                 Assert.Contains(grid, row => row.StartsWith("MP-1\n") && row.Contains("|Controller 01|2\n(2/0/0/0/0)"));
+            }
+        }
+
+        [Fact]
+        public void LoopPortCommunicationCountsTimeoutsWithoutReasonAsOne()
+        {
+            using (var ws = new Workspace())
+            {
+                ws.Table("Events", "ED", Workspace.EventColumns.Replace(" NOT NULL DEFAULT ''", ""), Workspace.T0, Workspace.T0.AddDays(1));
+                var t = Workspace.T0;
+                ws.Event("060b4709", t, "Port", "DP-1A", "Position", "0-03-05", "AL-PA", "e8", "Reason", null);
+                ws.Event("06034713", t.AddMinutes(1), "Port", "MP-1", "Position", "", "AL-PA", "01", "Reason", null);
+
+                var a = ws.Run("Loop Port Communication");
+                Assert.Equal("Loop Port Communication Summary:\r\n  Analyzed 2 timeout events from the last 30 days.\r\n" +
+                    "  DP-1A had 1 timeout.\r\n  DP-1B had 0 timeouts.\r\n  MP* had 1 timeout.\r\n", a.GetResults);
             }
         }
 

@@ -137,5 +137,22 @@ namespace NavAnalysis.Tests
                 }, Grid(a, "WWID", "Position", "Sk/Asc/Ascq", "Sk/Asc/Ascq Description", "Occurrences", "Seq #", "Port"));
             }
         }
+
+        [Fact]
+        public void SkAscAscqStatisticsTotalsDrivesOfAnEventTableNotInTot()
+        {
+            using (var ws = new Workspace())
+            {
+                // Created without registering it in TOT, so no month window is known.
+                ws.Sql("CREATE TABLE [Events] (" + Workspace.EventColumns + ")");
+                var t = Workspace.T0;
+                ws.Event("06020009", t, "WWID", Drive1, "Position", "0-03-05", "Sk/Asc/Ascq", "3/11/00");
+                ws.Event("06020009", t.AddMinutes(1), "WWID", Drive1, "Position", "0-03-05", "Sk/Asc/Ascq", "3/11/00");
+
+                var a = ws.Run("Sk/Asc/Ascq Statistics");
+                Assert.Contains("2 events analyzed.\r\n  1 unique Drive WWID found.", a.GetResults);
+                Assert.Equal(new[] { "0-03-05|2", "0-03-05|2" }, Grid(a, "Position", "Total"));
+            }
+        }
     }
 }
