@@ -74,6 +74,26 @@ namespace NavAnalysis.Tests
         }
 
         [Fact]
+        public void DrGroupRoleTransitionsSetTheGroupsMode()
+        {
+            const string group = Prefix + "0000B010";
+            using (var ws = new Workspace())
+            {
+                // Firmware is left out of these rows, so it reads as DB null.
+                ws.Table("Events", "ED", Workspace.EventColumns.Replace(" NOT NULL DEFAULT '10001000'", ""), T0, T0.AddDays(1));
+                ws.Event("0c12000c", T0, "WWID", group);
+                ws.Event("0c11000c", T0.AddMinutes(10), "WWID", group);
+                ws.Event("0c09620c", T0.AddMinutes(20), "WWID", group);
+
+                var analysis = ws.Run("DR Group Life Cycle");
+
+                var rows = Rows(analysis);
+                Assert.Equal(new[] { "Source", "Destination", "Destination" }, rows.Select(r => (string)r["Mode"]));
+                Assert.All(rows, r => Assert.Equal("(" + group + ") <- (Unknown)", r["DR Group Pair"]));
+            }
+        }
+
+        [Fact]
         public void DrLogFindsEachGroupsLogDiskAndMode()
         {
             const string group1 = Prefix + "0010B010";
@@ -144,6 +164,27 @@ namespace NavAnalysis.Tests
         }
 
         [Fact]
+        public void DrPathPullsEachHostPortErrorInOnce()
+        {
+            using (var ws = new Workspace())
+            {
+                ws.EventTable();
+                Systems(ws, System1.ToLower(), System2.ToLower());
+                var peer = System2.ToLower();
+                ws.Event("0c0c000c", T0.AddMinutes(10), "Port", "FP1", "WWID", peer, "Description", "0c0c000c; Data Replication Path closed");
+                ws.Event("42000008", T0.AddSeconds(620), "Port", "FP1", "Description", "42000008; Host port link down");
+                ws.Event("42010008", T0.AddSeconds(640), "Port", "FP1", "Description", "42010008; Host port link failed");
+                ws.Event("0c0c000c", T0.AddMinutes(11), "Port", "FP1", "WWID", peer, "Description", "0c0c000c; Data Replication Path closed");
+
+                var analysis = ws.Run("DR Path/Connection Activities");
+
+                Assert.Contains("2 Tunnel Closure Events.", analysis.GetResults);
+                Assert.Contains("2 Host Port Error Related Events.", analysis.GetResults);
+                Assert.Equal(new[] { 4, 7, 5, 6 }, Rows(analysis).Select(r => (int)r["Seq #"]));
+            }
+        }
+
+        [Fact]
         public void DiskGroupEventsAttachEventsToTheirDiskGroup()
         {
             const string volume = Prefix + "00000410";
@@ -196,6 +237,22 @@ namespace NavAnalysis.Tests
         }
 
         [Fact]
+        public void DiskGroupLevelingPairsRunsWithoutReason()
+        {
+            using (var ws = new Workspace())
+            {
+                ws.Table("Events", "ED", Workspace.EventColumns.Replace(" NOT NULL DEFAULT ''", ""), T0, T0.AddDays(1));
+                ws.Event("07020015", T0, "UUID1", Dg, "Reason", null);
+                ws.Event("07030015", T0.AddHours(1), "UUID1", Dg, "Reason", null);
+
+                var analysis = ws.Run("Disk Group Leveling");
+
+                Assert.Contains("1 successful sequences identified.", analysis.GetResults);
+                Assert.Equal("Success", Rows(analysis).Single()["Status"]);
+            }
+        }
+
+        [Fact]
         public void EbitsReportsBlocksSetAndNotCleared()
         {
             using (var ws = new Workspace())
@@ -215,6 +272,26 @@ namespace NavAnalysis.Tests
                     "Unknown Source Disk Group " + Ld2 + " 00000100",
                     "Unknown Source Disk Group " + Ld2 + " 00000100"
                 }, Rows(analysis).Select(r => r["Disk Group"] + " " + r["Vdisk"] + " " + r["LBA"]));
+            }
+        }
+
+        [Fact]
+        public void MigrateReconstructRevertCountsEachRecoveryOnce()
+        {
+            const string volume = Prefix + "00000410";
+            using (var ws = new Workspace())
+            {
+                ws.EventTable();
+                foreach (var i in new[] { 0, 1, 2, 3 })
+                {
+                    ws.Event("07050015", T0.AddMinutes(10 * i), "UUID1", volume, "UUID2", "2000000C50A1B2C3",
+                        "Reason", "State: Reconstructing; Status: " + (i % 2 == 0 ? "failed" : "success") + ";");
+                }
+
+                var analysis = ws.Run("Migrate/Reconstruct/Revert");
+
+                Assert.Contains("4 completed successfully (2 recovered from errors).", analysis.GetResults);
+                Assert.Contains("0 completed with failure.", analysis.GetResults);
             }
         }
 
@@ -271,6 +348,29 @@ namespace NavAnalysis.Tests
         }
 
         [Fact]
+        public void SnapcloneUnshareMovesOnlyThatCloneToItsParent()
+        {
+            const string ld4 = Prefix + "00002A40";
+            using (var ws = new Workspace())
+            {
+                ws.EventTable();
+                // The creations name no parent, so both clones are first filed under an unknown one.
+                ws.Event("0934000e", T0, "WWID", Dg, "UUID1", Ld2, "UUID2", Dg);
+                ws.Event("0949000e", T0.AddMinutes(5), "UUID1", Ld3, "Extra", "Disk Group: " + Dg + ";");
+                ws.Event("0949000e", T0.AddMinutes(6), "UUID1", ld4, "Extra", "Disk Group: " + Dg + ";");
+                ws.Event("03130021", T0.AddMinutes(10), "UUID1", Ld3, "Extra", "parent logical disk: " + Ld2 + ";");
+                ws.Event("03130021", T0.AddMinutes(11), "UUID1", ld4, "Extra", "parent logical disk: " + Ld2 + ";");
+
+                var analysis = ws.Run("Snapshot/Snapclone/MirrorClone");
+
+                var rows = Rows(analysis);
+                Assert.All(rows, r => Assert.Equal(Ld2 + " (Active)", r["Source Vdisk"]));
+                Assert.Equal(new[] { Ld3 + " Created", Ld3 + " Unshared", ld4 + " Created", ld4 + " Unshared" },
+                    rows.Select(r => r["UUID"] + " " + r["Action"]));
+            }
+        }
+
+        [Fact]
         public void VirtualDiskReportClassifiesEachDisk()
         {
             const string group = Prefix + "0000B010";
@@ -296,6 +396,21 @@ namespace NavAnalysis.Tests
                 var inoperative = rows.Where(r => (string)r["UUID"] == Ld2 + " (Inoperative)").ToArray();
                 Assert.Equal(new[] { "Created (Start)", "Inoperative (start)" }, inoperative.Select(r => (string)r["Action"]));
                 Assert.Equal("Unfinished creation", inoperative[0]["Alerts"]);
+            }
+        }
+
+        [Fact]
+        public void VirtualDiskReportFilesADuCreateWithoutScvdUnderItsLogicalDisk()
+        {
+            using (var ws = new Workspace())
+            {
+                ws.EventTable();
+                ws.Event("0933000e", T0, "UUID1", Ld);
+
+                var analysis = ws.Run("Virtual Disk Report");
+
+                var row = Rows(analysis).Single();
+                Assert.Equal(Ld + " Created (Complete)", row["UUID"] + " " + row["Action"]);
             }
         }
 
