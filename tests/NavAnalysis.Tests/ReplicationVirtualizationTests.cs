@@ -400,6 +400,24 @@ namespace NavAnalysis.Tests
         }
 
         [Fact]
+        public void MirrorCloneDetachKeepsTheCloneRowsOnceUnderItsSource()
+        {
+            using (var ws = new Workspace())
+            {
+                ws.EventTable();
+                ws.Event("0934000e", T0, "WWID", Dg, "UUID1", Ld2, "UUID2", Dg);
+                ws.Event("03120021", T0.AddMinutes(5), "Extra", "logical disk: " + Ld + "; parent logical disk: " + Ld2 + ";", "Reason", "Attaching empty container as mirror clone;");
+                ws.Event("09df0005", T0.AddMinutes(10), "WWID", Ld, "Extra", "parent logical disk: " + Ld2 + ";", "Reason", "Mirror clone detached;");
+
+                var analysis = ws.Run("Snapshot/Snapclone/MirrorClone");
+
+                var rows = Rows(analysis);
+                Assert.All(rows, r => Assert.Equal(Ld2 + " (Active)", r["Source Vdisk"]));
+                Assert.Equal(new[] { Ld + " Created/Attached to container", Ld + " Detached/Broken" }, rows.Select(r => r["UUID"] + " " + r["Action"]));
+            }
+        }
+
+        [Fact]
         public void VirtualDiskReportFilesADuCreateWithoutScvdUnderItsLogicalDisk()
         {
             using (var ws = new Workspace())
