@@ -567,7 +567,7 @@ namespace NavAnalysis.Event.CodeLoad
 		/// </summary>
 		bool RecordEvent(ICollection<Dictionary<string, object>> list, IDataRecord dbReader, string elementName)
 		{
-			bool skipped = false;
+			bool recorded = false;
 
 			string reason = (string)dbReader["Reason"];
 			if (!reason.ToLower().Contains("not loaded"))
@@ -582,10 +582,10 @@ namespace NavAnalysis.Event.CodeLoad
 				}
 
 				list.Add(element);
-				skipped = true;
+				recorded = true;
 			}
 
-			return skipped;
+			return recorded;
 		}
 
 		#endregion - Private methods -
@@ -615,9 +615,9 @@ namespace NavAnalysis.Event.CodeLoad
 							 codeLoadList[i].OldBaselevel == codeLoadList[j].OldBaselevel)
 						{
 							#region - Move events from one code load list to the other -
-							foreach (Dictionary<string, object> ccl in codeLoadList[j].EventList)
+							foreach (Dictionary<string, object> eventRecord in codeLoadList[j].EventList)
 							{          // Move events to master
-								codeLoadList[i].EventList.Add(ccl);
+								codeLoadList[i].EventList.Add(eventRecord);
 							}
 
 							codeLoadList[i].EventList.Sort(ElementListSortByDate);          // Sort all events by date
@@ -635,13 +635,13 @@ namespace NavAnalysis.Event.CodeLoad
 							List<object> remove = new List<object>();
 							for (int k = codeLoadList[i].EventList.Count - 1; k >= 0; k--)
 							{
-								Dictionary<string, object> ccl = codeLoadList[i].EventList[k];
-								DateTime date = (DateTime)ccl["Date/Time"];
+								Dictionary<string, object> eventRecord = codeLoadList[i].EventList[k];
+								DateTime date = (DateTime)eventRecord["Date/Time"];
 								difference = reference - date;
 								// Events more than 12 hours before the newest merged event are
 								// dropped from the merged operation.
 								if (difference.Duration().TotalHours > 12)
-									remove.Add(ccl);
+									remove.Add(eventRecord);
 							}
 
 							for (int k = 0; k < remove.Count; k++)
@@ -686,12 +686,12 @@ namespace NavAnalysis.Event.CodeLoad
 			for (int i = 1; i < unusedEvents.Count; i++)
 			{
 				#region - Pull Relevant data out of the record -
-				Dictionary<string, object> ccl = unusedEvents[i];
+				Dictionary<string, object> eventRecord = unusedEvents[i];
 
-				string firmware = (string)ccl["Firmware"];
-				string baselevel = (string)ccl["Baselevel"];
-				string eventCode = (string)ccl["Event Code"];
-				int seqNum = (int)ccl["Seq #"];
+				string firmware = (string)eventRecord["Firmware"];
+				string baselevel = (string)eventRecord["Baselevel"];
+				string eventCode = (string)eventRecord["Event Code"];
+				int seqNum = (int)eventRecord["Seq #"];
 				#endregion - Pull Relevant data out of the record -
 
 				#region - Event Code 0303000a Start Up After Code Load -
@@ -701,14 +701,14 @@ namespace NavAnalysis.Event.CodeLoad
 					{
 						var new_ccl = new ControllerCodeLoadDetails()
 										  {
-											  DT = (DateTime)ccl["Date/Time"],
+											  DT = (DateTime)eventRecord["Date/Time"],
 											  NewFirmware = firmware,
 											  NewBaselevel = baselevel,
 											  OldFirmware = lastFirmware,
 											  OldBaselevel = lastBaselevel
 										  };
 
-						new_ccl.EventList.Add(ccl);
+						new_ccl.EventList.Add(eventRecord);
 
 						// Walks backward from the boot and stops at the first event that does not
 						// belong; j never reaches 0, so the first event is never included.
@@ -748,22 +748,22 @@ namespace NavAnalysis.Event.CodeLoad
 							#region - Code load example handling -
 							// check to see if there is a second controller
 							// or a code load has occured that needs the start up that follows
-							Dictionary<string, object> nextCCL = unusedEvents[i + 1];
+							Dictionary<string, object> nextEvent = unusedEvents[i + 1];
 
-							string nFirmware = (string)nextCCL["Firmware"];
-							string nBase = (string)nextCCL["Baselevel"];
-							string nEventCode = (string)nextCCL["Event Code"];
-							DateTime nDT = (DateTime)nextCCL["Date/Time"];
+							string nFirmware = (string)nextEvent["Firmware"];
+							string nBase = (string)nextEvent["Baselevel"];
+							string nEventCode = (string)nextEvent["Event Code"];
+							DateTime nDT = (DateTime)nextEvent["Date/Time"];
 
 							// A matching boot on another controller within three minutes is taken
 							// in as well, and skipped by ++i.
 							if (nEventCode == eventCodeBootStart && firmware == nFirmware &&
-								baselevel == nBase && (string)ccl["Controller"] != (string)nextCCL["Controller"])
+								baselevel == nBase && (string)eventRecord["Controller"] != (string)nextEvent["Controller"])
 							{
 
 								if ((new_ccl.DT - nDT).Duration() < TimeSpan.FromMinutes(3))
 								{
-									new_ccl.EventList.Add(nextCCL);
+									new_ccl.EventList.Add(nextEvent);
 									new_ccl.DT = nDT;
 									++i;
 								}
