@@ -1604,8 +1604,7 @@ namespace NavAnalysis
             var attributes = (System.ComponentModel.DescriptionAttribute[])fi.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false);
 
             // Fields without a Description attribute fall back to the enum member name.
-            var description = (attributes.Length > 0) ? attributes[0].Description : e.ToString();
-            return description;
+            return (attributes.Length > 0) ? attributes[0].Description : e.ToString();
         }
     }
 }
