@@ -340,8 +340,7 @@ namespace NavAnalysis
             // matching named field gives a null FieldInfo and throws.
             FieldInfo fi = e.GetType().GetField(e.ToString());
             DescriptionAttribute[] attributes = (DescriptionAttribute[])fi.GetCustomAttributes(typeof(DescriptionAttribute), false);
-            string description = (attributes.Length > 0) ? attributes[0].Description : e.ToString();//把列举值对应名字赋给它。
-            return description; //返回列举的文本描述。
+            return (attributes.Length > 0) ? attributes[0].Description : e.ToString(); //返回列举的文本描述。
         }
 
         #endregion
