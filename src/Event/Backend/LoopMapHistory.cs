@@ -130,24 +130,24 @@ namespace NavAnalysis.Event.Backend
             }
             dt.Columns.Add("Alerts", typeof(string));
 
-            DateTime dtLast = new DateTime();
-            DateTime dtFirst = new DateTime();
-            string epShelves = string.Empty;
-            string epPort = string.Empty;
-            string epNode = string.Empty;
+            DateTime dtLastAlert = new DateTime();
+            DateTime dtPrev = new DateTime();
+            string prevShelves = string.Empty;
+            string prevController = string.Empty;
+            string prevPort = string.Empty;
             foreach (object[] entry in entries)
             {
                 object[] values = new object[dt.Columns.Count];
-                DateTime dt1 = (DateTime)entry[0];
+                DateTime dt1 = (DateTime)entry[(int)LoopMapEntryEnum.Date];
                 TimeSpan ts;
                 // Check for enclosure differences in domains.
-                ts = dt1 - dtFirst;
+                ts = dt1 - dtPrev;
                 ts = ts.Duration();
                 if (ts.TotalSeconds >= 0 && ts.TotalSeconds <= 1)       // If time are close together, then once we check the domains differences we can stop.
                 {
                     // Compares consecutive rows for the same port number reported on a different
                     // controller, i.e. the two views of one loop taken at about the same moment.
-                    if (epPort != (string)entry[2] && (string)entry[3] == epNode && !CheckShelfObjects((string)entry[4], epShelves))
+                    if (prevController != (string)entry[(int)LoopMapEntryEnum.Controller] && (string)entry[(int)LoopMapEntryEnum.Port] == prevPort && !CheckShelfObjects((string)entry[(int)LoopMapEntryEnum.Discovered], prevShelves))
                     {
                         values[values.Length - 1] = "Enclosure differences";
                         // The previous row is already added, so its alert cell is patched in place
@@ -156,40 +156,40 @@ namespace NavAnalysis.Event.Backend
                         object[] t = row.ItemArray;
                         t[t.Length - 1] = "Enclosure differences";
                         row.ItemArray = t;
-                        ts = dtLast - dt1;
+                        ts = dtLastAlert - dt1;
                         // Alerts within one second of the last counted one are grouped and counted
                         // once.
                         if (ts.Duration().TotalSeconds > 1)
                         {
                             _totalAlerts++;
-                            dtLast = dt1;
+                            dtLastAlert = dt1;
                         }
                     }
                 }
                 // Save the current timestamp.
-                dtFirst = dt1;
-                epShelves = (string)entry[4];
-                epPort = (string)entry[2];
-                epNode = (string)entry[3];
+                dtPrev = dt1;
+                prevShelves = (string)entry[(int)LoopMapEntryEnum.Discovered];
+                prevController = (string)entry[(int)LoopMapEntryEnum.Controller];
+                prevPort = (string)entry[(int)LoopMapEntryEnum.Port];
 
                 for (int i = 0; i < values.Length; i++)
                 {
                     if (dt.Columns[i].ColumnName == "Date/Time")
                     {
-                        values[0] = entry[0]; // Date
+                        values[0] = entry[(int)LoopMapEntryEnum.Date];
                     }
                     else if (dt.Columns[i].ColumnName == "Seq #")
                     {
-                        values[1] = entry[1]; // Seq#
+                        values[1] = entry[(int)LoopMapEntryEnum.SeqNum];
                     }
                     else
                     {
-                        string colName = string.Format("{0}/{1}", entry[2], entry[3]); // Controller/Port
+                        string colName = string.Format("{0}/{1}", entry[(int)LoopMapEntryEnum.Controller], entry[(int)LoopMapEntryEnum.Port]);
                         // Contains rather than equality, so the first column whose name includes
                         // Controller/Port takes the value; the loop stops there.
                         if (dt.Columns[i].ColumnName.Contains(colName))
                         {
-                            string shelfOrderString = (string)entry[4];
+                            string shelfOrderString = (string)entry[(int)LoopMapEntryEnum.Discovered];
                             values[i] = shelfOrderString;
 
                             CheckDomain(colName, shelfOrderString, values);
@@ -199,7 +199,7 @@ namespace NavAnalysis.Event.Backend
                 }
 
                 // Check for no enclosures
-                if (entry[4].ToString().IndexOf("E") == -1)
+                if (entry[(int)LoopMapEntryEnum.Discovered].ToString().IndexOf("E") == -1)
                 {
                     values[values.Length - 1] = "No I/O module or shelves reported";
                     _totalAlerts++;
@@ -463,8 +463,7 @@ namespace NavAnalysis.Event.Backend
                         }
                     }
 
-                    string elementsList = CreateShelfOrderString(lstElmosAndControllers);
-                    entry[(int)LoopMapEntryEnum.Discovered] = elementsList;
+                    entry[(int)LoopMapEntryEnum.Discovered] = CreateShelfOrderString(lstElmosAndControllers);
                     rv.AddEntry(port, entry);
                     _totalLoopMapChanges++;
                 }
@@ -561,8 +560,7 @@ namespace NavAnalysis.Event.Backend
                         }
 
                         // Make string from elements
-                        string alpaList = CreateShelfOrderString(lstAlpa);
-                        entry[(int)LoopMapEntryEnum.Discovered] = alpaList;
+                        entry[(int)LoopMapEntryEnum.Discovered] = CreateShelfOrderString(lstAlpa);
                         rv.AddEntry(port, entry);
 
                         sortedList[port] = string.Empty;
@@ -725,9 +723,9 @@ namespace NavAnalysis.Event.Backend
                 {
                     int iOtherAlpa = alpaKeys[i];
                     // Values are sorted by time, so the last element is the most recent shelf for
-                    // that AL-PA, not the first as the name says.
-                    int iOtherAlpaFirstShelf = alpaValues[i].Values[alpaValues[i].Values.Count - 1];
-                    if (iOtherAlpaFirstShelf == iShelf)
+                    // that AL-PA.
+                    int iOtherAlpaLatestShelf = alpaValues[i].Values[alpaValues[i].Values.Count - 1];
+                    if (iOtherAlpaLatestShelf == iShelf)
                     {
                         SortedList<DateTime, int> slAlpaTime = alpaSL[iOtherAlpa];
                         slAlpaTime[dtTime] = ShelfInvalid;
