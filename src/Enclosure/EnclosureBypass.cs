@@ -292,20 +292,18 @@ namespace NavAnalysis.Enclosure
             {
                 sb.AppendFormat("  {0} Enclosure bypass events found.\r\n", eventCount);
                 // Now iterate through the slot/port/reason list
-                int actualSleepTime = 0;
+                int slotBypassCount = 0;
                 StringBuilder backendPort;
                 foreach (string slot in _summaryBreakDown.Keys)
                 {
                     backendPort = new StringBuilder();
-                    // Despite its name, this holds the total bypass count for the current slot
-                    // across all ports.
-                    actualSleepTime = 0;
+                    slotBypassCount = 0;
                     SortedList<string, List<string>> portReason = _summaryBreakDown[slot];
                     foreach (string port in portReason.Keys)
                     {
                         Hashtable hashReason = new Hashtable();
                         List<string> reasons = portReason[port];
-                        actualSleepTime += reasons.Count;
+                        slotBypassCount += reasons.Count;
                         backendPort.AppendFormat("          {0} was bypassed {1} times: (", port, reasons.Count);
                         // First loop each reason string and get its count into the inner hash table
                         foreach (string reason in reasons)
@@ -329,7 +327,7 @@ namespace NavAnalysis.Enclosure
                             backendPort.Remove(backendPort.Length - 2, 2);
                         backendPort.Append(").\r\n");
                     }
-                    sb.AppendFormat("      Slot [{0}] was bypassed {1} times:\r\n", slot, actualSleepTime);
+                    sb.AppendFormat("      Slot [{0}] was bypassed {1} times:\r\n", slot, slotBypassCount);
                     sb.Append(backendPort.ToString());
                 }
             }
