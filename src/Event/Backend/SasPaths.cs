@@ -244,7 +244,7 @@ namespace NavAnalysis.Event.Backend
                         }
                         // Rows with an invalid shelf still count toward the largest bay but add no
                         // shelf name.
-                        if (0 != iShelf)
+                        if (INVALID_SHELF != iShelf)
                         {
                             string sShelfName = string.Format(SHELF_NAME_FORMAT, iShelf);
                             Match match = regex.Match(sPort);
@@ -362,7 +362,7 @@ namespace NavAnalysis.Event.Backend
                     {
                         int phyIndex, iShelf, iBay;
                         string sCntrlr, sEventCode, sPort, sReason;
-                        string sPortSide, sConn, sConnector, sConnectorBay;
+                        string sPortSide, sConn, sShelfName, sBayName;
 
                         sCntrlr = ((string)reader["Controller"]).TrimEnd(new char[] { ' ', 'M' });
                         // Codes are trimmed and lowercased to match the lowercase constants in the
@@ -371,8 +371,8 @@ namespace NavAnalysis.Event.Backend
                         sPort = (string)reader["Port"];
                         sReason = (string)reader["Reason"];
                         ExtractShelfBay((string)reader["Position"], out iShelf, out iBay);
-                        sConnector = (0 == iShelf) ? string.Empty : string.Format(SHELF_NAME_FORMAT, iShelf);
-                        sConnectorBay = (0 == iBay) ? string.Empty : string.Format(BAY_NAME_FORMAT, iBay);
+                        sShelfName = (INVALID_SHELF == iShelf) ? string.Empty : string.Format(SHELF_NAME_FORMAT, iShelf);
+                        sBayName = (INVALID_BAY == iBay) ? string.Empty : string.Format(BAY_NAME_FORMAT, iBay);
 
                         switch (sEventCode)
                         {
@@ -387,9 +387,9 @@ namespace NavAnalysis.Event.Backend
                             case EC_DevDegraded:
                                 // Degraded devices are counted against the shelf and its bay as
                                 // phy 0, and only when both numbers are valid.
-                                if (sPort.StartsWith("DP") && (0 != iShelf) && (0 != iBay))
+                                if (sPort.StartsWith("DP") && (INVALID_SHELF != iShelf) && (INVALID_BAY != iBay))
                                 {
-                                    mapList[sPort].AddPhyReference(sConnector, sConnectorBay, 0);
+                                    mapList[sPort].AddPhyReference(sShelfName, sBayName, 0);
                                 }
                                 break;
                             case EC_SasConnChange:
@@ -400,9 +400,9 @@ namespace NavAnalysis.Event.Backend
                                     // same A or B side.
                                     foreach (SasMap mapO in mapList.Values)
                                     {
-                                        if (mapO.ContainsShelf(sConnector) && (sPortSide == mapO.PortSide))
+                                        if (mapO.ContainsShelf(sShelfName) && (sPortSide == mapO.PortSide))
                                         {
-                                            mapO.AddPhyReference(sConnector, sConn, phyIndex);
+                                            mapO.AddPhyReference(sShelfName, sConn, phyIndex);
                                         }
                                     }
                                 }
