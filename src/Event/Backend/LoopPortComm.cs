@@ -76,7 +76,7 @@ namespace NavAnalysis.Event.Backend
                         cvShelfList.Add(sBoard);
                     bRefCounted = true;
                 }
-                else if (iShelf != 0)
+                else if (iShelf != INVALID_SHELF)
                 {
                     String sShelf = String.Format("Shelf {0:D2}", iShelf);
                     if (cvShelfList.Contains(sShelf) == false)
@@ -91,7 +91,7 @@ namespace NavAnalysis.Event.Backend
                         cvShelfList.Add(sShelf);
                 }
                 // what's the highest bay number found so far?
-                if ((iBay != 0) && (iBay > cvMaxBay))
+                if ((iBay != INVALID_BAY) && (iBay > cvMaxBay))
                     cvMaxBay = iBay;
             }//AddShelfBay()
 
@@ -107,12 +107,12 @@ namespace NavAnalysis.Event.Backend
                 }
                 else
                 {
-                    if (iShelf != 0)
+                    if (iShelf != INVALID_SHELF)
                     {
                         String sShelf = String.Format("Shelf {0:D2}", iShelf);
                         IncrementReferenceCount(cvShelfRefs, sShelf, eventCode, iIncr);
                         bRefCounted = true;
-                        if (iBay != 0)
+                        if (iBay != INVALID_BAY)
                         {
                             String sBay = String.Format("{0:D2}-{1:D2}", iShelf, iBay);
                             IncrementReferenceCount(cvBayRefs, sBay, eventCode, iIncr);
@@ -121,7 +121,7 @@ namespace NavAnalysis.Event.Backend
                     // Events with no usable position fall back to the shelf and bay learned from
                     // earlier events on this loop through MapAlpa, so the order of rows in the log
                     // affects where a timeout gets counted.
-                    if ((iShelf == 0) && (iBay == 0) && (sAlpa.Equals(INVALID_ALPA) == false))
+                    if ((iShelf == INVALID_SHELF) && (iBay == INVALID_BAY) && (sAlpa.Equals(INVALID_ALPA) == false))
                     {
                         String sShelfBay = (String)cvAlpaMap[sAlpa];
                         if (sShelfBay != null)
@@ -138,7 +138,7 @@ namespace NavAnalysis.Event.Backend
                     // counts, the loop total always grows, and the method always returns true.
                     if (bRefCounted == false)
                     {
-                        String sShelf = String.Format("<Unknown>");
+                        String sShelf = "<Unknown>";
                         IncrementReferenceCount(cvShelfRefs, sShelf, eventCode, iIncr);
                         bRefCounted = true;
                     }
@@ -249,7 +249,7 @@ namespace NavAnalysis.Event.Backend
             {
                 // Only complete positions are remembered, so a later event for the same ALPA has a
                 // shelf and bay to fall back to.
-                if ((sAlpa != "") && (iShelf != 0) && (iBay != 0))
+                if ((sAlpa != INVALID_ALPA) && (iShelf != INVALID_SHELF) && (iBay != INVALID_BAY))
                 {
                     String sShelfBay = String.Format("{0:D2}-{1:D2}", iShelf, iBay);
                     cvAlpaMap[sAlpa] = sShelfBay;
