@@ -523,8 +523,7 @@ namespace NavAnalysis.Enclosure
                         lipSequence.Name = groupName;
 
                         // Get items
-                        object[] values = lipSequence.GetItems();
-                        items.Add(values);
+                        items.Add(lipSequence.GetItems());
                     }
 
                     lipEvents.Add(items);
@@ -640,7 +639,7 @@ namespace NavAnalysis.Enclosure
             int localGroupCount = 0;
             string lipSeqName = string.Empty;
             string id = string.Empty;
-            string loopPortName = string.Empty;
+            string groupTimeLabel = string.Empty;
             foreach (ArrayList events in lipEvents)
             {
                 foreach (object[] items in events)
@@ -661,14 +660,14 @@ namespace NavAnalysis.Enclosure
                     {
                         lipSeqName = (string)items[1];
                         // The group's label uses the Date/Time of the first row of that group.
-                        loopPortName = ((DateTime)items[4]).ToString("@ yyyy-MMM-dd HH:mm:ss");
+                        groupTimeLabel = ((DateTime)items[4]).ToString("@ yyyy-MMM-dd HH:mm:ss");
                         ++localGroupCount;
                         lipGroupCountList[id] = localGroupCount;
                     }
 
                     // Replaces the internal tick-based name with the visible group label, e.g.
                     // "Group 03 @ 2014-Jan-05 10:22:13".
-                    items[1] = string.Format("Group {0} {1}", localGroupCount.ToString().PadLeft(_maxGroupCount, '0'), loopPortName);
+                    items[1] = string.Format("Group {0} {1}", localGroupCount.ToString().PadLeft(_maxGroupCount, '0'), groupTimeLabel);
                     dt.Rows.Add(items);
                 }
             }
