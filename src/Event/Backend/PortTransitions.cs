@@ -421,7 +421,7 @@ namespace NavAnalysis.Event.Backend
                     // This is the highest transition index in the group. The index is never
                     // advanced past it, so list lookups stay in range. With three transitions it
                     // is 2, and the grid shows "(3 transitions)".
-                    int ciClosestTran = iTran;
+                    int lastTranIndex = iTran;
                     iTran = 0;
                     bool bInit = false;
                     // Events are assigned to transitions in time order. Events before the first
@@ -443,7 +443,7 @@ namespace NavAnalysis.Event.Backend
                         {
                             if (lsTransState[iTran] == PortState.Up || lsTransState[iTran] == PortState.UpAfterBoot)
                             {
-                                if (iTran < ciClosestTran)
+                                if (iTran < lastTranIndex)
                                 {
                                     if (cvPortEvents[iPE].State == PortState.Down ||
                                     cvPortEvents[iPE].State == PortState.Failing ||
@@ -455,7 +455,7 @@ namespace NavAnalysis.Event.Backend
                                 }
                             }
                             else if ((lsTransState[iTran] == PortState.Down || lsTransState[iTran] == PortState.DownAfterBoot) && 
-                                     iTran < ciClosestTran &&
+                                     iTran < lastTranIndex &&
                                      (cvPortEvents[iPE].State == PortState.Up ||
                                       cvPortEvents[iPE].State == PortState.Recovering ||
                                       cvPortEvents[iPE].State == PortState.Booting))
@@ -487,21 +487,21 @@ namespace NavAnalysis.Event.Backend
                         // above, so it parses back to its slot in the per-transition lists. This
                         // loop variable walks events, not transitions.
                         int iT = int.Parse(cvPortEvents[iTran].Transition);
-                        string psUp = ((object)lsTransState[iT]).ToString();
+                        string stateText = lsTransState[iT].ToString();
                         // The tabs pad the state names to different lengths so the following text
                         // lines up in the grid. Other states get no padding.
                         switch (lsTransState[iT])
                         {
-                            case PortState.Up:                  psUp += "\t\t\t"; break;
+                            case PortState.Up:                  stateText += "\t\t\t"; break;
                             case PortState.Unknown:
                             case PortState.Down:
-                            case PortState.UpAfterBoot:         psUp += "\t\t"; break;
-                            case PortState.DownAfterBoot:       psUp += "\t";  break;
+                            case PortState.UpAfterBoot:         stateText += "\t\t"; break;
+                            case PortState.DownAfterBoot:       stateText += "\t";  break;
                         }
                         // Every event in the group gets this tab-separated suffix. GenerateSummary
                         // cuts the controller back out at the first tab, which depends on it.
-                        cvPortEvents[iTran].Controller += string.Format("\t({0} transitions)", ciClosestTran + 1);
-                        cvPortEvents[iTran].Transition = string.Format("{0:d4}: State = {1}@ {2}.\t{3}", iT, psUp,
+                        cvPortEvents[iTran].Controller += string.Format("\t({0} transitions)", lastTranIndex + 1);
+                        cvPortEvents[iTran].Transition = string.Format("{0:d4}: State = {1}@ {2}.\t{3}", iT, stateText,
                                                                        ldtTransTime[iT].ToString("yyyy-MMM-dd HH:mm:ss"),
                                                                        string.Format("Events({3}); Degraded({4}/{5}); Exception({6}/{7})", iT, 0,
                                                                                      ldtTransTime[iT].ToString("yyyy-MMM-dd HH:mm:ss"),
