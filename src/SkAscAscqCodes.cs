@@ -127,20 +127,20 @@ namespace NavAnalysis
                 if (_skHt.ContainsKey(array[0]))
                 {
                     string skMsg = (string)_skHt[array[0]];
-                    string asMsg = String.Format("{0}/{1}", array[1], array[2]);
-                    if (!_ascAscqHt.ContainsKey(asMsg))
+                    string ascAscqKey = String.Format("{0}/{1}", array[1], array[2]);
+                    if (!_ascAscqHt.ContainsKey(ascAscqKey))
                     {
                         // Falls back to ASCQ 00 for the same ASC, e.g. "40/07" unknown becomes
                         // "40/00", before giving the sense key text alone.
-                        asMsg = String.Format("{0}/00", array[1]);
-                        if (_ascAscqHt.ContainsKey(asMsg))
-                            return String.Format("{0} ({1})", skMsg, (string)_ascAscqHt[asMsg]);
+                        ascAscqKey = String.Format("{0}/00", array[1]);
+                        if (_ascAscqHt.ContainsKey(ascAscqKey))
+                            return String.Format("{0} ({1})", skMsg, _ascAscqHt[ascAscqKey]);
                         else
                             return skMsg;
                     }
                     else
                     {
-                        return String.Format("{0} ({1})", skMsg, (string)_ascAscqHt[asMsg]);
+                        return String.Format("{0} ({1})", skMsg, _ascAscqHt[ascAscqKey]);
                     }
                 }
             }
