@@ -805,7 +805,7 @@ namespace NavAnalysis.Event.Backend {
             }
 
             // downstream variables
-            string tmp1 = string.Empty;
+            string failureCause = string.Empty;
             object[] objs;
             ArrayList lid = new ArrayList();                    // LID
             ArrayList ddd = new ArrayList();                    // DDD
@@ -874,20 +874,20 @@ namespace NavAnalysis.Event.Backend {
                     // unused.
                     int ndx = rr.ToLower().IndexOf(FAILURE_CAUSE);
                     if (ndx != -1) {
-                        tmp1 = rr.Substring(ndx);
-                        tmp1 = tmp1.Substring(FAILURE_CAUSE.Length).ToLower();
-                        if (tmp1.IndexOf("with signal") != -1) {
+                        failureCause = rr.Substring(ndx);
+                        failureCause = failureCause.Substring(FAILURE_CAUSE.Length).ToLower();
+                        if (failureCause.IndexOf("with signal") != -1) {
                             // LID
                             objs[0] = "LID";
                             lid.Add(objs);
-                        } else if (tmp1.IndexOf("loss of signal") != -1) {
+                        } else if (failureCause.IndexOf("loss of signal") != -1) {
                             // DDD
                             ;
-                        } else if (tmp1.IndexOf("excessive link inits") != -1) {
+                        } else if (failureCause.IndexOf("excessive link inits") != -1) {
                             // DDD
                             objs[0] = "DDD";
                             ddd.Add(objs);
-                        } else if (tmp1.IndexOf("excessive link errors on loop") != -1) {
+                        } else if (failureCause.IndexOf("excessive link errors on loop") != -1) {
                             // DDD
                             ;
                         } else {
@@ -951,10 +951,10 @@ namespace NavAnalysis.Event.Backend {
 
                 if (disruptorEvent == DisruptorEvents.LoopRecoveryStarted) {
                     // A direct string cast: a null Reason value in the table would throw here.
-                    string driveString = ((string)reader["Reason"]).ToLower();
-                    if (driveString.IndexOf("lid recovery") != -1) {
+                    string reason = ((string)reader["Reason"]).ToLower();
+                    if (reason.IndexOf("lid recovery") != -1) {
                         this._lid.RecoveryAttempts++;
-                    } else if (driveString.IndexOf( "ddd recovery") != -1) {
+                    } else if (reason.IndexOf( "ddd recovery") != -1) {
                         this._ddd.RecoveryAttempts++;
                     }
                 } else if (disruptorEvent == DisruptorEvents.EnclosureRecoveryStarted) {
@@ -1144,8 +1144,8 @@ namespace NavAnalysis.Event.Backend {
         /// <param name="type"></param>
         /// <param name="currentDateTime"></param>
         /// <param name="portEvents"></param>
-        /// <param name="disruptor"></param>
-        private void GroupDisruptor(DisruptorType type, DateTime currentDateTime, ArrayList portEvents, ref VerifyLidDddStruct disruptor) {
+        /// <param name="verify"></param>
+        private void GroupDisruptor(DisruptorType type, DateTime currentDateTime, ArrayList portEvents, ref VerifyLidDddStruct verify) {
 
             // update
             if (type == DisruptorType.LID) {
@@ -1189,7 +1189,7 @@ namespace NavAnalysis.Event.Backend {
             }
 
             // clear old data
-            disruptor = new VerifyLidDddStruct();
+            verify = new VerifyLidDddStruct();
         }
 
         /// <summary>
