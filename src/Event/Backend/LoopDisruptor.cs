@@ -318,7 +318,7 @@ namespace NavAnalysis.Event.Backend {
         }
 
         /// <summary>
-        /// Classifies one event row and fills row[0] (group name), row[1] and sometimes row[2].
+        /// Classifies one event row and fills Disruptor (group name), Action and sometimes Reason in row.
         /// Returns false to drop the row. The method carries state across rows:
         /// _lid/_ddd/_ded.IsRecovery stays set from a start event until the matching exit, and
         /// _postRecovery stays set after a successful exit. Calling it out of time order breaks the
@@ -334,7 +334,7 @@ namespace NavAnalysis.Event.Backend {
                     //	reason: EMU 1950 Failed Port Retry: dubgate connector port 1A drive WWID 2000000184E3947D  port LIP count: 0; port login count: 0; link status: 2; tx ready: 0; rx ready: 0; cmd: 3; drive WWID: 2000000184E3947D; drive LED: 0; 
                     //    reason: EMU 1955 Failed Port Retry Success: dubgate connector port 1A drive WWID 2000000184E3947D  port LIP count: 0; port login count: 0; link status: 1; tx ready: 1; rx ready: 1; cmd: 3;  drive WWID:;  drive LED: 0;
                     //
-                    row[1] = "Recovery";
+                    row[(int)DisruptorColumns.Action] = "Recovery";
                     // reason is Text type => string(length 2555)
                     string reason = reader["Reason"].ToString();
                     // Rows whose reason text has no "reason code: " are not treated as a recovery
@@ -362,12 +362,12 @@ namespace NavAnalysis.Event.Backend {
                             // run, and it opens an LID recovery that the next exit event will
                             // close.
                             if (dtype == DisruptorType.LID) {
-                                row[0] = BuildDisruptorName(recoveryStatus, "LID");
+                                row[(int)DisruptorColumns.Disruptor] = BuildDisruptorName(recoveryStatus, "LID");
                                 this._lid.IsRecovery = true;
                             }
 
                             if (dtype == DisruptorType.DDD) {
-                                row[0] = BuildDisruptorName(recoveryStatus, "DDD");
+                                row[(int)DisruptorColumns.Disruptor] = BuildDisruptorName(recoveryStatus, "DDD");
                                 this._ddd.IsRecovery = true;
                             }
                             // A new recovery start ends any post-recovery window from an earlier
@@ -384,12 +384,12 @@ namespace NavAnalysis.Event.Backend {
                             flag = false;
                         } else {
                             if (dType == DisruptorType.LID) {
-                                row[0] = BuildDisruptorName(recoveryStatus, "LID");
+                                row[(int)DisruptorColumns.Disruptor] = BuildDisruptorName(recoveryStatus, "LID");
                                 this._lid.IsRecovery = true;
                             }
 
                             if (dType == DisruptorType.DDD) {
-                                row[0] = BuildDisruptorName(recoveryStatus, "DDD");
+                                row[(int)DisruptorColumns.Disruptor] = BuildDisruptorName(recoveryStatus, "DDD");
                                 this._ddd.IsRecovery = true;
                             }
                             this._postRecovery = false;
@@ -410,14 +410,14 @@ namespace NavAnalysis.Event.Backend {
                     } else {
                         this._postRecovery = false;
                         this._ded.IsRecovery = true;
-                        row[0] = BuildDisruptorName(recoveryStatus, "DED");
-                        row[1] = "Recovery";
+                        row[(int)DisruptorColumns.Disruptor] = BuildDisruptorName(recoveryStatus, "DED");
+                        row[(int)DisruptorColumns.Action] = "Recovery";
                         // When the reason text does not mention "recovery", the second ';' field
                         // of Description is shown instead. Description must therefore contain at
                         // least one ';'.
                         if (reader["Reason"].ToString().ToLower().IndexOf("recovery") == -1) {
                             string[] ss = reader["Description"].ToString().Split(';');
-                            row[2] = ss[1];
+                            row[(int)DisruptorColumns.Reason] = ss[1];
                         }
                     }
                     break;
@@ -436,14 +436,14 @@ namespace NavAnalysis.Event.Backend {
                         if (string.IsNullOrEmpty(recoveryStatus)) {
                             flag = false;
                         } else {
-                            row[1] = "Recovery";
+                            row[(int)DisruptorColumns.Action] = "Recovery";
                             int statusCode = -1;
-                            // Parses the reason text already stored in row[2] into an outcome
+                            // Parses the reason text already stored in Reason into an outcome
                             // label and a numeric code. The code stays -1 when no "recovery
                             // status: " field is found.
-                            recoveryTag = RecoveryStatusDescription(row[2], ref statusCode);
+                            recoveryTag = RecoveryStatusDescription(row[(int)DisruptorColumns.Reason], ref statusCode);
                             if (_lid.IsRecovery) {
-                                row[0] = BuildDisruptorName(recoveryStatus, "LID");
+                                row[(int)DisruptorColumns.Disruptor] = BuildDisruptorName(recoveryStatus, "LID");
                                 // Tallies outcomes per label for the summary. E.g. two exits both
                                 // reporting "Success. (Recovery Status: 0)" leave that key at 2.
                                 if (!_lid.DisruptorTable.Contains(recoveryTag)) {
@@ -456,7 +456,7 @@ namespace NavAnalysis.Event.Backend {
                                 // the exit are no longer tagged to it.
                                 _lid.IsRecovery = false;
                             } else if (_ddd.IsRecovery) {
-                                row[0] = BuildDisruptorName(recoveryStatus, "DDD");
+                                row[(int)DisruptorColumns.Disruptor] = BuildDisruptorName(recoveryStatus, "DDD");
                                 if (!_ddd.DisruptorTable.Contains(recoveryTag)) {
                                     _ddd.DisruptorTable.Add(recoveryTag, 1);
                                 } else {
@@ -491,11 +491,11 @@ namespace NavAnalysis.Event.Backend {
                         if (string.IsNullOrEmpty(recoveryStatus)) {
                             flag = false;
                         } else {
-                            row[1] = "Recovery";
+                            row[(int)DisruptorColumns.Action] = "Recovery";
                             int statusCode = -1;
-                            recoveryTag = RecoveryStatusDescription(row[2], ref statusCode);
+                            recoveryTag = RecoveryStatusDescription(row[(int)DisruptorColumns.Reason], ref statusCode);
                             _ded.IsRecovery = false;
-                            row[0] = BuildDisruptorName(recoveryStatus, "DED");
+                            row[(int)DisruptorColumns.Disruptor] = BuildDisruptorName(recoveryStatus, "DED");
                             if (!_ded.DisruptorTable.Contains(recoveryTag)) {
                                 _ded.DisruptorTable.Add(recoveryTag, 1);
                             } else {
@@ -525,14 +525,14 @@ namespace NavAnalysis.Event.Backend {
                 case DisruptorEvents.EmuUnBypassFailure:
                 case DisruptorEvents.EnableDisableLoopRecovery:
                     // Follow-up events (retries, bypasses, shelf and start-point notices) are kept
-                    // only while some recovery is open. row[2] takes the second ';' field of
+                    // only while some recovery is open. Reason takes the second ';' field of
                     // Description, so that field must exist.
                     if (_lid.IsRecovery || _ddd.IsRecovery || _ded.IsRecovery) {
-                        row[1] = "Recovery";
+                        row[(int)DisruptorColumns.Action] = "Recovery";
                         string ss = reader["Description"].ToString().Trim();
                         string[] stringList = ss.Split(';');
 
-                        row[2] = stringList[1];
+                        row[(int)DisruptorColumns.Reason] = stringList[1];
                         DisruptorType dType;
                         // A slot bypass during an enclosure recovery belongs to DED. Every other
                         // follow-up goes to LID when LID is open, otherwise to DDD, even if only
@@ -549,14 +549,14 @@ namespace NavAnalysis.Event.Backend {
                             flag = false;
                         } else {
                             if (_lid.IsRecovery) {
-                                row[0] = BuildDisruptorName(recoveryStatus, "LID");
+                                row[(int)DisruptorColumns.Disruptor] = BuildDisruptorName(recoveryStatus, "LID");
                             } else if (_ddd.IsRecovery) {
-                                row[0] = BuildDisruptorName(recoveryStatus, "DDD");
+                                row[(int)DisruptorColumns.Disruptor] = BuildDisruptorName(recoveryStatus, "DDD");
                             }
                             // DED is checked last and overrides an LID/DDD name when more than one
                             // recovery is flagged.
                             if (_ded.IsRecovery) {
-                                row[0] = BuildDisruptorName(recoveryStatus, "DED");
+                                row[(int)DisruptorColumns.Disruptor] = BuildDisruptorName(recoveryStatus, "DED");
                             }
                         }
                     } else {
@@ -589,7 +589,7 @@ namespace NavAnalysis.Event.Backend {
                             flag = false;
                             _postRecovery = false;
                         } else {
-                            row[1] = "Recovery";
+                            row[(int)DisruptorColumns.Action] = "Recovery";
                             // get disruptor group name form String column
                             // [WWID] = "WWID of Disk Group"
                             String diskGoup = reader["WWID"].ToString().Trim();
@@ -605,7 +605,7 @@ namespace NavAnalysis.Event.Backend {
                             string des = " " + reader["Description"].ToString().Trim();
 
                             string[] stringList = des.Split(';');
-                            row[2] = stringList[1] + diskGoup;
+                            row[(int)DisruptorColumns.Reason] = stringList[1] + diskGoup;
 
                             DateTime dtPostEvent = (System.DateTime)reader["Date/Time"];
                             TimeSpan diff = dtPostEvent-_postRecoveryDateTime;
@@ -614,11 +614,11 @@ namespace NavAnalysis.Event.Backend {
                             // dropped while the window stays open.
                             if (diff.TotalHours >= 0 && diff.TotalHours < 10) {
                                 if (_postRecoveryType == DisruptorType.LID) {
-                                    row[0] = BuildDisruptorName(recoveryStatus, "LID");
+                                    row[(int)DisruptorColumns.Disruptor] = BuildDisruptorName(recoveryStatus, "LID");
                                 } else if (_postRecoveryType == DisruptorType.DDD) {
-                                    row[0] = BuildDisruptorName(recoveryStatus, "DDD");
+                                    row[(int)DisruptorColumns.Disruptor] = BuildDisruptorName(recoveryStatus, "DDD");
                                 } else if (_postRecoveryType == DisruptorType.DED) {
-                                    row[0] = BuildDisruptorName(recoveryStatus, "DED");
+                                    row[(int)DisruptorColumns.Disruptor] = BuildDisruptorName(recoveryStatus, "DED");
                                 } else {
                                     flag = false;
                                 }
@@ -858,11 +858,11 @@ namespace NavAnalysis.Event.Backend {
 
                 }
                 //for2
-                objs[1] = "Detection";
+                objs[(int)DisruptorColumns.Action] = "Detection";
 
                 // Every row with this code is a DED candidate, with no further filtering.
                 if (eventCode == "063d9b09") {
-                    objs[0] = "DED";
+                    objs[(int)DisruptorColumns.Disruptor] = "DED";
                     ded.Add(objs);
                 }
 
@@ -878,14 +878,14 @@ namespace NavAnalysis.Event.Backend {
                         failureCause = failureCause.Substring(FAILURE_CAUSE.Length).ToLower();
                         if (failureCause.IndexOf("with signal") != -1) {
                             // LID
-                            objs[0] = "LID";
+                            objs[(int)DisruptorColumns.Disruptor] = "LID";
                             lid.Add(objs);
                         } else if (failureCause.IndexOf("loss of signal") != -1) {
                             // DDD
                             ;
                         } else if (failureCause.IndexOf("excessive link inits") != -1) {
                             // DDD
-                            objs[0] = "DDD";
+                            objs[(int)DisruptorColumns.Disruptor] = "DDD";
                             ddd.Add(objs);
                         } else if (failureCause.IndexOf("excessive link errors on loop") != -1) {
                             // DDD
@@ -980,19 +980,18 @@ namespace NavAnalysis.Event.Backend {
                 return false;
             }
             // remember previous DateTime
-            string tmp1 = ((object[])events[0])[5].ToString();
+            string tmp1 = ((object[])events[0])[(int)DisruptorColumns.DateTime].ToString();
             DateTime dtTmp = Convert.ToDateTime(tmp1);
             foreach (object[] objs in events) {
                 bool newOne = false;
                 // calculate diff with previous DateTime
-                tmp1 = objs[5].ToString();
+                tmp1 = objs[(int)DisruptorColumns.DateTime].ToString();
                 DateTime dt = Convert.ToDateTime(tmp1);
                 TimeSpan diff = dt - dtTmp;
                 if (diff.TotalHours > 12) {
                     newOne = true;
                 }
-                // Index 8 is Controller.
-                tmp1 = objs[8].ToString().Trim();
+                tmp1 = objs[(int)DisruptorColumns.Controller].ToString().Trim();
                 if (tmp1.IndexOf('M') != -1) {
                     if (!newOne) {
                         tmpList.Add(objs);
@@ -1001,7 +1000,7 @@ namespace NavAnalysis.Event.Backend {
                         // group below is saved only with two or more rows.
                         flag = this._ded.IsDisruptor = true;
                         foreach (object[] objsRow in tmpList) {
-                            objsRow[0] = BuildDisruptorName(dtTmp, "DED");
+                            objsRow[(int)DisruptorColumns.Disruptor] = BuildDisruptorName(dtTmp, "DED");
                         }
                         var arrList = new ArrayList();
                         arrList.AddRange(tmpList);
@@ -1010,7 +1009,7 @@ namespace NavAnalysis.Event.Backend {
                         tmpList.Add(objs);
                     }
                     // remember current time as previous
-                    tmp1 = objs[5].ToString();
+                    tmp1 = objs[(int)DisruptorColumns.DateTime].ToString();
                     dtTmp = Convert.ToDateTime(tmp1);
                 }
             } // for1
@@ -1019,7 +1018,7 @@ namespace NavAnalysis.Event.Backend {
             if (tmpList.Count > 1) {
                 flag = this._ded.IsDisruptor = true;
                 foreach (object[] objsRow in tmpList) {
-                    objsRow[0] = BuildDisruptorName(dtTmp, "DED");
+                    objsRow[(int)DisruptorColumns.Disruptor] = BuildDisruptorName(dtTmp, "DED");
                 }
                 var arrList = new ArrayList();
                 arrList.AddRange(tmpList);
@@ -1047,10 +1046,10 @@ namespace NavAnalysis.Event.Backend {
                 return false;
             }
             // remember previous DateTime
-            string tmp1 = ((object[])events[0])[5].ToString();
+            string tmp1 = ((object[])events[0])[(int)DisruptorColumns.DateTime].ToString();
             DateTime dtTmp = Convert.ToDateTime(tmp1);
             foreach (object[] objs in events) {
-                tmp1 = objs[5].ToString();
+                tmp1 = objs[(int)DisruptorColumns.DateTime].ToString();
                 DateTime dt = Convert.ToDateTime(tmp1);
                 TimeSpan diff = dt - dtTmp;
                 if (diff.TotalMinutes > 5) {
@@ -1064,10 +1063,9 @@ namespace NavAnalysis.Event.Backend {
                 // chain.
                 dtTmp = dt;
 
-                // Index 9 is Port and index 8 is Controller. A controller containing 'M' counts as
-                // M, and anything else counts as S.
-                string port = objs[9].ToString().Trim();
-                string controller = objs[8].ToString().Trim();
+                // A controller containing 'M' counts as M, and anything else counts as S.
+                string port = objs[(int)DisruptorColumns.Port].ToString().Trim();
+                string controller = objs[(int)DisruptorColumns.Controller].ToString().Trim();
                 bool isMaster = controller.IndexOf('M') != -1;
 
                 if (string.Compare(port, "dp-1a", true) == 0) {
@@ -1185,7 +1183,7 @@ namespace NavAnalysis.Event.Backend {
             // Renames the rows to the current group time. Rows shared with an earlier replaced
             // group get the newer name.
             foreach (object[] objsRow in portEvents) {
-                objsRow[0] = BuildDisruptorName(currentDateTime, type == DisruptorType.LID ? "LID" : "DDD");
+                objsRow[(int)DisruptorColumns.Disruptor] = BuildDisruptorName(currentDateTime, type == DisruptorType.LID ? "LID" : "DDD");
             }
 
             // clear old data
