@@ -1209,7 +1209,7 @@ namespace NavAnalysis.Event.Backend {
         /// 0x16 = Loop Breadown
         /// 0xA = Port 0 loop is down
         /// 0xB = Port 1 loop is down
-        /// or do not read status code (0x3 = Retry drive - even if success) - IEM : 1987553
+        /// or do not read status code (0x3 = Retry drive - even if success)
         /// 0x11 = a drive in the target shelf know Status Unknown    
         /// DDD: Status Code: maybe '2' or '5' in Reason
         /// 0x2 = success (LIP count not related)
