@@ -356,7 +356,6 @@ namespace NavAnalysis.Counters
 
             //Query the counter table for all records.
             string sSelectAll = string.Format("SELECT * FROM [{0}]", args.counterTable);
-            bool bSuccess;
             // Returns null on a query failure, and the handle's TxtStatus then carries the reason
             // shown to the user.
             OleDbDataReader dbReader = args.dbHandle.DataReader(args.counterTable, sSelectAll);
@@ -364,20 +363,20 @@ namespace NavAnalysis.Counters
             {
                 args.results = string.Format("{0} Summary:\r\n  Error collecting data.\r\n", routineName);
                 args.status = args.dbHandle.TxtStatus;
-                return bSuccess = false;
+                return false;
             }
             else if (!dbReader.HasRows)
             {
                 args.results = string.Format("{0} Summary:\r\n  No records found.\r\n", routineName);
                 args.status = "Analysis completed successfully.";
-                return bSuccess = true;
+                return true;
             }
             List<string> colNames = GetColumnNames(dbReader);
             if (colNames == null)
             {
                 args.results = string.Format("{0} Summary:\r\n  Unrecognized counter data.\r\n", routineName);
                 args.status = "Unrecognized counter data.  Analysis aborted.";
-                return bSuccess = false;
+                return false;
             }
 
             //Dump each record from the query into a map, where it is categorized by port, shelf, and slot(drive)/bay(IOM).
@@ -399,7 +398,7 @@ namespace NavAnalysis.Counters
 
             //Prepare the DataTable for DataGrid display.
             OutputAnalysisResults(args, ctrMap);
-            return bSuccess = true;
+            return true;
         }
 
         private List<string> GetColumnNames(OleDbDataReader dbReader)
@@ -408,7 +407,6 @@ namespace NavAnalysis.Counters
             DataTable schemaTable = dbReader.GetSchemaTable();
             foreach (DataRow colListing in schemaTable.Rows)
             {
-                string colName = colListing["ColumnName"].ToString();
                 colNames.Add(colListing["ColumnName"].ToString());
             }
             return (colNames.Count > 0) ? colNames : null;
