@@ -206,24 +206,24 @@ namespace NavAnalysis.Event.CodeLoad
                             if (info.codeLoadCnt == 1)
                                 _deviceCodeLoaded++;
 
-                            // Index 10 is Columns.Reason. The last event of a group decides
-                            // whether the drive ended with cleared ps_flags.
-                            string strReason = events2[events2.Count - 1][10].ToString();
+                            // The last event of a group decides whether the drive ended with
+                            // cleared ps_flags.
+                            string strReason = events2[events2.Count - 1][(int)Columns.Reason].ToString();
                             if ((strReason.IndexOf("New ps_flags value: 0x00000000", StringComparison.CurrentCultureIgnoreCase) != -1) && info.result != "Fail")
                             {
                                 bool codeLoadFailed = true;
                                 foreach (object[] row in events2)
                                 {
-                                    // Index 5 is Columns.VolumeID. A row with an empty volume
-                                    // stops the scan and the load is not counted as failed. Rows
-                                    // before it have already been relabelled Fail.
-                                    if (row[5].ToString().Length == 0)      // if no revert code load
+                                    // A row with an empty volume stops the scan and the load is
+                                    // not counted as failed. Rows before it have already been
+                                    // relabelled Fail.
+                                    if (row[(int)Columns.VolumeID].ToString().Length == 0)      // if no revert code load
                                     {
                                         codeLoadFailed = false;
                                         break;
                                     }
-                                    row[0] = ((string)row[0]).Replace("Success", "Fail");
-                                    row[8] = "Reverting not found.";
+                                    row[(int)Columns.Position] = ((string)row[(int)Columns.Position]).Replace("Success", "Fail");
+                                    row[(int)Columns.Alerts] = "Reverting not found.";
                                 }
 
                                 if (codeLoadFailed)
@@ -309,22 +309,21 @@ namespace NavAnalysis.Event.CodeLoad
             {
                 if (failure == true)
                 {
-                    row[0] = ((string)row[0]).Replace("Success", "Fail");
-                    row[8] = "Exceeded codeload time.";
-                    row[0] = String.Format("{0} {1}", row[0], strElapsedTime);
+                    row[(int)Columns.Position] = ((string)row[(int)Columns.Position]).Replace("Success", "Fail");
+                    row[(int)Columns.Alerts] = "Exceeded codeload time.";
+                    row[(int)Columns.Position] = String.Format("{0} {1}", row[(int)Columns.Position], strElapsedTime);
                 }
                 else
-                    row[0] = String.Format("{0} {1}", row[0], strElapsedTime);
+                    row[(int)Columns.Position] = String.Format("{0} {1}", row[(int)Columns.Position], strElapsedTime);
             }
             return timeSpan.TotalSeconds;
         }
 
         void AnalyzeLog(IDataReader reader)
         {
-            // String.Format with a single argument returns the description unchanged. These are
-            // the hex codes matched inside the Description text.
-            string maintenanceMode = String.Format(AnalysisHelpers.GetEnumDesc(Events.MaintenanceMode));
-            string maintenanceMode3110 = String.Format(AnalysisHelpers.GetEnumDesc(Events.MaintenanceMode3110));
+            // These are the hex codes matched inside the Description text.
+            string maintenanceMode = AnalysisHelpers.GetEnumDesc(Events.MaintenanceMode);
+            string maintenanceMode3110 = AnalysisHelpers.GetEnumDesc(Events.MaintenanceMode3110);
             Array columns = Enum.GetValues(typeof(Columns));
             // Records which column names this table actually has, so missing Columns entries leave
             // that row cell null instead of throwing.
@@ -449,7 +448,7 @@ namespace NavAnalysis.Event.CodeLoad
                             UpdateEarlierEvents(info, info.name + " - " + info.result, String.Empty);
                         }
 
-                        row[0] = String.Format("{0} - {1}", String.IsNullOrEmpty(info.name) ? strPosition : info.name, info.result);
+                        row[(int)Columns.Position] = String.Format("{0} - {1}", String.IsNullOrEmpty(info.name) ? strPosition : info.name, info.result);
                         row[(int)Columns.VolumeID] = info.volumeId;
                         row[(int)Columns.DiskDrive] = info.deviceId;
                         row[(int)Columns.Model] = info.modelNo;
