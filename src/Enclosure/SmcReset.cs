@@ -71,20 +71,20 @@ namespace NavAnalysis.Enclosure
                 DataRow smcStateInfo = _dTable.NewRow();
                 // Zero-padding makes "3" into "03" so the string sort of shelves follows number
                 // order up to 99.
-                smcStateInfo[0] = hasShelfAndSlotDesc ? smcReader["Shelf"].ToString().Trim().PadLeft(2, '0') : shelf;
-                smcStateInfo[1] = hasShelfAndSlotDesc ? smcReader["Slot"] : slot;
+                smcStateInfo[(int)ElmoColumns.Shelf] = hasShelfAndSlotDesc ? smcReader["Shelf"].ToString().Trim().PadLeft(2, '0') : shelf;
+                smcStateInfo[(int)ElmoColumns.Slot] = hasShelfAndSlotDesc ? smcReader["Slot"] : slot;
                 if (EnclosureBypass.ColumnExists(smcReader, args.enclosureTable, "Loop"))
                 {
-                    smcStateInfo[2] = smcReader["Loop"];
-                    if (string.IsNullOrEmpty(smcStateInfo[2].ToString()))
-                        smcStateInfo[2] = "Unspecified";
+                    smcStateInfo[(int)ElmoColumns.Loop] = smcReader["Loop"];
+                    if (string.IsNullOrEmpty(smcStateInfo[(int)ElmoColumns.Loop].ToString()))
+                        smcStateInfo[(int)ElmoColumns.Loop] = "Unspecified";
                 }
                 else
-                    smcStateInfo[2] = "Unspecified";
+                    smcStateInfo[(int)ElmoColumns.Loop] = "Unspecified";
                 
-                smcStateInfo[3] = smcReader["Date/Time"];
-                smcStateInfo[4] = smcReader["Index"];
-                smcStateInfo[5] = smcReader["Meaning"];
+                smcStateInfo[(int)ElmoColumns.DateTime] = smcReader["Date/Time"];
+                smcStateInfo[(int)ElmoColumns.Index] = smcReader["Index"];
+                smcStateInfo[(int)ElmoColumns.Meaning] = smcReader["Meaning"];
                 string eventDesc = smcReader["Meaning"].ToString().Trim();
                 
                 if (eventDesc.IndexOf("FW Rev = ", StringComparison.CurrentCultureIgnoreCase) != -1)
@@ -97,7 +97,7 @@ namespace NavAnalysis.Enclosure
                     {
                         int endPos = eventDesc.LastIndexOf("\"");
                         if (endPos > startPos)
-                            smcStateInfo[6] = eventDesc.Substring(startPos + 1, endPos - (startPos + 1));
+                            smcStateInfo[(int)ElmoColumns.FW] = eventDesc.Substring(startPos + 1, endPos - (startPos + 1));
                     }
                 }
 
@@ -107,13 +107,13 @@ namespace NavAnalysis.Enclosure
                     // "(", e.g. "Reason = Watchdog (3); ..." gives Watchdog.
                     string resetInfo = eventDesc.Split(';')[0];
                     resetInfo = resetInfo.Split('=')[1].Trim();
-                    smcStateInfo[7] = resetInfo.Split('(')[0].Trim();
+                    smcStateInfo[(int)ElmoColumns.ResetType] = resetInfo.Split('(')[0].Trim();
                 }
 
-                if (string.IsNullOrEmpty(smcStateInfo[6] as string))
-                    smcStateInfo[6] = "Unknown";
-                if (string.IsNullOrEmpty(smcStateInfo[7] as string))
-                    smcStateInfo[7] = "Unknown";
+                if (string.IsNullOrEmpty(smcStateInfo[(int)ElmoColumns.FW] as string))
+                    smcStateInfo[(int)ElmoColumns.FW] = "Unknown";
+                if (string.IsNullOrEmpty(smcStateInfo[(int)ElmoColumns.ResetType] as string))
+                    smcStateInfo[(int)ElmoColumns.ResetType] = "Unknown";
                 _dTable.Rows.Add(smcStateInfo);
             }
             smcReader.Close();
@@ -179,10 +179,10 @@ namespace NavAnalysis.Enclosure
             //    shelfResetCount[Shelf No.][Event Type]
             foreach (DataRowView row in dView)
             {
-                string loopNum = row[2].ToString();
-                string shelfNum = row[0].ToString();                
-                string slotNum = row[1].ToString();
-                string resetType = row[7].ToString();
+                string loopNum = row[(int)ElmoColumns.Loop].ToString();
+                string shelfNum = row[(int)ElmoColumns.Shelf].ToString();                
+                string slotNum = row[(int)ElmoColumns.Slot].ToString();
+                string resetType = row[(int)ElmoColumns.ResetType].ToString();
 
                 if (!loopResetCount.ContainsKey(loopNum))
                 {
