@@ -147,7 +147,7 @@ namespace NavAnalysis.Enclosure
 						// The group column holds the time before the jump, so jumps from the same
 						// moment share a group; GroupItems later merges times that are close
 						// together.
-						dataRow[0] = pDataRow[(int)ElmoColumns.DateTime];
+						dataRow[(int)ElmoColumns.Group] = pDataRow[(int)ElmoColumns.DateTime];
 						_dTable.Rows.Add(dataRow);
 
 					}
