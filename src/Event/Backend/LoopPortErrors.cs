@@ -195,13 +195,12 @@ namespace NavAnalysis.Event.Backend
             {
                 bool bRC;
 
-                int idx = index;
-                bool bIdxTooLow = (idx < 0);
-                bool bIdxTooHigh = (idx >= cvShelfList.Count);
+                bool bIdxTooLow = (index < 0);
+                bool bIdxTooHigh = (index >= cvShelfList.Count);
                 bool bIdxInvalid = (bIdxTooLow || bIdxTooHigh);
 
                 String sTempShelf = !bIdxInvalid
-                    ? cvShelfList[idx]
+                    ? cvShelfList[index]
                     : String.Empty;
 
                 bool bTempShelfEmpty = String.IsNullOrEmpty(sTempShelf);
