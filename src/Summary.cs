@@ -344,8 +344,7 @@ namespace NavAnalysis
                 {
                     // Replace works on the whole text gathered so far. For example, "Host Port
                     // Errors" gives "  [[ file:Host_Port_Errors_Detail ]]".
-                    string tmpFileLink = string.Format("  [[ file:{0}_Detail ]]", routineName.Replace(' ', '_'));
-                    sbResults.Replace(string.Format("[[ {0} ]]", "file:Summary"), tmpFileLink);
+                    sbResults.Replace(string.Format("[[ {0} ]]", "file:Summary"), string.Format("  [[ file:{0}_Detail ]]", routineName.Replace(' ', '_')));
                 }
 
                 sbResults.Append("\r\n");
