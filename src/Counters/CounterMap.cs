@@ -436,7 +436,7 @@ namespace NavAnalysis.Counters
                 dt.Columns.Add(slotOrBay, typeof(string));
             }
             DataRow dr;
-            string sPort, sShelf, sTitle;
+            string sTitle;
             int iFirst, iSecond;
             sTitle = (map.CtrType == CounterType.DriveFC) ? " [badword_or_badcrc/others]" : " [counter totals]";
             foreach (string port in map.Ports)

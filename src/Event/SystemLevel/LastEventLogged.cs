@@ -35,7 +35,6 @@ namespace NavAnalysis.Event.SystemLevel
         public override bool Analyze(ref AnalysisParameters args)
         {
             int foundLogged = 0;
-            int foundNew = 0;
             DataSet ds = new DataSet();
             StringBuilder sbQuery = new StringBuilder(2048);
             StringBuilder sbSummary = new StringBuilder(4096);
