@@ -598,24 +598,6 @@ namespace NavAnalysis.Event.CodeLoad
                     foreach (string strBit in reasonSplit)
                     {
                         if (String.IsNullOrEmpty(strBit)) continue;
-                        // The three fields are stored when a later non-empty segment follows
-                        // the last one found. If "latest known revision" is the final segment, the
-                        // values parsed for that event are saved after the loop.
-                        if (String.IsNullOrEmpty(strModel) == false &&
-                            String.IsNullOrEmpty(strRevPrev) == false && String.IsNullOrEmpty(strRevCurr) == false)
-                        {
-                            if (!_deviceHt.ContainsKey(strPosition))
-                            {
-                                deviceInfo = new DeviceInfo(reader["WWID"].ToString().Trim()) { modelNo = strModel, fwRevisionPrev = strRevPrev, fwRevisionLatest = strRevCurr };
-                                _deviceHt.Add(strPosition, deviceInfo);
-                                break;  // we have collected entire fields
-                            }
-                            deviceInfo = (DeviceInfo)_deviceHt[strPosition];
-                            deviceInfo.modelNo = strModel;
-                            deviceInfo.fwRevisionPrev = strRevPrev;
-                            deviceInfo.fwRevisionLatest = strRevCurr;
-                        }
-
                         String lowerDataStr = strBit.ToLower();
                         if (lowerDataStr.IndexOf("scsi product id:") != -1)
                         {
@@ -644,6 +626,7 @@ namespace NavAnalysis.Event.CodeLoad
                                 strRevCurr = parts[1].Trim();
                         }
                     }
+                    // The three fields are stored once every segment has been read.
                     if (String.IsNullOrEmpty(strModel) == false &&
                         String.IsNullOrEmpty(strRevPrev) == false && String.IsNullOrEmpty(strRevCurr) == false)
                     {
