@@ -66,6 +66,22 @@ namespace NavAnalysis.Tests
         }
 
         [Fact]
+        public void DriveLocationChecksMapsDrivesWhoseWwidStartsWith500()
+        {
+            using (var ws = new Workspace())
+            {
+                ws.EventTable();
+                ws.Event(LocationCode, Workspace.T0, "WWID", "500000E014052CF2", "Position", "0-0-1 ?");
+                ws.Event(LocationCode, Workspace.T0.AddHours(1), "WWID", "5000C500A1B2C3D4", "Position", "0-0-1");
+
+                var analysis = ws.Run("Drive Location Checks");
+
+                Assert.Contains("1 position found with more than one Drive WWID.", analysis.GetResults);
+                Assert.Equal(new[] { "Position|0-0-1|500000E014052CF2|5000C500A1B2C3D4" }, Grid(analysis.GetDataSet, "Type", "Value", "#01", "#02"));
+            }
+        }
+
+        [Fact]
         public void MigrateReconstructRevertRecoversTheVolumeAndTakesThePositionFromTheMap()
         {
             using (var ws = new Workspace())

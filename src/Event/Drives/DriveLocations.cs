@@ -133,8 +133,9 @@ namespace NavAnalysis.Event.Drives
                     // this WWID is generally a cache lun, and not to be reported
                     wwid = string.Empty;
                 }
-                // Every WWID with this prefix is cleared, so such events are never mapped.
-                if (wwid.StartsWith("500"))
+                // A WWID with this prefix is cleared only when it is longer than a drive WWID; a
+                // 16-character one, such as 500000E014052CF2, is an ordinary drive.
+                if (wwid.StartsWith("500") && wwid.Length > wwidLength)
                 {
                     // this WWIDs prefix is very long and likely a result of a vault volume map
                     wwid = string.Empty;
