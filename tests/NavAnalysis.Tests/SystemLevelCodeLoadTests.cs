@@ -146,6 +146,21 @@ namespace NavAnalysis.Tests
         }
 
         [Fact]
+        public void UptimeTakesTheStateBeforeAFirstBootOrNormalUpAsItsOpposite()
+        {
+            var a = Run("Uptime", ws =>
+            {
+                ws.Event("0303000a", T0.AddHours(1));
+                ws.Event("0304000a", T0.AddHours(1).AddMinutes(5));
+                ws.Event("0e2e0019", T0.AddHours(2), "Controller", "867C");
+            });
+
+            Assert.Contains("  Total down time: 00:05:00\r\n", a.GetResults);
+            Assert.Equal(new[] { "Up", "Down", "Up", "", "Up" }, Column(a, "Cntrlr: 8680"));
+            Assert.Equal(new[] { "Down", "", "", "Up", "Up" }, Column(a, "Cntrlr: 867c"));
+        }
+
+        [Fact]
         public void ControllerCodeLoadMergesBothControllersAndFlagsAnIncompleteLoad()
         {
             var a = Run("Controller Code Load", ws =>

@@ -299,9 +299,9 @@ namespace NavAnalysis.Event.SystemLevel
                     if ((string)dt.Rows[0][mCntrlrColumnList[i]] == STATUS_UNKNOWN)
                     {
                         // On a controller's first event the starting state is taken as the
-                        // opposite of its effect: an up event implies it was down before, any
-                        // other event that it was up.
-                        dt.Rows[0][mCntrlrColumnList[i]] = mCntrlrStatusList[i] = (mCtrlrUpEvents.Contains(sEventCode) || sEventCode == ecDownBeginBoot) ? STATUS_DOWN : STATUS_UP;
+                        // opposite of its effect: an up event, normal-up included, implies it
+                        // was down before, any other event that it was up.
+                        dt.Rows[0][mCntrlrColumnList[i]] = mCntrlrStatusList[i] = (mCtrlrUpEvents.Contains(sEventCode) || sEventCode == ecUpNormal) ? STATUS_DOWN : STATUS_UP;
                     }
                     string statusPrev = mCntrlrStatusList[i];
                     dr[mCntrlrColumnList[i]] = mCntrlrStatusList[i] = status;
